@@ -1,0 +1,11 @@
+namespace Evritra.Server.Honolulu.Common
+{
+    public enum LogLevel
+    {
+        Fatal,
+        Error, 
+        Warn, 
+        Info,
+        Debug
+    }
+}

@@ -1,0 +1,4 @@
+namespace Evritra.Server.Honolulu.Common
+{
+    public delegate void PSRemoteAutoReconnectCallback();
+}

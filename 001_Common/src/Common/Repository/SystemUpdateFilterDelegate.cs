@@ -1,0 +1,4 @@
+namespace Evritra.Server.Honolulu.Common.Repository
+{
+    public delegate bool SystemUpdateFilterDelegate(UpdatePackage.UpdateFile[] files);
+}

@@ -1,0 +1,9 @@
+namespace Evritra.Server.Honolulu.Common
+{
+    public enum UpdateType
+    {
+        All,
+        Firmware,
+        driver
+    }
+}

@@ -1,0 +1,62 @@
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace Evritra.Server.Honolulu.Common
+{
+    [Serializable]
+    public static class JsonHelper
+    {
+        public static JArray ToJArray(IEnumerable<IJsonifiable> data, int nrThreads, int segmentSize, params object[] args)
+        {
+            if (data == null) throw new ArgumentNullException("The parameter is null: data");
+
+            if (nrThreads <= 1)
+            {
+                return new JArray(data.Select(x => x.ToJSON(args)));
+            }
+
+            //Construct JArray with parallel threads
+
+            if (segmentSize <= 0) segmentSize = 50;
+
+            ConcurrentBag<JObject> jObjects = new ConcurrentBag<JObject>();
+            List<Task> tasks = new List<Task>();
+
+            int nPosition = 0;
+            for (; ; )
+            {
+                int nLength = data.Count() - nPosition;
+                if (nLength == 0) break;
+                if (nLength > segmentSize) nLength = segmentSize;
+                int nStart = nPosition;
+
+                Task task = Task.Run
+                (
+                    () =>
+                    {
+                        foreach (JObject jObj in data.SkipWhile((x, i) => i < nStart).Take(nLength).Select(x => x.ToJSON(args)))
+                            jObjects.Add(jObj);
+                    }
+                );
+
+                tasks.Add(task);
+
+                if (tasks.Count >= nrThreads)
+                {
+                    Task.WaitAny(tasks.ToArray());
+                    tasks.RemoveAll(x => x.IsCompleted);
+                }
+
+                nPosition += nLength;
+            }
+
+            Task.WaitAll(tasks.ToArray());
+
+            return new JArray(jObjects);
+        }
+    }
+}

@@ -1,0 +1,45 @@
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+namespace Evritra.Server.Honolulu.Common.ServerUpdate
+{
+
+    [Serializable]
+    class JPciCompare: IEqualityComparer<JToken>
+    {
+
+        /// <summary>
+        /// comparing the slotnumber and fru_serail_number of the Jtoken
+        /// </summary>
+        /// <param name="x"> up coming x jtoken object</param>
+        /// <param name="y"> comparison y jtoken object</param>
+        public bool Equals(JToken x, JToken y)
+        {
+            JObject xObject = x as JObject;
+            JObject yObject = y as JObject;
+            string fru_serailx = (xObject.Property("fruSerialNumber") != null) ? xObject["fruSerialNumber"].ToString() : String.Empty;
+            string fru_serialy = (yObject.Property("fruSerialNumber") != null) ? yObject["fruSerialNumber"].ToString() : String.Empty;
+
+            string slotNumberx = (xObject.Property("slotNumber") != null) ? xObject["slotNumber"].ToString() : String.Empty;
+            string slotNumbery = (yObject.Property("slotNumber") != null) ? yObject["slotNumber"].ToString() : String.Empty;
+
+            return (slotNumberx.Equals(slotNumbery) && fru_serailx.Equals(fru_serialy));
+        }
+
+        /// <summary>
+        /// fecthing the name property
+        /// </summary>
+        public int GetHashCode(JToken jt)
+        {
+            JObject jtObject = jt as JObject;
+            if (jtObject.Property("name") == null)
+            {
+                return 0;
+            }
+            else
+            {
+                return jtObject["name"].ToString().GetHashCode();
+            }
+        }
+    }
+}

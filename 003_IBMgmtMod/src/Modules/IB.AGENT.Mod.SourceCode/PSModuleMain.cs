@@ -1,0 +1,187 @@
+using Evritra.Server.Honolulu.Common;
+using Evritra.Server.Honolulu.IBMgmt.Mod.CIM;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.Management.Automation;
+
+#region PowerShell Cmdlets and Functions
+
+namespace Evritra.Server.Honolulu.IBMgmt.Mod
+{
+    public class PSModule
+    {
+        public PSModule()
+            : base()
+        {
+        }
+
+        #region Cmdlets
+
+        [System.Management.Automation.CmdletAttribute("Get", "SystemUUID")]
+        public class GetServerStateCommand : System.Management.Automation.Cmdlet
+        {
+            protected override void ProcessRecord()
+            {
+                string serverHealthState = string.Empty;
+                try
+                {
+                    serverHealthState = IpmiKcs.GetSingleton().GetSystemUuid();
+                }
+                catch (Exception) { }
+
+                if (serverHealthState == null)
+                    serverHealthState = string.Empty;
+                this.WriteObject(serverHealthState);
+            }
+        }
+
+        [System.Management.Automation.CmdletAttribute("Get", "ServerData")]
+        public class GetServerData : Cmdlet
+        {
+            private int _interval = default(int);
+
+            private DataCollectionType _dataType = default(DataCollectionType);
+
+            private string _logLevel = default(string);
+
+            private string _ibmgmtToolPath = default(string);
+
+            [Parameter(Mandatory = true)]
+            public int Interval
+            {
+                get { return this._interval; }
+                set { this._interval = value; }
+            }
+
+            [Parameter(Mandatory = true), ValidateSet("RemoteControl", "AlertLog", "Inventory", "EventLog", "AuditLog", "Metrics", "ServiceData")]
+            public string DataType
+            {
+                get
+                {
+                    return EnumHelper.GetName<DataCollectionType>(this._dataType);
+                }
+                set
+                {
+                    this._dataType = EnumHelper.ParseString<DataCollectionType>(value);
+                }
+            }
+
+            [Parameter(Mandatory=false), ValidateNotNullOrEmpty]
+            public string IBMgmtToolPath
+            {
+                get { return this._ibmgmtToolPath; }
+                set { this._ibmgmtToolPath = value; }
+            }
+
+            [Parameter(Mandatory=false), ValidateSet("Debug", "Info", "Warn", "Error", "Fatal")]
+            public string LogLevel
+            {
+                get { return this._logLevel; }
+                set { this._logLevel = value; }
+            }
+
+            protected override void ProcessRecord()
+            {
+                PSDataCollectionTask collectionTask = new PSDataCollectionTask(this._dataType, this._interval, this._ibmgmtToolPath, this._logLevel);
+                this.WriteObject(collectionTask.execute().ToJSON().ToString());
+            }
+        }
+
+        #endregion
+
+        #region CIM
+
+        [Cmdlet(VerbsCommon.Get, "BmuUpdateStatus")]
+        public class TaskJobStatus : PSCmdlet
+        {
+            private string taskId;
+            [Parameter(
+                Position = 0,
+                Mandatory = true)]
+            [ValidateNotNullOrEmpty]
+            public string TaskId
+            {
+                get => taskId;
+                set => taskId = value;
+            }
+            private string oneCliPath;
+            [Parameter(
+                Position = 1,
+                Mandatory = true)]
+            [ValidateNotNullOrEmpty]
+            public string OneCliPath
+            {
+                get => oneCliPath;
+                set => oneCliPath = value;
+            }
+
+            private string logDirectory;
+            [Parameter(
+                Position = 2,
+                Mandatory = true)]
+            [ValidateNotNullOrEmpty]
+            public string LogDirectory
+            {
+                get => logDirectory;
+                set => logDirectory = value;
+            }
+
+            protected override void ProcessRecord()
+            {
+                var bmu = new InstallFirmwareUpdate(oneCliPath, logDirectory, taskId);
+                List<TaskItem> taskItems = bmu.CheckTaskState();
+                this.WriteObject(PSObject.AsPSObject(taskItems));
+            }
+        }
+        
+        #endregion
+
+        #region Tune
+
+        [Cmdlet(VerbsCommon.Set, "CpuCore")]
+        public class SetCpuCore : Cmdlet
+        {
+
+            private string _attributeName = default(string);
+            private string _valueName = default(string);
+            
+            [Parameter(Mandatory = true)]
+            [ValidateNotNullOrEmpty]
+            public string AttributeName
+            {
+                get { return this._attributeName; }
+                set { this._attributeName = value; }
+            }
+
+            [Parameter(Mandatory = true)]
+            [ValidateNotNullOrEmpty]
+            public string ValueName
+            {
+                get { return this._valueName; }
+                set { this._valueName = value; }
+            }
+
+            protected override void ProcessRecord()
+            {
+                var hpt = new CpuCoreTune();
+                var result = hpt.setCpuCore(_attributeName, _valueName);
+                this.WriteObject(result);
+            }
+        }
+
+        [System.Management.Automation.CmdletAttribute("Test", "UefiPowerOnPassword")]
+        public class TestUefiPowerOnPassword : Cmdlet
+        {
+            protected override void ProcessRecord()
+            {
+                var uefiPassword = new UefiPowerOnPassword();
+                this.WriteObject(uefiPassword.testUefiPowerOnPassword());
+            }
+        }
+
+        #endregion
+    }
+}
+
+#endregion
