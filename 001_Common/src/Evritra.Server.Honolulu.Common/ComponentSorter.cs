@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using Evritra.Server.Honolulu.Common.Repository.UpdatePackage;
+using static Evritra.Server.Honolulu.Common.Repository.UpdatePackage;
 
 namespace Evritra.Server.Honolulu.Common
 {

@@ -10,7 +10,7 @@ namespace Evritra.Server.Honolulu.Common
     [Serializable]
     public static class JsonHelper
     {
-        public static JArray ToJArray(IEnumerable<IJsonifiable> data, int nrThreads, int segmentSize, params object[] args)
+        public static JArray ToJArray(IEnumerable<IJsonifiable> data, int nrThreads = 1, int segmentSize = 0, params object[] args)
         {
             if (data == null) throw new ArgumentNullException("The parameter is null: data");
 

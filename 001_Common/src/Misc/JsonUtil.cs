@@ -407,4 +407,12 @@ namespace Evritra.Server.Honolulu.Common
             }
         }
     }
+
+    public static class JsonUtilExtension
+    {
+        public static string getStringValue(this JToken jbody, String key)
+        {
+            return JsonUtil.getStringValue(jbody, key);
+        }
+    }
 }

@@ -4,6 +4,8 @@ namespace Evritra.Server.Honolulu.Common.Repository
     {
         Legacy = 0,
         Labrador,
-        Unknown
+        Unknown,
+        FQRU,
+        UDP
     }
 }

@@ -4,7 +4,7 @@ using Evritra.Server.Honolulu.Common.Repository;
 using Evritra.Server.Honolulu.Common.Utility;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SystemUpdate;
+using static Evritra.Server.Honolulu.Common.SystemUpdate;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -426,7 +426,7 @@ namespace Evritra.Server.Honolulu.Common.ServerUpdate
                                             try
                                             {
                                                 server.PsSession.ResetAutoReconnect();
-                                                server.RestartComputer(servers: status.Find(server.ServerUUID, serverTaskName));
+                                                server.RestartComputer(serverSysUpdateSt: status.Find(server.ServerUUID, serverTaskName));
                                                 status.SetState(JobState.Running, null, server.ServerUUID, serverTaskName, server.RestartTitle);
                                                 _logger.Debug(string.Format("Disposing Session {0}", server.RequestData.osHost.hostname));
                                                 
@@ -482,7 +482,7 @@ namespace Evritra.Server.Honolulu.Common.ServerUpdate
                                             try
                                             {
                                                 server.PsSession.ResetAutoReconnect();
-                                                server.RestartComputer(servers: status.Find(server.ServerUUID, serverTaskName));
+                                                server.RestartComputer(serverSysUpdateSt: status.Find(server.ServerUUID, serverTaskName));
                                                 status.SetState(JobState.Running, null, server.ServerUUID, serverTaskName, server.RestartTitle);
                                                 _logger.Debug(string.Format("Disposing Session {0}", server.RequestData.osHost.hostname));
 
@@ -569,7 +569,7 @@ namespace Evritra.Server.Honolulu.Common.ServerUpdate
                                             {
                                                 _logger.Debug(string.Format("Restarting server {0}", server.RequestData.osHost.hostname));
                                                 server.PsSession.ResetAutoReconnect();
-                                                server.RestartComputer(servers: status.Find(server.ServerUUID, serverTaskName));
+                                                server.RestartComputer(serverSysUpdateSt: status.Find(server.ServerUUID, serverTaskName));
                                                 status.SetState(JobState.Running, null, server.ServerUUID, serverTaskName, server.RestartTitle);
 
                                                 _logger.Debug(string.Format("Disposing Session {0}", server.RequestData.osHost.hostname));

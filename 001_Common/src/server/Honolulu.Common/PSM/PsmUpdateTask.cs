@@ -6,9 +6,7 @@ using System.Management.Automation;
 using Evritra.Server.Honolulu.Common.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Evritra.Server.Honolulu.Common.Context;
 using Evritra.Server.Honolulu.Common.Repository;
-using static Evritra.Server.Honolulu.Common.PSM.ConstStringLibrary;
 
 namespace Evritra.Server.Honolulu.Common
 {
@@ -17,17 +15,25 @@ namespace Evritra.Server.Honolulu.Common
     {
         public enum UpdateInstallationState
         {
+            NONE = -2,
+            NotStaged = -1,
             // Update installation task is waiting for start.
             Pending = 0,
             // The update installation task is running (for example, attempting to contact Windows Installer)
             Running = 1,
-            Complete = 2,
-            Failed = 3,
-            Skipped = 4,
-            Cancelled = 5,
-            Stopped = 6,         // stopped by user
-            PendingRestart = 7,  // it's update task. package has no any diff files, but need reboot to update efi bios.
-            Staged = 8           // downloaded, but pending to flash
+            Installing = 2,
+            Downloaded = 3,
+            Complete = 4,
+            Failed = 5,
+            Skipped = 6,
+            Cancelled = 7,
+            Stopped = 8,         // stopped by user
+            PendingRestart = 9,  // it's update task. package has no any diff files, but need reboot to update efi bios.
+            Staged = 10,         // downloaded, but pending to flash
+            Installed = 11,
+            InstallNoneReq = 12,
+            PreCheckFailed = 13,
+            InstallationFailed = 14
         }
         
         private int _percentage;

@@ -35,5 +35,20 @@ namespace Evritra.Server.Honolulu.Common
                 throw;
             }
         }
+
+        /// <summary>
+        /// Format the objects as a text table of the given columns, for logging
+        /// </summary>
+        /// <param name="rows">the objects</param>
+        /// <param name="columns">the member names to show</param>
+        /// <returns>one line for the header, one for the separators and one for each object</returns>
+        public static string FormatTable(this PSObject[] rows, params string[] columns)
+        {
+            var cells = rows.Select(r => columns.Select(c => PowerShell.ReadMemberValueString(r, c, string.Empty)).ToArray()).ToArray();
+            var widths = columns.Select((c, i) => Math.Max(c.Length, cells.Select(r => r[i].Length).DefaultIfEmpty(0).Max())).ToArray();
+            var lines = new[] { columns, widths.Select(w => new string('-', w)).ToArray() }.Concat(cells)
+                .Select(r => string.Join(" ", r.Select((v, i) => v.PadRight(widths[i]))).TrimEnd());
+            return string.Join(Environment.NewLine, lines);
+        }
     }
 }

@@ -334,7 +334,7 @@ namespace Evritra.Server.Honolulu.Common.Repository
         {
             if (_fixIDsForbidden.Contains(FixId, StringComparer.OrdinalIgnoreCase))
             {
-                var osCaption = Evritra.Server.Honolulu.Common.Repository.InstalledSystemUpdate.GetOsCaption(serverUUID);
+                var osCaption = Evritra.Server.Honolulu.Common.InstalledSystemUpdate.GetOsCaption(serverUUID);
                 if (!string.IsNullOrEmpty(osCaption) && osCaption.IndexOf("Azure Stack HCI", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     return false;
@@ -1108,7 +1108,7 @@ namespace Evritra.Server.Honolulu.Common.Repository
                 return os != null && (_legalOsOptions.ContainsKey(os) || ParseOsType(os) != null);
             }
 
-            public static string[] GetOsTypes(string osRequested, string osInstalled, bool isForDeviceDriver)
+            public static string[] GetOsTypes(string osRequested, string osInstalled, bool isForDeviceDriver = false)
             {
                 List<string> osList = new List<string>() { None };
                 osInstalled = osInstalled == null ? null : ParseOsType(osInstalled);

@@ -906,7 +906,7 @@ namespace Evritra.Server.Honolulu.Common
             }
 
             String newFilePath = AppConfig.GetTempFileName();
-            AppRuntime.GetSingleton().addTMP(Path.GetFileName(newFilePath), expiresInSeconds: 5 * 60);
+            AppRuntime.GetSingleton().addTMP(Path.GetFileName(newFilePath), expiredSeconds: 5 * 60);
             try
             {
                 if (File.Exists(ColdJobsFilePath))

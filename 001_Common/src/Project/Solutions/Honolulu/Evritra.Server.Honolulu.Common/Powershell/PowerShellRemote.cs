@@ -540,6 +540,30 @@ namespace Evritra.Server.Honolulu.Common
             get { return SessionState == PSSessionState.Opened; }
         }
 
+        public enum ThrowErrors { FIRST_THROW }
+
+        /// <summary>
+        /// Run the command in the remote session once and throw its first error as it is, without reconnecting or retrying
+        /// </summary>
+        public Collection<PSObject> exec(string cmdline, bool bIgnoreErrors, ThrowErrors throwerrors)
+        {
+            lock (_execLocker)
+            {
+                return _psFrom.exec(string.Format("Invoke-Command -Session ${0} -ScriptBlock {{ {1} }}", SessionName, cmdline), bIgnoreErrors);
+            }
+        }
+
+        public enum ON_COPYTO_REMOTE_SESSION_FILE_EXISTS { RemoveExisted }
+
+        public void CopyFileToRemote(string fromFileAbsolutePath, string toFileAbsolutePath, ON_COPYTO_REMOTE_SESSION_FILE_EXISTS onExists, bool compareChecksum)
+        {
+            if (onExists == ON_COPYTO_REMOTE_SESSION_FILE_EXISTS.RemoveExisted && IsFile(toFileAbsolutePath))
+            {
+                RemoveFile(toFileAbsolutePath);
+            }
+            CopyFileToRemote(fromFileAbsolutePath, toFileAbsolutePath, 1, compareChecksum);
+        }
+
         public void CopyFileToRemote(string fromFileAbsolutePath, string toFileAbsolutePath, int nrAttempts = 1, bool compareChecksum = false)
         {
             if (!_psFrom.TestPath(fromFileAbsolutePath)) throw new FileNotFoundException(string.Format("File not found: {0}", fromFileAbsolutePath), fromFileAbsolutePath);

@@ -9,7 +9,6 @@ using Evritra.Server.Honolulu.Common.Repository;
 using Evritra.Server.Honolulu.Common.Logging;
 using Evritra.Server.Honolulu.Common.Utility;
 using Newtonsoft.Json;
-using Evritra.Server.Honolulu.Common.Lol;
 
 namespace Evritra.Server.Honolulu.Common {
     [Serializable]
