@@ -5,7 +5,7 @@ namespace Evritra.Server.Honolulu.Common.ServerUpdate
 {
     public interface ISystemUpdateAdapter
     {
-        PowerShellRemote GetPSSession(ServerUpdateState state);
+        PowerShellRemote GetPSSession(ServerUpdateState state = null);
         void InitIBModule(ServerUpdateState state, PowerShellRemote psr, UpdateType type);
         void PreInstallation(ServerUpdateState state);
         void PostInstallation(ServerUpdateState state);

@@ -1,4 +1,4 @@
 namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
 {
-    public enum UpdateTypeEnum { WAC, SBE };
+    public enum UpdateTypeEnum { WAC, SBE, inbandonecli };
 }

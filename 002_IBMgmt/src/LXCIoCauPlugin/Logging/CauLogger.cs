@@ -8,7 +8,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
 {
     public class CauLogger : ILogger
     {
-        private LogLevel m_level = LogLevel.INFO;
+        private LogLevel m_level = LogLevel.Info;
         private string m_machine = string.Empty;
         private object m_lock = new object();
         private WinEvtLog m_evtLog;
@@ -48,25 +48,25 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
 
         public void Debug(string msg, params object[] args)
         {
-            _log(msg, LogLevel.DEBUG, args);
+            _log(msg, LogLevel.Debug, args);
         }
 
         public void Info(string msg, params object[] args)
         {
-            _log(msg, LogLevel.INFO, args);
+            _log(msg, LogLevel.Info, args);
         }
 
         public void Warn(string msg, params object[] args)
         {
-            _log(msg, LogLevel.WARN, args);
+            _log(msg, LogLevel.Warn, args);
         }
 
         public void Error(string msg, params object[] args)
         {
-            _log(msg, LogLevel.ERROR, args);
+            _log(msg, LogLevel.Error, args);
         }
 
-        private void _log(string msg, LogLevel level = LogLevel.INFO, params object[] args)
+        private void _log(string msg, LogLevel level = LogLevel.Info, params object[] args)
         {
             if (m_level < level)
                 return;
@@ -109,14 +109,14 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
 
         public void Fatal(string msg, params object[] args)
         {
-            _log(msg, LogLevel.ERROR, args);
+            _log(msg, LogLevel.Error, args);
         }
 
         public void Error(string msg, Exception ex)
         {
             if (ex == null)
             {
-                _log(msg, LogLevel.ERROR);
+                _log(msg, LogLevel.Error);
             }
             else
             {
@@ -133,7 +133,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
                     innerException = innerException.InnerException;
                 }
                  
-                _log(sb.ToString(), LogLevel.ERROR);
+                _log(sb.ToString(), LogLevel.Error);
             }
         }
     }

@@ -66,14 +66,14 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
                     string msgType = "Information";
                     switch (level)
                     {
-                        case LogLevel.INFO:
-                        case LogLevel.DEBUG:
+                        case LogLevel.Info:
+                        case LogLevel.Debug:
                             msgType = "Information";
                             break;
-                        case LogLevel.WARN:
+                        case LogLevel.Warn:
                             msgType = "Warning";
                             break;
-                        case LogLevel.ERROR:
+                        case LogLevel.Error:
                             msgType = "Error";
                             break;
                         default:

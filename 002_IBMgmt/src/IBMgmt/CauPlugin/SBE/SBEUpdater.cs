@@ -1,5 +1,5 @@
 using Evritra.Server.Honolulu.Common.Logging;
-using Evritra.Server.Honolulu.Common.OneCLI.UpdateCompareModel;
+using static Evritra.Server.Honolulu.Common.OneCLI.UpdateCompareModel;
 using Evritra.Server.Honolulu.Common.ServerUpdate;
 using Evritra.Server.Honolulu.IBMgmt.CauPlugin.WAC;
 using Microsoft.ClusterAwareUpdating;
@@ -147,7 +147,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin.SBE
             
             foreach (CauUpdatePackage update in UpdatePackages.Values)
             {
-                UpdateStagingResult result = new UpdateStagingResult(update.cauUpdateInfo, ResultCode.Success, 0, DateTime.UtcNow);
+                UpdateStagingResult result = new UpdateStagingResult(update.cauUpdateInfo, ResultCode.Succeeded, 0, DateTime.UtcNow);
                 _logger.Debug(string.Format("stageCallback.ReportStagingResult: {0}", result.ToString()));
                 stageCallback.ReportStagingResult(result);
             }

@@ -539,6 +539,13 @@ namespace Evritra.Server.Honolulu.Common
             return job;
         }
 
+        public static Job newJob(String parentId)
+        {
+            Job job = newJob(null, null, null, null, null);
+            job.ParentJobId = parentId;
+            return job;
+        }
+
         private static Job fromJson(JObject jJob)
         {
             //to be persistent
