@@ -206,7 +206,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
                         LoggerWacPlugin.GetSingleton().Logger.Info("Add current task {0} to IBMgmtTool task sequence.",
                             EnumHelper.GetName(_dcType));
 
-                        dataCollectionProcess.AddSubTasks(new List<SubTask>
+                        dataCollectionProcess.AddSubTasks(new SubTask[]
                         {
                             new SubTask(_dcType, _intervalSeconds)
                         });
@@ -220,7 +220,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
                         LoggerWacPlugin.GetSingleton().Logger.Info(string.Format("Add a blank process record with uid: {0}", uid));
 
                         dataCollectionProcess = new DataCollectionProcess(uid, 0 /* process id */);
-                        dataCollectionProcess.AddSubTasks(new List<SubTask>
+                        dataCollectionProcess.AddSubTasks(new SubTask[]
                         {
                             new SubTask(_dcType, _intervalSeconds)
                         });

@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using Evritra.Server.Honolulu.Common.PsmUpdateTask;
+using static Evritra.Server.Honolulu.Common.PsmUpdateTask;
 namespace Evritra.Server.Honolulu.IBMgmt.Mod
 {
     [Serializable()]

@@ -8,7 +8,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.Cmdlet
 {
     public class BaseCmdlet : PSCmdlet
     {
-        private LogLevel _logLevel = LogLevel.INFO;
+        private LogLevel _logLevel = LogLevel.Info;
 
         /// <summary>
         /// Log Directory

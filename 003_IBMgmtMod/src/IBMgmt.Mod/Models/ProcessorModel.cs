@@ -43,6 +43,11 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.Models
         /// <summary>The max speed of the processor, unit MHZ.</summary>
         public double? maxSpeedMHZ;
 
+        public enum ProcessorFamilyEnum
+        {
+            Unknown = 2
+        }
+
         public class CoreSetting
         {
             /// <summary>The attribute name for Core Setting.</summary>

@@ -37,7 +37,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
         }
 
         [System.Management.Automation.CmdletAttribute("Get", "ServerData")]
-        public class GetServerData : Cmdlet
+        public class GetServerData : System.Management.Automation.Cmdlet
         {
             private int _interval = default(int);
 
@@ -140,7 +140,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
         #region Tune
 
         [Cmdlet(VerbsCommon.Set, "CpuCore")]
-        public class SetCpuCore : Cmdlet
+        public class SetCpuCore : System.Management.Automation.Cmdlet
         {
 
             private string _attributeName = default(string);
@@ -171,7 +171,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
         }
 
         [System.Management.Automation.CmdletAttribute("Test", "UefiPowerOnPassword")]
-        public class TestUefiPowerOnPassword : Cmdlet
+        public class TestUefiPowerOnPassword : System.Management.Automation.Cmdlet
         {
             protected override void ProcessRecord()
             {

@@ -1540,7 +1540,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
             HttpResponseHelper resp = client.DoJsonRequest(HttpClient.GET, "/redfish/v1/Systems/1/LogServices");
             if (resp.StatusCode == (int)HttpStatusCode.OK)
             {
-                JArray members = JsonUtil.getJTokenValue(resp.JsonBody, "Members") as JArray;
+                JArray members = JsonUtil.getJTokenValue(resp.JsonBody, new[] { "Members" }) as JArray;
                 if (members != null)
                 {
                     foreach (JObject member in members)
@@ -1783,7 +1783,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
                         if (resp.StatusCode == (int)HttpStatusCode.OK
                             && JsonUtil.getStringValue(resp.JsonBody, "TaskState") == "Completed")
                         {
-                            downloadUrl = JsonUtil.getStringValue(resp.JsonBody, "Oem", "Evritra", "FFDCForDownloading", "Path");
+                            downloadUrl = JsonUtil.getStringValue(resp.JsonBody, new[] { "Oem", "Evritra", "FFDCForDownloading", "Path" }, "");
                             bGet = true;
                             LoggerWacPlugin.GetSingleton().Logger.Info("Collect service data Uri: {0}", downloadUrl);
                         }

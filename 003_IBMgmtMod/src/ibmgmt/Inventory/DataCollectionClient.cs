@@ -9,7 +9,6 @@ using Evritra.Server.Honolulu.Common.Utility;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Renci.SshNet;
-using wbem.NET;
 
 namespace Evritra.Server.Honolulu.IBMgmt.Mod
 {

@@ -1,17 +1,11 @@
-using Evritra.Server.Honolulu.Common.Authentication;
-using Evritra.Server.Honolulu.Common.Installed;
 using Evritra.Server.Honolulu.Common.Logging;
 using Evritra.Server.Honolulu.Common.Utility;
 using Evritra.Server.Honolulu.IBMgmt.Mod.Models;
 using Evritra.Server.Honolulu.Common;
 using System;
 using System.Collections.Generic;
-using Evritra.Server.Honolulu.Common.Custom;
 using System.Security;
 using Renci.SshNet;
-using Evritra.Server.Honolulu.Common.Netfx;
-using Evritra.Server.Honolulu.Common.Netfx.Utility;
-using Evritra.Server.Honolulu.Common.Redfish2Cmd;
 using System.Net.Http;
 using System.Net.NetworkInformation;
 

@@ -4,7 +4,8 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
     {
         OK,     // Completed & Success
         Error,  // Failed or Exception
-        Warning // Warning should not be used
+        Warning, // Warning should not be used
+        NeedRetry
     }
 
     public enum TaskState

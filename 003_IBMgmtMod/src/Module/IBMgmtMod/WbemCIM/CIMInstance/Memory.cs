@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Wbem;
 using Evritra.Server.Honolulu.Common.Logging;
 using Evritra.Server.Honolulu.IBMgmt.Mod.Models;
-using System.Runtime.Remoting.Metadata.W3cXsd2001;
 
 namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
 {
