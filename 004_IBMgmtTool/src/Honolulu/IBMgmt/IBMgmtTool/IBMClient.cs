@@ -316,7 +316,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Tool
 
                                 LoggerWacPlugin.GetSingleton().Logger.Info("Delete task {0} from sequence.",
                                     EnumHelper.GetName<DataCollectionType>(runningTask.TaskType));
-                                process.DeleteSubTasks(runningTask);
+                                process.DeleteSubTasks(new[] { runningTask });
                                 DataCollectionProcess.AddOrUpdateDataCollectionProcess(process);
                             }
                             finally
