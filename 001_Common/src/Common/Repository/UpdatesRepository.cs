@@ -176,16 +176,16 @@ namespace Evritra.Server.Honolulu.Common.Repository {
                     }
 
                     fixIDs = (from x in fixIDs.Distinct()
-                              where !updatesFound.Select(u => u.Parent != null ? u.Parent + "/" + u.FixId : u.FixId).Contains(x, StringComparer.OrdinalIgnoreCase)
+                              where !updatesFound.Select(u => u.Parent != null ? u.Parent.FixId + "/" + u.FixId : u.FixId).Contains(x, StringComparer.OrdinalIgnoreCase)
                               select x).ToArray();
 
                     if (candidates != null) {
                         // Firstly search from candidates.
                         updatesFound.AddRange(from x in candidates
-                                              where fixIDs.Contains(x.Parent == null ? x.FixId : x.Parent + "/" + x.FixId, StringComparer.OrdinalIgnoreCase)
+                                              where fixIDs.Contains(x.Parent == null ? x.FixId : x.Parent.FixId + "/" + x.FixId, StringComparer.OrdinalIgnoreCase)
                                               select x);
                         notFound.AddRange(
-                            fixIDs.Where(x => !candidates.Select(u => u.Parent != null ? u.Parent + "/" + u.FixId : u.FixId).Contains(x, StringComparer.OrdinalIgnoreCase))
+                            fixIDs.Where(x => !candidates.Select(u => u.Parent != null ? u.Parent.FixId + "/" + u.FixId : u.FixId).Contains(x, StringComparer.OrdinalIgnoreCase))
                         );
                     }
                     else {
@@ -318,7 +318,7 @@ namespace Evritra.Server.Honolulu.Common.Repository {
                 localFilePath = UpdatesRepository.GetSingleton().LocalUpdateRepositoryDirectory;
             }
 
-            UpdatePackage[] upckgs = UpdatesRepository.GetUpdatePackagesByFixIDs(fixIDs).Where(x => UpdatePackage.UpdateFile.isFilesQualified(x.UpdateFilesFound)).ToArray();
+            UpdatePackage[] upckgs = UpdatesRepository.GetUpdatePackagesByFixIDs(fixIDs, localFilePath).Where(x => UpdatePackage.UpdateFile.isFilesQualified(x.UpdateFilesFound)).ToArray();
             if (upckgs.Length > 0) {
                 string exportedPath = Path.Combine(AppConfig.GetAppTempPath(), string.Format("evritra-system-updates-exported-{0}.zip", DateTime.UtcNow.ToString("yyyyMMddHHmmssZ")));
                 AppRuntime.GetSingleton().addTMP(Path.GetFileName(exportedPath));
@@ -360,7 +360,7 @@ namespace Evritra.Server.Honolulu.Common.Repository {
             string metamapFilePath = AppConfig.GetTempFileName();
             AppRuntime.GetSingleton().addTMP(Path.GetFileName(metamapFilePath));
             try {
-                ZipUtil.extractZipArchive(archivedFilePath, metamapFilePath);
+                ZipUtil.extractZipArchive(archivedFilePath, SysUtil.CreateDirectory(metamapFilePath));
 
                 upckgs = UpdatesRepository.GetUpdatePackages(null, null, metamapFilePath);
                 foreach (var upckg in upckgs) {
@@ -456,7 +456,7 @@ namespace Evritra.Server.Honolulu.Common.Repository {
 
                     // Process the metadata file and create a new UpdatePackage instance.
                     string metaFilePathSaved = Path.Combine(dstDirectoryPath, upckg.FixId);
-                    if (upckg.Flavor == UpdatePackageFlavor.Labrador) {
+                    if (upckg.Flavor == UpdatePackageFlavor.Legacy) {
                         metaFilePathSaved += @".xml";
                     }
                     else {
