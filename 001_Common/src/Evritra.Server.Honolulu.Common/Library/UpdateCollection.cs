@@ -467,7 +467,7 @@ namespace Evritra.Server.Honolulu.Common
                                     {
                                         var mr = MatchResult.Invalid;
                                         var cadidateMicro = candidate;
-                                        if (candidate.Flavor == UpdatePackageFlavor.FQRU
+                                        if (candidate.Flavor == UpdatePackageFlavor.FQRU || candidate.Flavor == UpdatePackageFlavor.Legacy
                                                 || (candidate.Flavor == UpdatePackageFlavor.Labrador && candidate.MicroUpdates.Count == 0))
                                         {
                                             mr = SystemUpdate.MatchSystemUpdate(x, candidate, calibration);
