@@ -1,0 +1,109 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Xml;
+using Evritra.Server.Honolulu.Common;
+using Evritra.Server.Honolulu.Common.Logging;
+using Evritra.Server.Honolulu.Common.Utility;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace IBMgmt.Tests.Common
+{
+    [Collection(AppDataCollection.Name)]
+    public class SettingsTests
+    {
+        private static string _appFile(string name) => Path.Combine(AppConfig.GetAppDataPath(), name);
+
+        [Fact]
+        public void L2_KeepsSettingsAndTemporaryFilesInTheAppDataFolder()
+        {
+            string key = "test-" + Guid.NewGuid().ToString("N");
+            AppConfig.GetSingleton().set(key, new JObject { ["level"] = 3 });
+            Assert.Equal(3, (int)AppConfig.GetSingleton().get(key)["level"]);
+            Assert.Equal(3, (int)JObject.Parse(File.ReadAllText(_appFile("evritra.xci.wac.app-config.txt")))[key]["level"]);
+
+            string expired = AppConfig.GetTempFileName(), kept = AppConfig.GetTempFileName(), folder = AppConfig.GetTempFileName();
+            File.WriteAllText(expired, "x");
+            File.WriteAllText(kept, "y");
+            Directory.CreateDirectory(folder);
+            AppRuntime.GetSingleton().addTMP(Path.GetFileName(expired), null, 0);
+            AppRuntime.GetSingleton().addTMP(Path.GetFileName(kept));
+            AppRuntime.GetSingleton().addTMP(Path.GetFileName(folder));
+
+            AppRuntime.GetSingleton().cleanExpiredTMP();
+            Assert.Equal((false, true), (File.Exists(expired), File.Exists(kept)));
+            AppRuntime.GetSingleton().deleteTMP(Path.GetFileName(folder));
+            Assert.False(Directory.Exists(folder));
+            var registry = (JObject)JObject.Parse(File.ReadAllText(_appFile("evritra.xci.wac.app-runtime.txt")))["TempFiles"];
+            Assert.NotNull(registry[Path.GetFileName(kept)]);
+            Assert.Null(registry[Path.GetFileName(expired)]);
+            Assert.Null(registry[Path.GetFileName(folder)]);
+        }
+
+        [Fact]
+        public void L2_ReadsAndWritesFilesUnderTheirPathMutex()
+        {
+            string dir = Packages.NewDir(), a = Path.Combine(dir, "a.xml"), b = Path.Combine(dir, "b.xml");
+            FileUtility.WriteAllTextThreadSafe(a, "<root><item>1</item></root>");
+            FileUtility.CopyFileThreadSafe(a, b);
+            var doc = new XmlDocument().LoadXmlThreadSafe(b);
+            doc.DocumentElement.AppendChild(doc.CreateElement("item")).InnerText = "2";
+            doc.SaveXmlThreadSafe(b);
+
+            Assert.Equal(new[] { "1", "2" }, new XmlDocument().LoadXmlThreadSafe(b).SelectNodes("//item").Cast<XmlNode>().Select(x => x.InnerText));
+            Assert.Throws<IOException>(() => FileUtility.CopyFileThreadSafe(a, b));
+            FileUtility.CopyFileThreadSafe(a, b, true);
+            Assert.Equal("<root><item>1</item></root>", FileUtility.ReadAllTextThreadSafe(b));
+        }
+
+        [Fact]
+        public void L2_KeepsAnUploadedFileUnderItsGuid()
+        {
+            byte[] content = Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("uploaded content ", 1000)));
+            string md5 = Packages.Hex(System.Security.Cryptography.MD5.HashData(content));
+            string guid = Guid.NewGuid().ToString();
+
+            var uploaded = UploadFileUtil.HandleUploadedFile(Packages.Multipart(UploadFileUtil.UPLOAD_FORM_NAME, "fod.key", content), guid, md5.ToUpper());
+
+            Assert.Equal(("fod.key", guid), (uploaded.fileName, uploaded.fileGuid));
+            Assert.Equal(content, File.ReadAllBytes(uploaded.filePath));
+            Assert.Same(uploaded, UploadFileUtil.GetUploadedFile(guid));
+            Assert.Same(uploaded, UploadFileUtil.RemoveUploadedFile(guid));
+            Assert.False(File.Exists(uploaded.filePath));
+            Assert.Null(UploadFileUtil.GetUploadedFile(guid));
+
+            Assert.Contains("MD5", Assert.Throws<Exception>(() => UploadFileUtil.HandleUploadedFile(Packages.Multipart("lxci_file", "x", content), guid, "0000")).Message);
+            Assert.Null(UploadFileUtil.GetUploadedFile(guid));
+            Assert.Throws<Exception>(() => UploadFileUtil.HandleUploadedFile(Packages.Multipart("lxci_file", "x", content), guid, null));
+        }
+
+        [Fact]
+        public void L1_PluginLoggerWritesTheGatewayLogAtTheConfiguredLevel()
+        {
+            var plugin = LoggerWacPlugin.GetSingleton();
+            string mark = Guid.NewGuid().ToString("N");
+            try
+            {
+                plugin.setLogLevel(LogLevel.Warn);
+                Assert.Equal("Warn", (string)AppConfig.GetSingleton().get("Logger")["level"]);
+                PSLog.info("hidden {0}", mark);
+                PSLog.warn("shown {0}", mark);
+                GatewayStatus.GatewayStatusInstance.SetGatewayStatus("2.4", "b1", "Linux", mark, "1", "3.1", "13.0", "24.1");
+                plugin.setLogLevel(LogLevel.Info);
+                GatewayStatus.GatewayStatusInstance.WriteLogForGatewayStatus();
+            }
+            finally
+            {
+                plugin.setLogLevel(LogLevel.Info);
+            }
+
+            string log = File.ReadAllText(plugin.GetLoggerAsWacPluginLogger().LogFilePath);
+            Assert.Equal(Path.Combine(AppConfig.GetAppLogPath(), "evritra.server.honolulu.log.txt"), plugin.GetLoggerAsWacPluginLogger().LogFilePath);
+            Assert.DoesNotContain("hidden " + mark, log);
+            Assert.Contains("WARN", log.Split('\n').Single(l => l.Contains("shown " + mark)));
+            Assert.Contains($"> LXCI version: {mark}", log);
+        }
+    }
+}
