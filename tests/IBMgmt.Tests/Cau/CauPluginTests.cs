@@ -6,14 +6,24 @@ using System.Management.Automation;
 using System.Reflection;
 using System.Threading;
 using Evritra.Server.Honolulu.Common;
+using Evritra.Server.Honolulu.Common.Logging;
 using Evritra.Server.Honolulu.IBMgmt.CauPlugin;
 using Microsoft.ClusterAwareUpdating;
 using Xunit;
 
 namespace IBMgmt.Tests.Cau
 {
-    public class CauPluginTests
+    // the plug-in logs through the process-wide LoggerWacPlugin: it runs apart from the other tests that use it, and gives it back
+    [Collection(IBMgmt.Tests.Common.AppDataCollection.Name)]
+    public class CauPluginTests : IDisposable
     {
+        private readonly ILogger _gatewayLogger = LoggerWacPlugin.GetSingleton().Logger;
+
+        public void Dispose()
+        {
+            LoggerWacPlugin.GetSingleton().setLogger(_gatewayLogger);
+        }
+
         // the plug-in as CAU creates it: the class marked [ClusterUpdatingPlugin] that implements IClusterUpdatingPlugin,
         // given the cluster, no credential, the plug-in arguments and a cancellation token
         private static IClusterUpdatingPlugin Create(params string[] arguments)

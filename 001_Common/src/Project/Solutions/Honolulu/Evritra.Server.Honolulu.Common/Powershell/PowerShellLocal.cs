@@ -210,7 +210,8 @@ namespace Evritra.Server.Honolulu.Common
             Thread.CurrentThread.CurrentUICulture = new CultureInfo(_localeId);
 
             InitialSessionState sessionState = InitialSessionState.CreateDefault();
-            sessionState.ExecutionPolicy = ExecutionPolicy.RemoteSigned;
+            // the process scope of the execution policy, as Set-ExecutionPolicy -Scope Process keeps it (policies exist on Windows only)
+            Environment.SetEnvironmentVariable("PSExecutionPolicyPreference", ExecutionPolicy.RemoteSigned.ToString());
 
             _psHost = new OutputPSHost();
             _psRunSpace = RunspaceFactory.CreateRunspace(_psHost, sessionState);
