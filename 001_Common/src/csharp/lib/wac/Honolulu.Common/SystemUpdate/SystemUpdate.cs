@@ -476,7 +476,7 @@ namespace Evritra.Server.Honolulu.Common {
                 foreach (var candiate in updateCandidates) {
                     var cmr = MatchResult.Invalid;
                     UpdatePackage cmatched = null;
-                    if (candiate.Flavor == UpdatePackageFlavor.Legacy || (candiate.Flavor == UpdatePackageFlavor.Labrador && candiate.MicroUpdates.Count == 0)) {
+                    if (candiate.Flavor == UpdatePackageFlavor.Unknown || candiate.Flavor == UpdatePackageFlavor.Legacy || (candiate.Flavor == UpdatePackageFlavor.Labrador && candiate.MicroUpdates.Count == 0)) {
                         cmr = SystemUpdate.MatchSystemUpdate(installed, candiate);
                     } else {
                         foreach (var micro in candiate.MicroUpdates) {
