@@ -1,9 +1,12 @@
 using Evritra.Server.Honolulu.Common;
 using Evritra.Server.Honolulu.IBMgmt.Mod.CIM;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Management.Automation;
+using System.Threading;
 
 #region PowerShell Cmdlets and Functions
 
@@ -135,6 +138,77 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
             }
         }
         
+        #endregion
+
+        #region Update
+
+        /// <summary>
+        /// The parameters of the cmdlets that run OneCLI on an update repository
+        /// </summary>
+        public abstract class SystemUpdateCmdlet : Cmdlet.BaseCmdlet
+        {
+            [Parameter(Mandatory = true)]
+            [ValidateNotNullOrEmpty]
+            public string RepoPath { get; set; }
+
+            [Parameter(Mandatory = true)]
+            [ValidateNotNullOrEmpty]
+            public string OneCliPath { get; set; }
+
+            [Parameter(Mandatory = true)]
+            [ValidateNotNullOrEmpty]
+            public override string LogDirectory { get; set; }
+        }
+
+        [Cmdlet(VerbsLifecycle.Install, "SystemUpdate")]
+        public class InstallSystemUpdate : SystemUpdateCmdlet
+        {
+            [Parameter(Mandatory = true)]
+            [AllowEmptyString]
+            public string[] FixId { get; set; }
+
+            [Parameter]
+            public SwitchParameter Force { get; set; }
+
+            [Parameter]
+            public SwitchParameter AsJob { get; set; }
+
+            [Parameter]
+            public string JobName { get; set; }
+
+            [Parameter]
+            public int Simulate { get; set; }
+
+            [Parameter]
+            public bool ClearDirectory { get; set; } = true;
+
+            protected override void ProcessRecord()
+            {
+                var update = new InstallFirmwareUpdate(OneCliPath, LogDirectory, JobName ?? new DirectoryInfo(LogDirectory).Name);
+                Func<CancellationToken, List<TaskItem>> install = cancel => update.Install(FixId, RepoPath, Force, Simulate, ClearDirectory, cancel);
+                if (!AsJob)
+                {
+                    this.WriteObject(install(CancellationToken.None), true);
+                    return;
+                }
+
+                var job = new InstallFirmwareUpdateJob(MyInvocation.Line, JobName);
+                JobRepository.Add(job);
+                job.Start(update, install);
+                this.WriteObject(job);
+            }
+        }
+
+        [Cmdlet(VerbsData.Compare, "SystemUpdate")]
+        public class CompareSystemUpdate : SystemUpdateCmdlet
+        {
+            protected override void ProcessRecord()
+            {
+                var packages = new InstallFirmwareUpdate(OneCliPath, LogDirectory, null).Compare(RepoPath);
+                this.WriteObject(JsonConvert.SerializeObject(packages));
+            }
+        }
+
         #endregion
 
         #region Tune

@@ -58,6 +58,12 @@ namespace Evritra.Server.Honolulu.Common.OneCLI
 
             public string COMPONENT
             { get; set; }
+
+            public string INSTALLEDVERSION
+            { get; set; }
+
+            public string NEWVERSION
+            { get; set; }
         }
     }
 }
