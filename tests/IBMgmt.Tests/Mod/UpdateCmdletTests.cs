@@ -142,6 +142,19 @@ namespace IBMgmt.Tests.Mod
             Assert.Equal("2.00", _installed("XCC"));
         }
 
+        [Fact]
+        public async System.Threading.Tasks.Task L18_OneCliPowerShellClientComparesTheRepositoryInALocalRunspace()
+        {
+            using var ps = new PowerShellLocal();
+            var client = new OneCLIPowerShellClient(_logger, ps, OneCliPath);
+
+            var comparison = await client.Compare(RepoPath, Path.Combine(_root, "compare"));
+            var e = await Assert.ThrowsAsync<Exception>(() => client.Compare(Path.Combine(_root, "missing"), Path.Combine(_root, "compare2")));
+
+            Assert.Equal(new[] { (Uefi, 1, 1), (Xcc, 1, 0) }, comparison.CONTENT.PACKAGES.OrderBy(x => x.UPDATEID).Select(x => (x.UPDATEID, x.SELECTED, x.REBOOT)));
+            Assert.Contains("The repository folder does not exist", e.Message);
+        }
+
         // Install-SystemUpdate -AsJob as 001 ServerUpdateState.RunIbInstallSystemUpdate runs it
         private Collection<PSObject> _install(string jobName, params string[] fixIds)
         {
