@@ -1,8 +1,9 @@
-// BMC stand-in, CIM-XML part: stands in for the BMC's CIM server (DMTF DSP0200 CIM operations over HTTP with
-// DSP0201 CIM-XML, HTTPS port 5989, POST /cimom, HTTP Basic authentication) that 003's CimClient and CIM helpers
-// reach through WbemClient. EnumerateInstances, GetClass, Associators and AssociatorNames are answered from the
-// data file's "cim" section: classes (superclass, keys, properties with types and ValueMap/Values qualifiers),
-// instances by id (class and property values) and associations (class and one instance id per role).
+// BMC stand-in, CIM-XML part: stands in for the BMC's CIM server (DMTF DSP0200 CIM operations over HTTP with DSP0201
+// CIM-XML, HTTPS port 5989, POST /cimom, HTTP Basic authentication of the data file's accounts of AccountType CIM)
+// that 003's CimClient and CIM helpers reach through WbemClient. EnumerateInstances, GetClass, Associators and
+// AssociatorNames are answered from the data file's "cim" section: classes (superclass, keys, properties with types
+// and ValueMap/Values qualifiers), instances by id (class and property values) and associations (class and one
+// instance id per role).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -39,7 +40,7 @@ namespace Bmc
 
         private static readonly StringComparer IgnoreCase = StringComparer.OrdinalIgnoreCase;
         private readonly string _namespace;
-        private readonly string _credentials;
+        private readonly List<string> _credentials;
         private readonly Dictionary<string, JsonObject> _classes;
         private readonly Dictionary<string, Instance> _instances = new Dictionary<string, Instance>();
         private readonly List<JsonObject> _associations;
@@ -48,7 +49,7 @@ namespace Bmc
         {
             JsonObject cim = data["cim"].AsObject();
             _namespace = (string)cim["namespace"];
-            _credentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(data["account"]["UserName"] + ":" + data["account"]["Password"]));
+            _credentials = Program.Accounts(data, "CIM").Select(a => "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(a.User + ":" + a.Password))).ToList();
             _classes = cim["classes"].AsObject().ToDictionary(c => c.Key, c => c.Value.AsObject(), IgnoreCase);
             foreach (var entry in cim["instances"].AsObject())
             {
@@ -79,7 +80,7 @@ namespace Bmc
                 return;
             }
             string authorization = context.Request.Headers.Authorization;
-            if (authorization != "Basic " + _credentials)
+            if (!_credentials.Contains(authorization))
             {
                 context.Response.StatusCode = 401;
                 context.Response.Headers.WWWAuthenticate = "Basic realm=\"cimom\"";

@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -14,6 +15,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace Bmc
@@ -67,9 +69,18 @@ namespace Bmc
                 }
                 Console.WriteLine("{0} {1} {2} -> {3}", context.Connection.LocalPort, context.Request.Method, context.Request.Path, context.Response.StatusCode);
             });
+            // the line is written once both ports listen: a binding that fails ends the program before it
+            app.Start();
             Console.WriteLine("BMC stand-in: Redfish https://{0}:{1}/redfish/v1, CIM-XML https://{0}:{2}/cimom, data {3}", address, redfishPort, cimPort, options["--data"]);
-            app.Run();
+            app.WaitForShutdown();
             return 0;
+        }
+
+        // The user names and passwords of the data file's accounts whose AccountTypes name the interface.
+        internal static List<(string User, string Password)> Accounts(JsonObject data, string accountType)
+        {
+            return data["accounts"].AsArray().Where(a => a["AccountTypes"].AsArray().Any(t => (string)t == accountType))
+                .Select(a => ((string)a["UserName"], (string)a["Password"])).ToList();
         }
 
         // HTTP/1.1 as a BMC speaks it (header names keep their spelling, e.g. X-Auth-Token).

@@ -1,8 +1,8 @@
 // BMC stand-in, Redfish part: stands in for the BMC's Redfish service (HTTPS) that 003's RedfishConnection and
-// RedfishClient use. Sessions are checked against the data file's account; GET answers the resources of the data
-// file's "redfish" section (a collection without Members lists the resources below it); the actions the module
-// posts (log entries by sequence number, service-data export, remote console token) and the PATCH of pending BIOS
-// attributes do their work on that data.
+// RedfishClient use. Sessions are checked against the data file's accounts of AccountType Redfish; GET answers the
+// resources of the data file's "redfish" section (a collection without Members lists the resources below it); the
+// actions the module posts (log entries by sequence number, service-data export, remote console token) and the PATCH
+// of pending BIOS attributes do their work on that data.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -38,7 +38,7 @@ namespace Bmc
         }
 
         private readonly JsonObject _resources;
-        private readonly JsonObject _account;
+        private readonly List<(string User, string Password)> _accounts;
         private readonly Dictionary<string, string> _sessions = new Dictionary<string, string>();
         private readonly Dictionary<int, Export> _exports = new Dictionary<int, Export>();
         private readonly ConcurrentDictionary<string, byte[]> _files = new ConcurrentDictionary<string, byte[]>();
@@ -48,7 +48,7 @@ namespace Bmc
         public Redfish(JsonObject data)
         {
             _resources = data["redfish"].AsObject();
-            _account = data["account"].AsObject();
+            _accounts = Program.Accounts(data, "Redfish");
         }
 
         public async Task Handle(HttpContext context)
@@ -124,7 +124,7 @@ namespace Bmc
             {
                 return Error(context, 400, "Base.1.0.PropertyMissing", "The properties UserName and Password are required.");
             }
-            if (user != (string)_account["UserName"] || password != (string)_account["Password"])
+            if (!_accounts.Contains((user, password)))
             {
                 return Error(context, 401, "Base.1.0.InvalidCredentials", "The user name or password is not correct.");
             }
