@@ -8,6 +8,7 @@ using Xunit;
 namespace IBMgmt.Tests.Mod
 {
     // The cache files are the module's own, under its data folder: each test writes and removes the ones it uses.
+    [Collection("Bmc")]
     public class DataCacheFileTests : IDisposable
     {
         private static DataCacheSection _section(DataCacheSectionName name, int ageSeconds, bool valid)
