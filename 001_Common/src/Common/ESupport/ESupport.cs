@@ -504,7 +504,7 @@ namespace Evritra.Server.Honolulu.Common
                 string[] downloaded = null;
                 try
                 {
-                    downloaded = DownloadSystemUpdate(fixIdsToDownload, localFilePath, false, null, fixesIgnored, deviceMTs).Select(x => x.FixId).ToArray();
+                    downloaded = DownloadSystemUpdate(fixIdsToDownload, localFilePath, false, null, fixesIgnored, deviceMTs).Where(x => x.PayloadExist).Select(x => x.FixId).ToArray();
                 }
                 catch (Exception ex)
                 {
