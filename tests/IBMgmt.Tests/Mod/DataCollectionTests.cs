@@ -55,6 +55,13 @@ namespace IBMgmt.Tests.Mod
             Assert.Equal(new[] { "32796", "32792" }, _values(client.Atom_GetActivationKey(null), "keyFeatureType"));
         }
 
+        // The tool passes the sections it has collected in its run (IBMClient._ExecuteTask): they are left out.
+        [Fact]
+        public void T1_SectionsTheToolCollectedInItsRunAreNotCollectedAgain()
+        {
+            Assert.Equal(new[] { Processor, Memory, PciDevice, Raid, Psu, Fan, ActivationKey }, _client(false).Inventory(0, new[] { Basic, Firmware }));
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
