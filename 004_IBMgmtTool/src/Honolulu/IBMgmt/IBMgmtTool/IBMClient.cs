@@ -267,8 +267,15 @@ namespace Evritra.Server.Honolulu.IBMgmt.Tool
                                 if (CLIENT is RedfishClient)
                                 {
                                     LoggerWacPlugin.GetSingleton().Logger.Info("Try to swith to CIM client.");
-                                    CLIENT = _InitDCClient(BMCIP, true);
-                                    if (CLIENT != null)
+                                    try
+                                    {
+                                        CLIENT = _InitDCClient(BMCIP, true);
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        LoggerWacPlugin.GetSingleton().Logger.Warn("Failed to init CIM client, {0}", ex.Message);
+                                    }
+                                    if (CLIENT is CimClient)
                                     {
                                         continue;
                                     }
