@@ -20,7 +20,13 @@ namespace IBMgmt.Tests.Mod
 {
     // The in-band update cmdlets in one runspace, as 001/002 run them on a server, against the OneCLI stand-in (beside the
     // tests) and a repository of two packages. ONECLI_DATA, the stand-in's data file, is process-wide: every test that runs
-    // the stand-in belongs to the collection "OneCli".
+    // the stand-in belongs to the collection "OneCli". The cmdlets' -LogDirectory sets the process-wide logger: the collection
+    // runs alone, apart from the tests that read the logger.
+    [CollectionDefinition("OneCli", DisableParallelization = true)]
+    public class OneCliCollection
+    {
+    }
+
     [Collection("OneCli")]
     public sealed class UpdateCmdletTests : IDisposable
     {
