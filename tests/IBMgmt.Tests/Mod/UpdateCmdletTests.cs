@@ -19,9 +19,9 @@ using State = Evritra.Server.Honolulu.Common.PsmUpdateTask.UpdateInstallationSta
 namespace IBMgmt.Tests.Mod
 {
     // The in-band update cmdlets in one runspace, as 001/002 run them on a server, against the OneCLI stand-in (beside the
-    // tests) and a repository of two packages. ONECLI_DATA, the stand-in's data file, is process-wide: every test that runs
-    // the stand-in belongs to the collection "OneCli".
-    [Collection("OneCli")]
+    // tests) and a repository of two packages. ONECLI_DATA, the stand-in's data file, and the logger the cmdlets set are
+    // process-wide: every test that runs the stand-in or uses the logger belongs to the collection AppData.
+    [Collection(IBMgmt.Tests.Common.AppDataCollection.Name)]
     public sealed class UpdateCmdletTests : IDisposable
     {
         private const string Xcc = "lnvgy_fw_xcc_tei3a1a-2.10_anyos_noarch";
