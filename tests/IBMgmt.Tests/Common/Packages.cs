@@ -34,7 +34,7 @@ namespace IBMgmt.Tests.Common
 
         /// <summary>A legacy package: fixId.xml and its payload fixId.exe, checked by the MD5 in the metadata unless crc is given.</summary>
         public static string Xml(string dir, string fixId, string mt, string version, string category = "XCC", int type = 1,
-            string crc = null, string[] preReq = null, string[] driverFiles = null, int os = 0, int crcType = 1)
+            string crc = null, string[] preReq = null, string[] driverFiles = null, int os = 0, int crcType = 1, int reboot = 3)
         {
             byte[] payload = Encoding.ASCII.GetBytes($"payload of {fixId}");
             File.WriteAllBytes(Path.Combine(dir, fixId + ".exe"), payload);
@@ -43,7 +43,7 @@ namespace IBMgmt.Tests.Common
             string xml = "<?xml version=\"1.0\"?><INSTANCE CLASSNAME=\"Evritra_SoftwareUpdate\">" +
                 p("Name", $"Evritra {category} Update For Windows") + p("SoftwareElementID", "BUIL") + p("Version", version) +
                 p("buildNumber", "B" + version.Replace(".", "")) + p("releaseDate", "2024-03-01T00:00:00Z") + p("type", type) +
-                p("category", category) + p("severity", 2) + p("rebootRequired", 3) + p("payload", fixId + ".exe") +
+                p("category", category) + p("severity", 2) + p("rebootRequired", reboot) + p("payload", fixId + ".exe") +
                 p("size", payload.Length / 1024 + 1) + p("crcType", crcType) + p("crc", crc ?? Hex(MD5.HashData(payload))) +
                 a("applicableMachineTypes", $"Evritra ThinkSystem SR650-[{mt}]-") + a("orderedMachineTypeList", mt) +
                 a("orderedOSList", os.ToString()) + a("orderedOSArchitectureList", "0") +
