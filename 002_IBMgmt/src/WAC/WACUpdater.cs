@@ -226,7 +226,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
 						{
 							_logger.Error($"Exception: {e.Message}. {e.StackTrace}");
 						}
-					}, m_cancelToken, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+					}, m_cancelToken, TaskCreationOptions.LongRunning, TaskScheduler.Default).Unwrap();
 				}
 				catch (Exception e)
 				{

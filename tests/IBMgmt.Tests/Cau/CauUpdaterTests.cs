@@ -232,6 +232,35 @@ namespace IBMgmt.Tests.Cau
             Assert.True(File.Exists(Path.Combine(options.InBandLogFolderPath, "Onecli-update-compare.xml")));
         }
 
+        // BitLocker protects the node's system volume
+        private const string BitLockerOn = @"
+function Get-WindowsFeature { param($Name) [pscustomobject]@{ Name = 'BitLocker'; Installed = $true } }
+function Get-BitLockerVolume { param($MountPoint) [pscustomobject]@{ VolumeType = 'OperatingSystem'; MountPoint = 'C:'; VolumeStatus = 'FullyEncrypted'; ProtectionStatus = 'On' } }
+";
+
+        [Fact]
+        public async Task C4_InstallFailureReachesTheHostInWacAndSbeMode()
+        {
+            _index("job2", false);
+            _sbeRepository();
+
+            foreach (Updater updater in new Updater[] { _wac(Node.Windows + BitLockerOn).Item1, _sbe(Node.Windows + BitLockerOn).Item1 })
+            {
+                using (updater)
+                {
+                    await updater.ScanAsync(_reports);
+                    var e = await Assert.ThrowsAsync<ClusterUpdateException>(() => updater.InstallAsync(_reports));
+
+                    // suspending BitLocker is not permitted (by index.json; never in SBE mode): the installation stops before it starts
+                    Assert.Equal(("InstallFailed", ErrorCategory.NotSpecified), (e.ErrorId, e.ErrorCategory));
+                    Assert.Contains("Installing updates on node \"node1\" failed", e.Message);
+                    Assert.Contains("The user is not authorized to suspend BitLocker on Host node1", e.Message);
+                }
+            }
+            Assert.Empty(_reports.Installed);
+            Assert.False(File.Exists(Path.Combine(_node.AppData, "evritraCau.id")));
+        }
+
         // the results the updater reports for the tasks IbSystemUpdate hands on (Updater.UpdateState, the callback's source)
         private static List<UpdateInstallResult> _results(Updater updater, params PsmUpdateTask[] tasks)
         {
