@@ -302,6 +302,28 @@ function Get-BitLockerVolume { param($MountPoint) [pscustomobject]@{ VolumeType 
             await other.ScanAsync(_reports);
             Assert.Equal("no session", Assert.Throws<Exception>(() => _results(other, _task("Overall", State.Failed, "no session"))).Message);
         }
+
+        // OneCLI's compare as the node's Compare-SystemUpdate writes it: one update id in capitals
+        private const string CompareInCapitals = @"
+function Compare-SystemUpdate { param([string]$RepoPath, [string]$OneCliPath, [string]$LogDirectory, [string]$LogLevel)
+    ConvertTo-Json -Compress @(@{ NAME = 'XCC'; UPDATEID = 'LNVGY_FW_XCC_TEI3A1A-2.10_ANYOS_NOARCH'; SELECTED = 1 }, @{ NAME = 'UEFI'; UPDATEID = '" + Uefi + @"'; SELECTED = 1 }) }
+";
+
+        [Fact]
+        public async Task C4_SbeReportsEachComparedUpdateByTheTaskOfItsFixId()
+        {
+            var (updater, _) = _sbe(Node.Windows + CompareInCapitals);
+            using (updater)
+            {
+                await updater.ScanAsync(_reports);
+
+                // the module names the tasks by the fix ids given: the compared ones
+                var results = _results(updater, _task("Overall", State.Failed, "OneCLI update flash failed"), _task("LNVGY_FW_XCC_TEI3A1A-2.10_ANYOS_NOARCH", State.Complete));
+
+                Assert.Equal(new[] { ("LNVGY_FW_XCC_TEI3A1A-2.10_ANYOS_NOARCH", ResultCode.Succeeded), (Uefi, ResultCode.SucceededWithErrors) },
+                    results.Select(x => (x.Update.UpdateId, x.ResultCode)));
+            }
+        }
     }
 }
 

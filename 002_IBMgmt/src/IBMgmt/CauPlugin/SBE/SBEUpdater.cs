@@ -67,7 +67,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin.SBE
                                           updateDescription = m,
                                           updateTitle = m,
                                           fixId = m,
-                                          state = PsmUpdateTask.UpdateInstallationState.NONE,
+                                          state = PsmUpdateTask.UpdateInstallationState.NotStaged,
                                           userSelect = true,
                                           cauUpdateInfo = new UpdateInfo(Options.MachineName, m, m, m)
                                       };
@@ -90,7 +90,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin.SBE
                         //Only select a part of packages to update
                         packages = packages.Where(m => m.SELECTED == 1);
                     }
-                    UpdatePackages = packages.ToDictionary((m) => m.UPDATEID,
+                    UpdatePackages = packages.ToDictionary((m) => m.UPDATEID.ToLower(),
                                                            new Func<PACKAGE, CauUpdatePackage>((m) => 
                                                            {
 
@@ -99,7 +99,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin.SBE
                                                                    updateDescription = m.NAME,
                                                                    updateTitle = m.NAME,                                                                  
                                                                    fixId = m.UPDATEID,
-                                                                   state = PsmUpdateTask.UpdateInstallationState.NONE,
+                                                                   state = PsmUpdateTask.UpdateInstallationState.NotStaged,
                                                                    userSelect = true,
                                                                    cauUpdateInfo = new UpdateInfo(Options.MachineName, m.UPDATEID, m.NAME, m.NAME)
                                                                };
