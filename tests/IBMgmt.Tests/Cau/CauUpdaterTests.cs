@@ -324,6 +324,42 @@ function Compare-SystemUpdate { param([string]$RepoPath, [string]$OneCliPath, [s
                     results.Select(x => (x.Update.UpdateId, x.ResultCode)));
             }
         }
+
+        [Fact]
+        public async Task C4_StateOfAStagedFlashIsReadBackByItsTaskIdInWacAndSbeMode()
+        {
+            _index("job4", false);
+            var (wac, wacOptions) = _wac();
+            var (sbe, sbeOptions) = _sbe();
+            foreach (var (updater, options, repository) in new (Updater, ICauUpdateOptions, string)[] {
+                (wac, wacOptions, Path.Combine(_node.AppData, "repository")), (sbe, sbeOptions, SbeRepository) })
+            {
+                Directory.CreateDirectory(repository);
+                Packages.Xml(repository, Xcc, Mt, "2.10", reboot: 0);
+                await updater.ScanAsync(_reports);
+
+                // IbSystemUpdate after the restart of a staged flash: the install's tasks by its task id, in a new log directory
+                var job = Evritra.Server.Honolulu.Common.Job.newJob("job4");
+                var state = new CauServerUpdateState(new Dictionary<string, CauUpdatePackage> { [Xcc] = updater.UpdatePackages[Xcc] }, options, _ => { })
+                {
+                    PsSession = Node.Connect("node1"),
+                };
+                state.RunIbInstallSystemUpdate(job, 0, UpdateType.All);
+                string taskId = state.OneCliJobID;
+                var deadline = DateTime.UtcNow.AddSeconds(30);
+                PsmUpdateTask[] tasks;
+                while (!((tasks = state.GetBmuUpdateStatus(job, taskId)).Length > 0 && tasks.All(x => x.IsFinished())))
+                {
+                    Assert.True(DateTime.UtcNow < deadline, "no finished task list of " + taskId);
+                    Thread.Sleep(200);
+                }
+                state.PsSession = null;
+                updater.Dispose();
+
+                Assert.Equal(new[] { "Overall", "Scan", "Query", "Compare", "Flash", Xcc }, tasks.Select(x => x.Name));
+                Assert.All(tasks, x => Assert.Equal(State.Complete, x.State));
+                File.WriteAllText(Path.Combine(_root, "installed.json"), "{}");
+            }
+        }
     }
 }
-

@@ -93,7 +93,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
 
             var remoteImportModulePath = Options.InBandModulePath;
             var oneCliPath = Options.InBandOneCLIExePath;
-            var logDirectory = Path.Combine(Options.InBandLogFolderPath, Options.MachineName, OneCliJobID);
+            var logDirectory = Path.Combine(Options.InBandLogFolderPath == null ? AppConfig.GetAppLogPath(PsSession) : Path.GetDirectoryName(Options.InBandLogFolderPath), OneCliJobID);
             var quotedTaskId = taskid == null ? null : taskid.Replace("'", "''");
 
             PsSession.exec($"Import-Module \"{remoteImportModulePath}\"");
