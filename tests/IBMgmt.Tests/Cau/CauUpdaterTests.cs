@@ -346,13 +346,7 @@ function Compare-SystemUpdate { param([string]$RepoPath, [string]$OneCliPath, [s
                 };
                 state.RunIbInstallSystemUpdate(job, 0, UpdateType.All);
                 string taskId = state.OneCliJobID;
-                var deadline = DateTime.UtcNow.AddSeconds(30);
-                PsmUpdateTask[] tasks;
-                while (!((tasks = state.GetBmuUpdateStatus(job, taskId)).Length > 0 && tasks.All(x => x.IsFinished())))
-                {
-                    Assert.True(DateTime.UtcNow < deadline, "no finished task list of " + taskId);
-                    Thread.Sleep(200);
-                }
+                var tasks = Node.FinishedTasks(state, job, taskId);
                 state.PsSession = null;
                 updater.Dispose();
 

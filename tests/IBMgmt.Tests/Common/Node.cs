@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using System.Management.Automation;
 using Evritra.Server.Honolulu.Common;
 using Evritra.Server.Honolulu.IBMgmt.Mod;
@@ -87,6 +89,19 @@ function Get-CimInstance { param($ClassName, $Namespace)
             local.exec(Remoting);
             local.getRunspace().SessionStateProxy.SetVariable("NodeWindows", Always + windows);
             return new PowerShellRemote(host, (PSCredential)null, local);
+        }
+
+        /// <summary>The tasks of an install on the node as IbSystemUpdate reads them back by the task id, once all are finished</summary>
+        public static PsmUpdateTask[] FinishedTasks(ServerUpdateState state, Evritra.Server.Honolulu.Common.Job job, string taskId)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            PsmUpdateTask[] tasks;
+            while (!((tasks = state.GetBmuUpdateStatus(job, taskId)).Length > 0 && tasks.All(x => x.IsFinished())))
+            {
+                Assert.True(DateTime.UtcNow < deadline, "no finished task list of " + taskId);
+                Thread.Sleep(200);
+            }
+            return tasks;
         }
 
         public void Dispose()
