@@ -162,6 +162,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
 							_logger.Info($"Folder {repositoryPath2008} cannot be reused, use {repositoryPath2016} instead");
 							m_psRemote.CreateDirectory(repositoryPath2016);
 							options.localCauPath = repositoryPath2016;
+							options.InBandRepositoryPath = repositoryPath2016;
 						}
 						else
 						{

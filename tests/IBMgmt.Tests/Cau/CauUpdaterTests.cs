@@ -182,6 +182,42 @@ namespace IBMgmt.Tests.Cau
             }
         }
 
+        // a file of the node's repository folder in use: the folder cannot be removed
+        private const string RepositoryInUse = @"
+function Remove-Item { [CmdletBinding(SupportsShouldProcess)] param([Parameter(Position = 0)] [string]$Path, [switch]$Recurse, [switch]$Force)
+    if ($Path -like '*repository') { throw 'The process cannot access the file because it is being used by another process.' }
+    Microsoft.PowerShell.Management\Remove-Item -Path $Path -Recurse:$Recurse -Force:$Force }
+";
+
+        [Fact]
+        public async Task C3_WacStagesBesideARepositoryInUseAndTheInstallReadsThere()
+        {
+            _index("job5", false);
+            using (var zip = ZipFile.Open(Path.Combine(_root, "onecli.zip"), ZipArchiveMode.Create))
+            {
+                zip.CreateEntry("OneCli.exe");
+            }
+            Directory.CreateDirectory(Path.Combine(_node.AppData, "repository"));
+
+            var (updater, options) = _wac(Node.Windows + RepositoryInUse);
+            using (updater)
+            {
+                options.bLocalUpdates = false;
+                await updater.ScanAsync(_reports);
+                await updater.StageAsync(_reports);
+            }
+            Assert.StartsWith(Path.Combine(_node.AppData, "repository") + "20", options.localCauPath);
+            Assert.Equal(options.localCauPath, options.InBandRepositoryPath);
+
+            var job = Evritra.Server.Honolulu.Common.Job.newJob("job5");
+            var state = new CauServerUpdateState(updater.UpdatePackages, options, _ => { }) { PsSession = Node.Connect("node1") };
+            state.RunIbInstallSystemUpdate(job, 0, UpdateType.All);
+            var tasks = Node.FinishedTasks(state, job, state.OneCliJobID);
+            state.PsSession = null;
+
+            Assert.Equal(new[] { (Xcc, State.Complete), (Uefi, State.Complete) }, tasks.Where(x => !x.IsPredefinedTask()).Select(x => (x.Name, x.State)));
+        }
+
         // SBE options as their constructor sets them from the node's machine environment variables (Windows only): its
         // SBEStageRootPath <root>/sbe, the Software folder there holding the repository of the platform, OneCLI and the module
         private (SBEUpdater, SBEUpdateOptions) _sbe(string windows = Node.Windows)

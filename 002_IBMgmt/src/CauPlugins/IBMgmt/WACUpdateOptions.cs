@@ -41,7 +41,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
 
         public string InBandModulePath { get; private set; }
 
-        public string InBandRepositoryPath { get; private set; }
+        public string InBandRepositoryPath { get; set; }
 
         public string m_appDataPath = "C:\\ProgramData\\Evritra\\HonoluluExtension";
 
