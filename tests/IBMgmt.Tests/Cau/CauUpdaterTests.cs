@@ -315,19 +315,20 @@ function Get-BitLockerVolume { param($MountPoint) [pscustomobject]@{ VolumeType 
             _index("job3", false);
             using var updater = _wac().Item1;
             await updater.ScanAsync(_reports);
-            foreach (string id in new[] { "skipped", "rebooting", "nonereq", "installfailed", "notstarted" })
+            foreach (string id in new[] { "skipped", "rebooting", "nonereq", "installfailed", "stopped", "notstarted" })
             {
                 updater.UpdatePackages[id] = new CauUpdatePackage { fixId = id, userSelect = true, state = State.NotStaged, cauUpdateInfo = new UpdateInfo("node1", id, id, id) };
             }
 
             Assert.Empty(_results(updater, _task("Overall", State.Running), _task("Flash", State.Complete), _task(Xcc, State.Running), _task(Uefi, State.Pending)));
             var finished = new[] { _task("Overall", State.Running), _task(Xcc, State.Complete, reboot: true), _task(Uefi, State.Failed, "flash failed"), _task("skipped", State.Skipped),
-                _task("rebooting", State.Failed, "pending restart", true), _task("nonereq", State.InstallNoneReq), _task("installfailed", State.InstallationFailed) };
+                _task("rebooting", State.Failed, "pending restart", true), _task("nonereq", State.InstallNoneReq), _task("installfailed", State.InstallationFailed), _task("stopped", State.Stopped, "Stopped.") };
             var results = _results(updater, finished);
             var again = _results(updater, finished.Skip(1).Append(_task("Overall", State.Failed, "OneCLI update flash failed")).ToArray());
 
             Assert.Equal(new[] { (Xcc, "XCC update", ResultCode.Succeeded, 0, true), (Uefi, "UEFI update", ResultCode.SucceededWithErrors, 1, false),
-                ("skipped", "skipped (Skipped)", ResultCode.Succeeded, 0, false), ("installfailed", "installfailed", ResultCode.Failed, 0, false) },
+                ("skipped", "skipped (Skipped)", ResultCode.Succeeded, 0, false), ("installfailed", "installfailed", ResultCode.Failed, 0, false),
+                ("stopped", "stopped", ResultCode.SucceededWithErrors, 1, false) },
                 results.Select(x => (x.Update.UpdateId, x.Update.UpdateTitle, x.ResultCode, x.ErrorCode, x.RebootRequired)));
             Assert.Equal("flash failed", results[1].Update.UpdateDescription);
             // the overall task failed: the updates that never ran fail with it

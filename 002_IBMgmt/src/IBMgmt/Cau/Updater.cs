@@ -148,6 +148,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
                         case PsmUpdateTask.UpdateInstallationState.InstallationFailed:
                             updateInstallResult = new UpdateInstallResult(cauUpdatePackage.cauUpdateInfo, ResultCode.Failed, 0, false, false, DateTime.UtcNow);
                             break;
+                        case PsmUpdateTask.UpdateInstallationState.Stopped:
                         case PsmUpdateTask.UpdateInstallationState.Failed:
                             if (property.RebootRequired)
                             {
