@@ -162,6 +162,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
 							_logger.Info($"Folder {repositoryPath2008} cannot be reused, use {repositoryPath2016} instead");
 							m_psRemote.CreateDirectory(repositoryPath2016);
 							options.localCauPath = repositoryPath2016;
+							options.InBandRepositoryPath = repositoryPath2016;
 						}
 						else
 						{
@@ -226,7 +227,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
 						{
 							_logger.Error($"Exception: {e.Message}. {e.StackTrace}");
 						}
-					}, m_cancelToken, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+					}, m_cancelToken, TaskCreationOptions.LongRunning, TaskScheduler.Default).Unwrap();
 				}
 				catch (Exception e)
 				{
