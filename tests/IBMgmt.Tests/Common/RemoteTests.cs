@@ -15,9 +15,15 @@ namespace IBMgmt.Tests.Common
     {
         private readonly Node _node = new Node();
         private readonly string _dir = Packages.NewDir();
+        private string _installedModules;   // the app's modules, given back when a test replaced them
 
         public void Dispose()
         {
+            if (_installedModules != null)
+            {
+                File.Copy(_installedModules, InBandModules.GetSingleton().LocalFilePath, true);
+                InBandModules.GetSingleton().load();
+            }
             _node.Dispose();
             Directory.Delete(_dir, true);
         }
@@ -104,6 +110,8 @@ function Resume-BitLocker { param([Parameter(ValueFromPipeline)] $Volume) $globa
             {
                 zip.CreateEntryFromFile(typeof(Newtonsoft.Json.Linq.JObject).Assembly.Location, InBandModules.IBMgmtMod);
             }
+            _installedModules = Path.Combine(_dir, "installed.zip");
+            File.Copy(InBandModules.GetSingleton().LocalFilePath, _installedModules);
             File.Copy(modules, InBandModules.GetSingleton().LocalFilePath, true);
             InBandModules.GetSingleton().load();
             File.Delete(_node.OneCliPath);

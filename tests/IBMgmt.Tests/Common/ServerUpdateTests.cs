@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Evritra.Server.Honolulu.Common;
+using Evritra.Server.Honolulu.Common.Logging;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using State = Evritra.Server.Honolulu.Common.PsmUpdateTask.UpdateInstallationState;
@@ -26,6 +27,7 @@ namespace IBMgmt.Tests.Common
             var request = SystemUpdateRequestData.loadFromJArray(JArray.Parse(@"[{ 'serverUuid': 'uuid1', 'isInBand': true, 'osHost': { 'hostname': 'node1' },
                 'taskData': { 'forceUpdate': false, 'components': [ { 'component': 'XCC', 'fixId': '" + Xcc + @"', 'userSelect': true },
                     { 'component': 'LXPM', 'fixId': 'lnvgy_fw_lxpm_pdl1a2b-3.0_anyos_noarch', 'userSelect': false } ] } }]")).Single();
+            var gatewayLogger = LoggerWacPlugin.GetSingleton().Logger;   // the cmdlet on the node replaces it, given back
             var state = new ServerUpdateState(request) { PsSession = Node.Connect("node1") };
             var job = Job.newJob("update", "InstallSystemUpdates", null, null, null);
             try
@@ -43,6 +45,7 @@ namespace IBMgmt.Tests.Common
             {
                 state.PsSession = null;
                 Environment.SetEnvironmentVariable("ONECLI_DATA", null);
+                LoggerWacPlugin.GetSingleton().setLogger(gatewayLogger);
             }
         }
 

@@ -55,6 +55,8 @@ namespace IBMgmt.Tests.Mod
         public void RecordsOfEndedProcessesAreDroppedAndTheBmcChangesAreKeptOnceEach()
         {
             string uid = DateTime.UtcNow.Ticks.ToString();
+            var left = Load()?.Item2?.Where(x => x.Length > 0).ToArray();   // changes of an earlier run, given back
+            DeleteBmcAccessActions(left);
             AddBmcAccessActions(new[] { "LanUsb", "Cim" });
             AddOrUpdateDataCollectionProcess(new DataCollectionProcess(uid, int.MaxValue));
             AddBmcAccessActions(new[] { "cim", "NetworkDevice" });
@@ -69,6 +71,7 @@ namespace IBMgmt.Tests.Mod
             finally
             {
                 DeleteBmcAccessActions(new[] { "LanUsb", "Cim", "NetworkDevice" });
+                AddBmcAccessActions(left);
             }
         }
     }
