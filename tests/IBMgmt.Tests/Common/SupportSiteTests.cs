@@ -117,7 +117,20 @@ namespace IBMgmt.Tests.Common
             Assert.Equal(new[] { "https://support.vendor.example", "http://download.vendor.example" }, access[ESupport.ModuleName].Keys);
             Assert.Equal(new[] { "https://download.vendor.example" }, access[AppUpdateAbstract.ModuleName].Keys);
             Assert.All(access.Values.SelectMany(x => x), x => Assert.True(x.Value, x.Key));
-            Assert.Equal(string.Empty, HttpProxy.Test(false, null, 0, null, null));
+            // a test without proxy does not go through the saved one
+            var saved = HttpProxy.GetSingleton();
+            (bool enabled, string host, ushort port) = (saved.Enabled, saved.Host, saved.Port);
+            (saved.Enabled, saved.Host, saved.Port) = (true, "127.0.0.1", deadPort);
+            saved.Save();
+            try
+            {
+                Assert.Equal(string.Empty, HttpProxy.Test(false, null, 0, null, null));
+            }
+            finally
+            {
+                (saved.Enabled, saved.Host, saved.Port) = (enabled, host, port);
+                saved.Save();
+            }
             Assert.Equal(string.Empty, HttpProxy.TestInternetConnection(AppUpdateAbstract.OnlinePayloadUrl));
             Assert.NotEmpty(HttpProxy.Test(true, "127.0.0.1", deadPort, "user", "password", null, 5000));
         }

@@ -92,7 +92,8 @@ namespace Evritra.Server.Honolulu.Common.Net
         {
             try
             {
-                using (_send(GET, url, null, null, timeout > 0 ? timeout : DefaultTimeout, null, null, bInternetAccess, proxy).Response)
+                // no proxy given: none (an empty WebProxy bypasses every address), not the configured one
+                using (_send(GET, url, null, null, timeout > 0 ? timeout : DefaultTimeout, null, null, bInternetAccess, proxy ?? new WebProxy()).Response)
                 {
                     return String.Empty;
                 }
