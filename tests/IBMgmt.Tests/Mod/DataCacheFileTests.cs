@@ -69,6 +69,9 @@ namespace IBMgmt.Tests.Mod
 
             _write(DataCollectionType.AlertLog, _section(DataCacheSectionName.AlertLog, 0, false));
             Assert.Equal(TaskResult.NeedRetry, DataCacheFile.CheckCacheValid(DataCollectionType.AlertLog, started, 0));
+            // cached to whole seconds: written in the second the collection started, it was refreshed
+            var cachedUtc = DataCacheSection.LoadFromFile(DataCacheFile.GetCacheFilePath(DataCollectionType.AlertLog)).Single().CachedUtc;
+            Assert.Equal(TaskResult.NeedRetry, DataCacheFile.CheckCacheValid(DataCollectionType.AlertLog, cachedUtc.AddMilliseconds(500), 0));
             Assert.Equal(TaskResult.Error, DataCacheFile.CheckCacheValid(DataCollectionType.AlertLog, DateTime.UtcNow, -1));
 
             File.Delete(DataCacheFile.GetCacheFilePath(DataCollectionType.AlertLog));

@@ -81,11 +81,14 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
         {
             var cached = DataCacheSection.LoadFromFile(GetCacheFilePath(dcType));
             var result = TaskResult.OK;
+            // the sections are cached to whole seconds: so is the time they are compared with
+            var since = refreshTime.ToUniversalTime().AddSeconds(-intervalSeconds);
+            since = since.AddTicks(-(since.Ticks % TimeSpan.TicksPerSecond));
 
             foreach (var name in _getSectionNames(dcType))
             {
                 var section = cached.FirstOrDefault(x => x.Title == name);
-                if (section == null || (intervalSeconds >= 0 && section.CachedUtc < refreshTime.ToUniversalTime().AddSeconds(-intervalSeconds)))
+                if (section == null || (intervalSeconds >= 0 && section.CachedUtc < since))
                 {
                     LoggerWacPlugin.GetSingleton().Logger.Warn("Cache section {0} of {1} is missing or out of date.", name, EnumHelper.GetName(dcType));
                     return TaskResult.Error;
