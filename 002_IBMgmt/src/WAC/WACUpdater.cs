@@ -131,6 +131,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
 					if (options.bLocalUpdates)
 					{
 						options.localCauPath = options.RootFolderPath;
+						options.InBandRepositoryPath = options.RootFolderPath;
 						_logger.Info("Skip downloading update files since it is local updates.");
 					
 						foreach (CauUpdatePackage pkg in UpdatePackages.Values)

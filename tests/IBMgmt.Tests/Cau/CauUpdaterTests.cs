@@ -137,10 +137,9 @@ namespace IBMgmt.Tests.Cau
             Assert.Equal(new[] { (Xcc, "XCC update"), (Uefi, "UEFI update") }, _reports.Applicable.Select(x => (x.UpdateId, x.UpdateTitle)));
             Assert.All(_reports.Applicable, x => Assert.Equal(("node1", "Update of " + x.UpdateTitle.Split(' ')[0]), (x.NodeName, x.UpdateDescription)));
             Assert.Equal(("job1", "uuid1", true, false), (options.JobId, options.ServerUuid, options.IsPermitSuspendBitLocker, options.Force));
-            Assert.Equal((_node.ModulePath, _node.OneCliPath, Path.Combine(_node.AppData, "repository")),
-                (options.InBandModulePath, options.InBandOneCLIExePath, options.InBandRepositoryPath));
-            // a RootFolderPath on the node: the files are used where they are
-            Assert.Equal(_root, options.localCauPath);
+            Assert.Equal((_node.ModulePath, _node.OneCliPath), (options.InBandModulePath, options.InBandOneCLIExePath));
+            // a RootFolderPath on the node: the files are used where they are, and the install reads them there
+            Assert.Equal((_root, _root), (options.localCauPath, options.InBandRepositoryPath));
             Assert.Equal(new[] { (Xcc, ResultCode.Succeeded), (Uefi, ResultCode.Succeeded) }, _reports.Staged.Select(x => (x.Update.UpdateId, x.ResultCode)));
             Assert.False(Directory.Exists(Path.Combine(_node.AppData, "repository")));
         }
