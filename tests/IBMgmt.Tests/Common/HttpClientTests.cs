@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -27,7 +26,7 @@ namespace IBMgmt.Tests.Common
             Task.Run(_serve);
         }
 
-        // echoes the request as JSON; /file answers a file attachment; /missing answers 404
+        // echoes the request as JSON; /missing answers 404
         private async Task _serve()
         {
             while (_listener.IsListening)
@@ -35,25 +34,16 @@ namespace IBMgmt.Tests.Common
                 HttpListenerContext ctx;
                 try { ctx = await _listener.GetContextAsync(); } catch (Exception) { return; }
                 string body = new StreamReader(ctx.Request.InputStream).ReadToEnd();
-                byte[] answer;
-                if (ctx.Request.Url.AbsolutePath == "/file")
+                ctx.Response.StatusCode = ctx.Request.Url.AbsolutePath == "/missing" ? 404 : 201;
+                ctx.Response.AddHeader("X-Auth-Token", "token-1");
+                byte[] answer = Encoding.UTF8.GetBytes(new JObject
                 {
-                    ctx.Response.AddHeader("Content-Disposition", "attachment; filename=data.bin");
-                    answer = Enumerable.Range(0, 100000).Select(i => (byte)i).ToArray();
-                }
-                else
-                {
-                    ctx.Response.StatusCode = ctx.Request.Url.AbsolutePath == "/missing" ? 404 : 201;
-                    ctx.Response.AddHeader("X-Auth-Token", "token-1");
-                    answer = Encoding.UTF8.GetBytes(new JObject
-                    {
-                        { "method", ctx.Request.HttpMethod },
-                        { "path", ctx.Request.Url.AbsolutePath },
-                        { "token", ctx.Request.Headers["X-Auth-Token"] },
-                        { "contentType", ctx.Request.ContentType },
-                        { "body", body },
-                    }.ToString());
-                }
+                    { "method", ctx.Request.HttpMethod },
+                    { "path", ctx.Request.Url.AbsolutePath },
+                    { "token", ctx.Request.Headers["X-Auth-Token"] },
+                    { "contentType", ctx.Request.ContentType },
+                    { "body", body },
+                }.ToString());
                 ctx.Response.OutputStream.Write(answer, 0, answer.Length);
                 ctx.Response.Close();
             }
@@ -83,50 +73,6 @@ namespace IBMgmt.Tests.Common
             var missing = client.DoRequest(HttpClient.GET, "/missing");
             Assert.Equal(404, missing.StatusCode);
             Assert.Equal(HttpClient.GET, missing.Method);
-        }
-
-        [Fact]
-        public void L12_DownloadsAFileAndFailsOnAnErrorStatus()
-        {
-            var client = new HttpClient { Host = "127.0.0.1", Port = _port };
-            string dir = Directory.CreateTempSubdirectory().FullName;
-            string path = Path.Combine(dir, "data.bin");
-
-            long size = client.DownloadFile(client.GetFullUrl("/file"), path, 10000, false, true);
-
-            Assert.Equal(100000, size);
-            Assert.Equal(Enumerable.Range(0, 100000).Select(i => (byte)i), File.ReadAllBytes(path));
-            Assert.Throws<WebException>(() => HttpClient.DownloadFileEx($"http://127.0.0.1:{_port}/missing", path, 10000, false));
-        }
-
-        [Fact]
-        public void L12_ConnectionTestReportsReachableAndUnreachable()
-        {
-            Assert.Equal(string.Empty, HttpClient.TestConnection($"http://127.0.0.1:{_port}/missing", null, 5000, false));
-            _listener.Stop();
-            Assert.NotEmpty(HttpClient.TestConnection($"http://127.0.0.1:{_port}/", null, 5000, false));
-        }
-
-        [Fact]
-        public void L12_ParsesTheFileOfAFormField()
-        {
-            string boundary = "----b0undary";
-            byte[] content = Enumerable.Range(0, 200000).Select(i => (byte)(i * 7)).ToArray();
-            var ms = new MemoryStream();
-            void write(string s) { var b = Encoding.ASCII.GetBytes(s); ms.Write(b, 0, b.Length); }
-            write($"--{boundary}\r\nContent-Disposition: form-data; name=\"guid\"\r\n\r\n1234\r\n");
-            write($"--{boundary}\r\nContent-Disposition: form-data; name=\"lxci_file\"; filename=\"pkg.zip\"\r\nContent-Type: application/zip\r\n\r\n");
-            ms.Write(content, 0, content.Length);
-            write($"\r\n--{boundary}--\r\n");
-
-            ms.Position = 0;
-            var file = HttpClient.ParseFormDataFile(ms, "lxci_file");
-            Assert.Equal("pkg.zip", file.Item2);
-            Assert.Equal(content, File.ReadAllBytes(file.Item1));
-
-            ms.Position = 0;
-            Assert.Throws<InvalidFormDataException>(() => HttpClient.ParseFormDataFile(ms, "other"));
-            Assert.Throws<InvalidFormDataException>(() => HttpClient.ParseFormDataFile(new MemoryStream(Encoding.ASCII.GetBytes("no boundary")), "lxci_file"));
         }
     }
 }

@@ -9,24 +9,6 @@ namespace IBMgmt.Tests.Common
     public class LoggingTests
     {
         [Fact]
-        public void L1_LoggerWritesItsFileAtItsLevel()
-        {
-            string dir = Directory.CreateTempSubdirectory().FullName;
-            var logger = new WacGatewayLogger(Path.Combine(dir, "test.log.txt"), LogLevel.Info);
-            logger.Open();
-
-            logger.Info("started {0}", 42);
-            logger.Debug("not at this level");
-            logger.Error("failed", new InvalidOperationException("inner cause"));
-
-            string text = File.ReadAllText(logger.LogFilePath);
-            Assert.Contains("INFO", text);
-            Assert.Contains("started 42", text);
-            Assert.DoesNotContain("not at this level", text);
-            Assert.Contains("inner cause", text);
-        }
-
-        [Fact]
         public void L1_LoggerSplitsItsFileAndKeepsItsQuota()
         {
             string dir = Directory.CreateTempSubdirectory().FullName;

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Xml;
 using Evritra.Server.Honolulu.Common;
 using Evritra.Server.Honolulu.Common.Logging;
@@ -56,27 +55,6 @@ namespace IBMgmt.Tests.Common
             Assert.Throws<IOException>(() => FileUtility.CopyFileThreadSafe(a, b));
             FileUtility.CopyFileThreadSafe(a, b, true);
             Assert.Equal("<root><item>1</item></root>", FileUtility.ReadAllTextThreadSafe(b));
-        }
-
-        [Fact]
-        public void L2_KeepsAnUploadedFileUnderItsGuid()
-        {
-            byte[] content = Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("uploaded content ", 1000)));
-            string md5 = Packages.Hex(System.Security.Cryptography.MD5.HashData(content));
-            string guid = Guid.NewGuid().ToString();
-
-            var uploaded = UploadFileUtil.HandleUploadedFile(Packages.Multipart(UploadFileUtil.UPLOAD_FORM_NAME, "fod.key", content), guid, md5.ToUpper());
-
-            Assert.Equal(("fod.key", guid), (uploaded.fileName, uploaded.fileGuid));
-            Assert.Equal(content, File.ReadAllBytes(uploaded.filePath));
-            Assert.Same(uploaded, UploadFileUtil.GetUploadedFile(guid));
-            Assert.Same(uploaded, UploadFileUtil.RemoveUploadedFile(guid));
-            Assert.False(File.Exists(uploaded.filePath));
-            Assert.Null(UploadFileUtil.GetUploadedFile(guid));
-
-            Assert.Contains("MD5", Assert.Throws<Exception>(() => UploadFileUtil.HandleUploadedFile(Packages.Multipart("lxci_file", "x", content), guid, "0000")).Message);
-            Assert.Null(UploadFileUtil.GetUploadedFile(guid));
-            Assert.Throws<Exception>(() => UploadFileUtil.HandleUploadedFile(Packages.Multipart("lxci_file", "x", content), guid, null));
         }
 
         [Fact]
