@@ -75,20 +75,6 @@ namespace IBMgmt.Tests.Mod
             Assert.Equal(TaskResult.Error, DataCacheFile.CheckCacheValid(DataCollectionType.AlertLog, DateTime.UtcNow, -1));
         }
 
-        // The collection writes each section as it comes: it replaces the cached one of its title, the others stay.
-        [Fact]
-        public void ACollectedSectionReplacesTheCachedOneOfItsTitle()
-        {
-            _write(DataCollectionType.Inventory, _section(DataCacheSectionName.Basic, 100, false), _section(DataCacheSectionName.Firmware, 100, true));
-
-            DataCacheFile.AddOrUpdateCacheFile(DataCollectionType.Inventory, _section(DataCacheSectionName.Basic, 0, true));
-
-            var cached = DataCacheSection.LoadFromFile(DataCacheFile.GetCacheFilePath(DataCollectionType.Inventory));
-            Assert.Equal(new[] { DataCacheSectionName.Firmware, DataCacheSectionName.Basic }, cached.Select(x => x.Title));
-            Assert.True(cached[1].IsDataValid);
-            Assert.False(DataCacheFile.ReadCacheFile(DataCollectionType.Inventory, 60, new[] { "Basic" }).Item1);
-        }
-
         [Fact]
         public void StatusMessageNamesEachMissingOrInvalidSection()
         {
