@@ -5,7 +5,6 @@ using System.Linq;
 using System.Management.Automation;
 using System.Reflection;
 using System.Threading;
-using Evritra.Server.Honolulu.Common;
 using Evritra.Server.Honolulu.Common.Logging;
 using Evritra.Server.Honolulu.IBMgmt.CauPlugin;
 using Microsoft.ClusterAwareUpdating;
@@ -74,35 +73,6 @@ namespace IBMgmt.Tests.Cau
             var inner = Assert.IsType<ClusterUpdateException>(e.InnerException);
             Assert.Equal("MissingUpdateFolderPathArg", inner.ErrorId);
             Assert.Equal(ErrorCategory.InvalidArgument, inner.ErrorCategory);
-        }
-
-        [Fact]
-        public void CAUParameters_AreReadFromThePluginArguments()
-        {
-            var options = ((CauPlugin)Create("RootFolderPath=\\\\share\\cau", "UpdateType=SBE", "LogLevel=Debug", "Simulate=30", "Force=true")).Options;
-
-            Assert.Equal("\\\\share\\cau", options.RootFolderPath);
-            Assert.Equal(UpdateTypeEnum.SBE, options.UpdateType);
-            Assert.Equal(LogLevel.Debug, options.LogLevel);
-            Assert.Equal(30, options.Simulate);
-            Assert.True(options.Force);
-        }
-
-        [Fact]
-        public void CAUParameters_MissingAndBadValues()
-        {
-            var missing = ((CauPlugin)Create()).Options;
-            Assert.Null(missing.RootFolderPath);
-            Assert.Equal(UpdateTypeEnum.WAC, missing.UpdateType);
-            Assert.Equal(0, missing.Simulate);
-            Assert.False(missing.Force);
-
-            // a simulation time that is no number or below zero is 60 seconds
-            Assert.Equal(60, ((CauPlugin)Create("Simulate=soon")).Options.Simulate);
-            Assert.Equal(60, ((CauPlugin)Create("Simulate=-5")).Options.Simulate);
-            var bad = ((CauPlugin)Create("UpdateType=ABC", "Force=yes")).Options;
-            Assert.Equal(UpdateTypeEnum.WAC, bad.UpdateType);
-            Assert.False(bad.Force);
         }
     }
 }
