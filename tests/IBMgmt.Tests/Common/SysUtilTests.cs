@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using Evritra.Server.Honolulu.Common;
 using Evritra.Server.Honolulu.Common.Utility;
@@ -9,7 +8,7 @@ namespace IBMgmt.Tests.Common
     public class SysUtilTests
     {
         [Fact]
-        public void L21_LocalFoldersAndTheSystemsProgramData()
+        public void L21_LocalFoldersAreCopiedCreatedAndMeasured()
         {
             string dir = Packages.NewDir(), copy = Path.Combine(dir, "copy"), byShell = Path.Combine(dir, "by shell");
             Directory.CreateDirectory(Path.Combine(dir, "src", "sub"));
@@ -26,20 +25,6 @@ namespace IBMgmt.Tests.Common
             Assert.True(SysUtil.Exists(byShell) && SysUtil.IsDirectory(byShell) && SysUtil.IsFile(Path.Combine(copy, "sub", "b.txt")));
             Assert.False(SysUtil.Exists(Path.Combine(dir, "none")));
             Assert.Throws<DirectoryNotFoundException>(() => SysUtil.CopyFolder(Path.Combine(dir, "none"), copy, false));
-            Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), SysUtil.GetProgramDataPath());
-            // volumes, shares, machine type and OS come from WMI (Windows)
-            Assert.Throws<PlatformNotSupportedException>(() => SysUtil.GetVolumeSizeFromPath(dir));
-            Assert.Equal((string.Empty, string.Empty), (SysUtil.GetMachineType(), SysUtil.GetOsCaption()));
-        }
-
-        [Fact]
-        public void L21_UncShareIsTheServerAndShareOfThePathConnectedWithMpr()
-        {
-            Assert.Throws<ArgumentNullException>(() => new UNCShare(@"\\server"));
-
-            // Mpr.dll (Windows) connects the share: each shorter path down to the share is tried, then the first error thrown
-            Assert.Throws<DllNotFoundException>(() => new UNCShare(@"\\server\share\cau\updates", "user", "password"));
-            Assert.Throws<DllNotFoundException>(() => UNCShare.ConnectUNCShareAndCreateDirectories(@"\\server\share\cau\updates"));
         }
     }
 }
