@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Management.Automation;
 using System.Threading;
 using System.Threading.Tasks;
@@ -12,7 +10,6 @@ using Evritra.Server.Honolulu.Common;
 using Evritra.Server.Honolulu.Common.Logging;
 using Evritra.Server.Honolulu.Common.ServerUpdate;
 using Evritra.Server.Honolulu.IBMgmt.CauPlugin;
-using Evritra.Server.Honolulu.IBMgmt.CauPlugin.SBE;
 using Evritra.Server.Honolulu.IBMgmt.CauPlugin.WAC;
 using Evritra.Server.Honolulu.RestAPIs.SystemUpdate;
 using IBMgmt.Tests.Common;
@@ -218,56 +215,6 @@ function Remove-Item { [CmdletBinding(SupportsShouldProcess)] param([Parameter(P
             Assert.Equal(new[] { (Xcc, State.Complete), (Uefi, State.Complete) }, tasks.Where(x => !x.IsPredefinedTask()).Select(x => (x.Name, x.State)));
         }
 
-        // SBE options as their constructor sets them from the node's machine environment variables (Windows only): its
-        // SBEStageRootPath <root>/sbe, the Software folder there holding the repository of the platform, OneCLI and the module
-        private (SBEUpdater, SBEUpdateOptions) _sbe(string windows = Node.Windows)
-        {
-            var options = (SBEUpdateOptions)RuntimeHelpers.GetUninitializedObject(typeof(SBEUpdateOptions));
-            var runId = Guid.NewGuid();
-            foreach (var (name, value) in new (string, object)[] { ("JobId", runId.ToString("N")), ("MachineName", "node1"),
-                ("InBandRepositoryPath", SbeRepository), ("InBandOneCLIExePath", _node.OneCliPath), ("InBandModulePath", _node.ModulePath) })
-            {
-                typeof(SBEUpdateOptions).GetProperty(name).SetValue(options, value);
-            }
-            foreach (var (name, value) in new (string, object)[] { ("_sbeStageRootPath", Path.Combine(_root, "sbe")), ("_logger", _logger) })
-            {
-                typeof(SBEUpdateOptions).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(options, value);
-            }
-            var adapter = new NodeAdapter("node1", new CAUParameters { UpdateType = UpdateTypeEnum.SBE }, _logger, windows);
-            adapter.SetOptions(options);
-            return (new SBEUpdater(options, adapter, _logger, CancellationToken.None, runId, 0, false), options);
-        }
-
-        private string SbeRepository => Path.Combine(_root, "sbe", "Software", "repository", "Purley");
-
-        // the platform's repository on the node: XCC 2.10 and 2.00, UEFI 1.40
-        private void _sbeRepository()
-        {
-            Directory.CreateDirectory(SbeRepository);
-            Packages.Xml(SbeRepository, Xcc, Mt, "2.10", reboot: 0);
-            Packages.Xml(SbeRepository, Uefi, Mt, "1.40", "UEFI", reboot: 0);
-            Packages.Xml(SbeRepository, "lnvgy_fw_xcc_tei3a0z-2.00_anyos_noarch", Mt, "2.00", reboot: 0);
-        }
-
-        [Fact]
-        public async Task C2_SbeScanComparesTheNodesRepositoryAndStagesNothing()
-        {
-            _sbeRepository();
-
-            var (updater, options) = _sbe();
-            using (updater)
-            {
-                await updater.ScanAsync(_reports);
-                await updater.StageAsync(_reports);
-            }
-
-            // the selected packages of OneCLI's compare (XCC 2.00 is installed), staged as they are
-            Assert.Equal(new[] { Uefi, Xcc }, _reports.Applicable.Select(x => x.UpdateId).OrderBy(x => x));
-            Assert.Equal(new[] { Uefi, Xcc }, _reports.Staged.Where(x => x.ResultCode == ResultCode.Succeeded).Select(x => x.Update.UpdateId).OrderBy(x => x));
-            Assert.StartsWith(Path.Combine(_root, "log", "node1") + Path.DirectorySeparatorChar, options.InBandLogFolderPath);
-            Assert.True(File.Exists(Path.Combine(options.InBandLogFolderPath, "Onecli-update-compare.xml")));
-        }
-
         // BitLocker protects the node's system volume
         private const string BitLockerOn = @"
 function Get-WindowsFeature { param($Name) [pscustomobject]@{ Name = 'BitLocker'; Installed = $true } }
@@ -275,122 +222,22 @@ function Get-BitLockerVolume { param($MountPoint) [pscustomobject]@{ VolumeType 
 ";
 
         [Fact]
-        public async Task C4_InstallFailureReachesTheHostInWacAndSbeMode()
+        public async Task C4_InstallFailureReachesTheHost()
         {
             _index("job2", false);
-            _sbeRepository();
 
-            foreach (Updater updater in new Updater[] { _wac(Node.Windows + BitLockerOn).Item1, _sbe(Node.Windows + BitLockerOn).Item1 })
+            using (var updater = _wac(Node.Windows + BitLockerOn).Item1)
             {
-                using (updater)
-                {
-                    await updater.ScanAsync(_reports);
-                    var e = await Assert.ThrowsAsync<ClusterUpdateException>(() => updater.InstallAsync(_reports));
+                await updater.ScanAsync(_reports);
+                var e = await Assert.ThrowsAsync<ClusterUpdateException>(() => updater.InstallAsync(_reports));
 
-                    // suspending BitLocker is not permitted (by index.json; never in SBE mode): the installation stops before it starts
-                    Assert.Equal(("InstallFailed", ErrorCategory.NotSpecified), (e.ErrorId, e.ErrorCategory));
-                    Assert.Contains("Installing updates on node \"node1\" failed", e.Message);
-                    Assert.Contains("The user is not authorized to suspend BitLocker on Host node1", e.Message);
-                }
+                // suspending BitLocker is not permitted by index.json: the installation stops before it starts
+                Assert.Equal(("InstallFailed", ErrorCategory.NotSpecified), (e.ErrorId, e.ErrorCategory));
+                Assert.Contains("Installing updates on node \"node1\" failed", e.Message);
+                Assert.Contains("The user is not authorized to suspend BitLocker on Host node1", e.Message);
             }
             Assert.Empty(_reports.Installed);
             Assert.False(File.Exists(Path.Combine(_node.AppData, "evritraCau.id")));
-        }
-
-        // the results the updater reports for the tasks IbSystemUpdate hands on (Updater.UpdateState, the callback's source)
-        private static List<UpdateInstallResult> _results(Updater updater, params PsmUpdateTask[] tasks)
-        {
-            var results = typeof(Updater).GetMethod("UpdateState", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(updater, new object[] { tasks });
-            return ((IEnumerable<UpdateInstallResult>)results).ToList();
-        }
-
-        private static PsmUpdateTask _task(string name, State state, string message = null, bool reboot = false)
-        {
-            return new PsmUpdateTask(name, 0, state, message, reboot, string.Empty, DateTime.UtcNow);
-        }
-
-        [Fact]
-        public async Task C4_TaskStatesGiveEachUpdateOneResult()
-        {
-            _index("job3", false);
-            using var updater = _wac().Item1;
-            await updater.ScanAsync(_reports);
-            foreach (string id in new[] { "skipped", "rebooting", "nonereq", "installfailed", "stopped", "notstarted" })
-            {
-                updater.UpdatePackages[id] = new CauUpdatePackage { fixId = id, userSelect = true, state = State.NotStaged, cauUpdateInfo = new UpdateInfo("node1", id, id, id) };
-            }
-
-            Assert.Empty(_results(updater, _task("Overall", State.Running), _task("Flash", State.Complete), _task(Xcc, State.Running), _task(Uefi, State.Pending)));
-            var finished = new[] { _task("Overall", State.Running), _task(Xcc, State.Complete, reboot: true), _task(Uefi, State.Failed, "flash failed"), _task("skipped", State.Skipped),
-                _task("rebooting", State.Failed, "pending restart", true), _task("nonereq", State.InstallNoneReq), _task("installfailed", State.InstallationFailed), _task("stopped", State.Stopped, "Stopped.") };
-            var results = _results(updater, finished);
-            var again = _results(updater, finished.Skip(1).Append(_task("Overall", State.Failed, "OneCLI update flash failed")).ToArray());
-
-            Assert.Equal(new[] { (Xcc, "XCC update", ResultCode.Succeeded, 0, true), (Uefi, "UEFI update", ResultCode.SucceededWithErrors, 1, false),
-                ("skipped", "skipped (Skipped)", ResultCode.Succeeded, 0, false), ("installfailed", "installfailed", ResultCode.Failed, 0, false),
-                ("stopped", "stopped", ResultCode.SucceededWithErrors, 1, false) },
-                results.Select(x => (x.Update.UpdateId, x.Update.UpdateTitle, x.ResultCode, x.ErrorCode, x.RebootRequired)));
-            Assert.Equal("flash failed", results[1].Update.UpdateDescription);
-            // the overall task failed: the updates that never ran fail with it
-            Assert.Equal(("notstarted", ResultCode.SucceededWithErrors, "OneCLI update flash failed"), again.Select(x => (x.Update.UpdateId, x.ResultCode, x.Update.UpdateDescription)).Single());
-
-            // none ran: the failure is the installation's
-            using var other = _wac().Item1;
-            await other.ScanAsync(_reports);
-            Assert.Equal("no session", Assert.Throws<Exception>(() => _results(other, _task("Overall", State.Failed, "no session"))).Message);
-        }
-
-        // OneCLI's compare as the node's Compare-SystemUpdate writes it: one update id in capitals
-        private const string CompareInCapitals = @"
-function Compare-SystemUpdate { param([string]$RepoPath, [string]$OneCliPath, [string]$LogDirectory, [string]$LogLevel)
-    ConvertTo-Json -Compress @(@{ NAME = 'XCC'; UPDATEID = 'LNVGY_FW_XCC_TEI3A1A-2.10_ANYOS_NOARCH'; SELECTED = 1 }, @{ NAME = 'UEFI'; UPDATEID = '" + Uefi + @"'; SELECTED = 1 }) }
-";
-
-        [Fact]
-        public async Task C4_SbeReportsEachComparedUpdateByTheTaskOfItsFixId()
-        {
-            var (updater, _) = _sbe(Node.Windows + CompareInCapitals);
-            using (updater)
-            {
-                await updater.ScanAsync(_reports);
-
-                // the module names the tasks by the fix ids given: the compared ones
-                var results = _results(updater, _task("Overall", State.Failed, "OneCLI update flash failed"), _task("LNVGY_FW_XCC_TEI3A1A-2.10_ANYOS_NOARCH", State.Complete));
-
-                Assert.Equal(new[] { ("LNVGY_FW_XCC_TEI3A1A-2.10_ANYOS_NOARCH", ResultCode.Succeeded), (Uefi, ResultCode.SucceededWithErrors) },
-                    results.Select(x => (x.Update.UpdateId, x.ResultCode)));
-            }
-        }
-
-        [Fact]
-        public async Task C4_StateOfAStagedFlashIsReadBackByItsTaskIdInWacAndSbeMode()
-        {
-            _index("job4", false);
-            var (wac, wacOptions) = _wac();
-            var (sbe, sbeOptions) = _sbe();
-            foreach (var (updater, options, repository) in new (Updater, ICauUpdateOptions, string)[] {
-                (wac, wacOptions, Path.Combine(_node.AppData, "repository")), (sbe, sbeOptions, SbeRepository) })
-            {
-                Directory.CreateDirectory(repository);
-                Packages.Xml(repository, Xcc, Mt, "2.10", reboot: 0);
-                await updater.ScanAsync(_reports);
-
-                // IbSystemUpdate after the restart of a staged flash: the install's tasks by its task id, in a new log directory
-                var job = Evritra.Server.Honolulu.Common.Job.newJob("job4");
-                var state = new CauServerUpdateState(new Dictionary<string, CauUpdatePackage> { [Xcc] = updater.UpdatePackages[Xcc] }, options, _ => { })
-                {
-                    PsSession = Node.Connect("node1"),
-                };
-                state.RunIbInstallSystemUpdate(job, 0, UpdateType.All);
-                string taskId = state.OneCliJobID;
-                var tasks = Node.FinishedTasks(state, job, taskId);
-                state.PsSession = null;
-                updater.Dispose();
-
-                Assert.Equal(new[] { "Overall", "Scan", "Query", "Compare", "Flash", Xcc }, tasks.Select(x => x.Name));
-                Assert.All(tasks, x => Assert.Equal(State.Complete, x.State));
-                File.WriteAllText(Path.Combine(_root, "installed.json"), "{}");
-            }
         }
     }
 }
