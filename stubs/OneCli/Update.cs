@@ -4,8 +4,7 @@
 // newest of its component in the repository and newer than the installed version of that component.
 // compare writes <output>/Onecli-update-compare.xml and <output>/common_result.xml (module Compare).
 // flash compares as well, then installs the selected packages (or the ids of --includeid / --forceid; --forceid
-// installs even when not newer) into the data file, printing "Flash <i>/<n> <fixid>: <state>[ - <message>]"
-// per package (Running, then Success, Skipped or Failed), and adds to common_result.xml a module per fix id
+// installs even when not newer) into the data file, and adds to common_result.xml a module per fix id
 // (RETURNCODE 0 installed, 1 skipped as not newer, 2 failed: not in the repository or its payload file missing)
 // and the module Flash (0, or 2 when any package failed; an unknown fix id fails the flash before it installs any).
 using System;
@@ -129,7 +128,7 @@ namespace OneCli
             {
                 foreach (string id in missing)
                 {
-                    _report(modules, Array.IndexOf(fixIds, id), fixIds.Length, id, "Failed", "2", "not found in the repository");
+                    _report(modules, id, "2", "not found in the repository");
                 }
                 throw new Exception("Fix ID(s) not found in the repository: " + string.Join(",", missing));
             }
@@ -138,23 +137,22 @@ namespace OneCli
             for (int i = 0; i < fixIds.Length; i++)
             {
                 var package = packages.First(p => p.Update.FixId.Equals(fixIds[i], StringComparison.OrdinalIgnoreCase));
-                Console.WriteLine($"Flash {i + 1}/{fixIds.Length} {package.Update.FixId}: Running");
                 string installed = data.GetVersion(package.Component);
                 if (!package.Update.PayloadExist)
                 {
                     failedCount++;
-                    _report(modules, i, fixIds.Length, package.Update.FixId, "Failed", "2", $"payload {package.Update.Payload} not found in the repository");
+                    _report(modules, package.Update.FixId, "2", $"payload {package.Update.Payload} not found in the repository");
                 }
                 else if (forced.Contains(package.Update.FixId, StringComparer.OrdinalIgnoreCase) || MiscUtil.compareVersion(package.Update.Version, installed) > 0)
                 {
                     data.SetVersion(package.Component, package.Update.Version);
                     data.Save();
                     installedCount++;
-                    _report(modules, i, fixIds.Length, package.Update.FixId, "Success", "0", $"{package.Component} {installed ?? "(none)"} -> {package.Update.Version}");
+                    _report(modules, package.Update.FixId, "0", $"{package.Component} {installed ?? "(none)"} -> {package.Update.Version}");
                 }
                 else
                 {
-                    _report(modules, i, fixIds.Length, package.Update.FixId, "Skipped", "1", $"installed version {installed} of {package.Component} is not older");
+                    _report(modules, package.Update.FixId, "1", $"installed version {installed} of {package.Component} is not older");
                 }
             }
             if (failedCount > 0)
@@ -164,9 +162,8 @@ namespace OneCli
             Console.WriteLine($"Flash: Success - {installedCount} of {fixIds.Length} package(s) installed");
         }
 
-        private static void _report(List<CommonResultModel.MODULE> modules, int index, int count, string fixId, string state, string returnCode, string message)
+        private static void _report(List<CommonResultModel.MODULE> modules, string fixId, string returnCode, string message)
         {
-            Console.WriteLine($"Flash {index + 1}/{count} {fixId}: {state} - {message}");
             modules.Add(new CommonResultModel.MODULE(fixId, returnCode, returnCode == "0" ? string.Empty : message));
         }
 

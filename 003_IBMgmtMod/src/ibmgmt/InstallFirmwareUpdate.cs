@@ -11,7 +11,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading;
 using static Evritra.Server.Honolulu.Common.PsmUpdateTask;
 
@@ -28,7 +27,6 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
         private const string CompareXml = "Onecli-update-compare.xml";
         private const string RCODE_Success = "0";
         private const string RCODE_Skipped = "1";
-        private static readonly Regex FlashLine = new Regex(@"^Flash \d+/\d+ (\S+): (Running|Success|Skipped|Failed)(?: - (.*))?$");
 
         private readonly string _oneCliPath;
         private readonly string _logDirectory;
@@ -78,7 +76,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
         /// </summary>
         public UpdateCompareModel.PACKAGE[] Compare(string repoPath, CancellationToken cancel = default(CancellationToken))
         {
-            int exitCode = _runOneCli(cancel, null, "update", "compare", "--dir", repoPath, "--log", "5", "--output", _logDirectory);
+            int exitCode = _runOneCli(cancel, "update", "compare", "--dir", repoPath, "--log", "5", "--output", _logDirectory);
             var commonResult = _readCommonResult(exitCode);
             var compareResult = commonResult.MODULES?.FirstOrDefault(x => EnumHelper.GetName(OneCliCommonResultEnum.Compare).Equals(x.NAME, StringComparison.OrdinalIgnoreCase));
             if (compareResult == null || compareResult.RETURNCODE != RCODE_Success)
@@ -164,24 +162,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
 
             _task("Flash").UpdateProgress(UpdateInstallationState.Running, 0, null, new JArray(new JObject { { TASK_ID, _taskId } }).ToString(Formatting.None));
             _save();
-            int flashed = 0;
-            int exitCode = _runOneCli(cancel, line =>
-            {
-                var match = FlashLine.Match(line);
-                if (!match.Success || _task(match.Groups[1].Value) == null)
-                {
-                    return;
-                }
-                if (match.Groups[2].Value != "Running")
-                {
-                    flashed++;
-                    _task("Flash").UpdateProgress(UpdateInstallationState.Running, flashed * 100 / packages.Length);
-                    _task(TaskOverall).UpdateProgress(UpdateInstallationState.Running, 30 + flashed * 70 / packages.Length);
-                }
-                _fixResult(match.Groups[1].Value, match.Groups[2].Value == "Running" ? UpdateInstallationState.Running
-                    : match.Groups[2].Value == "Success" ? UpdateInstallationState.Complete
-                    : match.Groups[2].Value == "Skipped" ? UpdateInstallationState.Skipped : UpdateInstallationState.Failed, match.Groups[3].Value);
-            }, "update", "flash", "--dir", repoPath, force ? "--forceid" : "--includeid", string.Join(",", packages.Select(p => p.UPDATEID)), "--log", "5", "--output", _logDirectory);
+            int exitCode = _runOneCli(cancel, "update", "flash", "--dir", repoPath, force ? "--forceid" : "--includeid", string.Join(",", packages.Select(p => p.UPDATEID)), "--log", "5", "--output", _logDirectory);
 
             var commonResult = _readCommonResult(exitCode);
             foreach (var module in (commonResult.MODULES ?? new CommonResultModel.MODULE[0]).Where(x => fixIds.Contains(x.NAME, StringComparer.OrdinalIgnoreCase)))
@@ -264,7 +245,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
             return exe;
         }
 
-        private int _runOneCli(CancellationToken cancel, Action<string> onLine, params string[] args)
+        private int _runOneCli(CancellationToken cancel, params string[] args)
         {
             var startInfo = new ProcessStartInfo(_findOneCli()) { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
             foreach (string arg in args)
@@ -281,7 +262,6 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
                 {
                     LoggerWacPlugin.GetSingleton().Logger.Debug("OneCLI: {0}", line);
                     _lastLine = line;
-                    onLine?.Invoke(line);
                 }
                 process.WaitForExit();
                 cancel.ThrowIfCancellationRequested();
