@@ -47,7 +47,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
             _taskId = taskId;
         }
 
-        private string _logFolder => new DirectoryInfo(_logDirectory).Parent?.FullName;
+        private string LogFolder => new DirectoryInfo(_logDirectory).Parent?.FullName;
 
         /// <summary>
         /// The task list kept for the task id: the JSON array of TaskItem in "&lt;taskId&gt;.json", in the log directory
@@ -56,7 +56,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
         public List<TaskItem> CheckTaskState()
         {
             string fileName = _taskId + ".json";
-            string[] candidates = new[] { _logDirectory, _logFolder }
+            string[] candidates = new[] { _logDirectory, LogFolder }
                 .Where(x => !string.IsNullOrEmpty(x)).Select(x => Path.Combine(x, fileName)).ToArray();
             string filePath = candidates.FirstOrDefault(File.Exists);
 
@@ -102,7 +102,14 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
             {
                 foreach (var item in new DirectoryInfo(_logDirectory).GetFileSystemInfos().Where(x => !x.Name.Equals("InBand.log", StringComparison.OrdinalIgnoreCase)))
                 {
-                    if (item is DirectoryInfo dir) dir.Delete(true); else item.Delete();
+                    if (item is DirectoryInfo dir)
+                    {
+                        dir.Delete(true);
+                    }
+                    else
+                    {
+                        item.Delete();
+                    }
                 }
             }
             _task(TaskOverall).UpdateProgress(UpdateInstallationState.Running, 0);
@@ -228,7 +235,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
         private void _save()
         {
             string json = JsonConvert.SerializeObject(_tasks, new StringEnumConverter());
-            string filePath = Path.Combine(_logFolder, _taskId + ".json");
+            string filePath = Path.Combine(LogFolder, _taskId + ".json");
             File.WriteAllText(filePath + ".tmp", json, new UTF8Encoding(false));
             File.Move(filePath + ".tmp", filePath, true);
             TasksChanged?.Invoke(json);
