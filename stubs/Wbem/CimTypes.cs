@@ -1,5 +1,5 @@
 // Stand-in for the data types of the WBEM client library (namespace Wbem) that 003's CIM helpers use:
-// class and property names, instances, classes with their qualifiers, instance names with key bindings,
+// class and property names, instances, classes with their properties' qualifiers, instance names with key bindings,
 // and the lists the CIM-XML operations return (DMTF DSP0201 elements INSTANCE, CLASS, INSTANCENAME, ...).
 using System;
 using System.Collections.Generic;
@@ -44,12 +44,10 @@ namespace Wbem
     {
     }
 
-    /// <summary>A qualifier (e.g. ValueMap, Values) of a class or property.</summary>
+    /// <summary>A qualifier (e.g. ValueMap, Values) of a property.</summary>
     public class CimQualifier
     {
         public string Name { get; set; }
-        public string Type { get; set; }
-        public string Value { get; set; }
         public CimValueList ValueArray { get; set; }
     }
 
@@ -57,9 +55,7 @@ namespace Wbem
     public class CimProperty
     {
         public string Name { get; set; }
-        public string Type { get; set; }
         public string Value { get; set; }
-        public CimInstanceName ReferenceValue { get; set; }
         public List<CimQualifier> Qualifiers { get; } = new List<CimQualifier>();
 
         public CimQualifier GetQualifier(string name)
@@ -91,11 +87,9 @@ namespace Wbem
         public CimPropertyList Properties { get; } = new CimPropertyList();
     }
 
-    /// <summary>A class definition (CLASS) with its qualifiers and its properties' qualifiers.</summary>
+    /// <summary>A class definition (CLASS) with its properties' qualifiers.</summary>
     public class CimClass : CimObject
     {
-        public CimName SuperClass { get; set; }
-        public List<CimQualifier> Qualifiers { get; } = new List<CimQualifier>();
     }
 
     public class CimInstance : CimObject
@@ -129,11 +123,9 @@ namespace Wbem
         }
     }
 
-    /// <summary>An instance name with the host and namespace it came from (OBJECTPATH/INSTANCEPATH).</summary>
+    /// <summary>The instance name of an OBJECTPATH/INSTANCEPATH.</summary>
     public class CimInstanceNamePath
     {
-        public string Host { get; set; }
-        public string Namespace { get; set; }
         public CimInstanceName InstanceName { get; set; }
     }
 

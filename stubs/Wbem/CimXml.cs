@@ -85,8 +85,7 @@ namespace Wbem
 
         public static CimClass ReadClass(XElement e)
         {
-            var cls = new CimClass { ClassName = (string)e.Attribute("NAME"), SuperClass = (string)e.Attribute("SUPERCLASS") };
-            cls.Qualifiers.AddRange(e.Elements("QUALIFIER").Select(ReadQualifier));
+            var cls = new CimClass { ClassName = (string)e.Attribute("NAME") };
             ReadProperties(e, cls.Properties);
             return cls;
         }
@@ -108,13 +107,12 @@ namespace Wbem
                         break;
                     case "PROPERTY.REFERENCE":
                         var reference = ReadReference(p.Element("VALUE.REFERENCE"));
-                        property = new CimProperty { ReferenceValue = reference, Value = reference?.ToString() };
+                        property = new CimProperty { Value = reference?.ToString() };
                         break;
                     default:
                         continue;
                 }
                 property.Name = (string)p.Attribute("NAME");
-                property.Type = (string)p.Attribute("TYPE") ?? (string)p.Attribute("REFERENCECLASS");
                 property.Qualifiers.AddRange(p.Elements("QUALIFIER").Select(ReadQualifier));
                 properties.Add(property);
             }
@@ -125,8 +123,6 @@ namespace Wbem
             return new CimQualifier
             {
                 Name = (string)q.Attribute("NAME"),
-                Type = (string)q.Attribute("TYPE"),
-                Value = (string)q.Element("VALUE"),
                 ValueArray = q.Element("VALUE.ARRAY") == null ? null : ReadValueArray(q.Element("VALUE.ARRAY"))
             };
         }
@@ -170,16 +166,6 @@ namespace Wbem
         private static CimInstanceName ReadReference(XElement valueReference)
         {
             return valueReference == null ? null : ReadInstanceName(valueReference.Elements().FirstOrDefault());
-        }
-
-        /// <summary>Host and namespace of an INSTANCEPATH (NAMESPACEPATH: HOST, LOCALNAMESPACEPATH).</summary>
-        public static void ReadPath(XElement instancePath, CimInstanceNamePath path)
-        {
-            var namespacePath = instancePath?.Element("NAMESPACEPATH");
-            path.Host = (string)namespacePath?.Element("HOST");
-            var local = namespacePath?.Element("LOCALNAMESPACEPATH") ?? instancePath?.Element("LOCALNAMESPACEPATH");
-            path.Namespace = local == null ? null : string.Join("/", local.Elements("NAMESPACE").Select(n => (string)n.Attribute("NAME")));
-            path.InstanceName = ReadInstanceName(instancePath);
         }
     }
 }

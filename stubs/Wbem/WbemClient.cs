@@ -123,8 +123,7 @@ namespace Wbem
             var list = new CimInstancePathList();
             foreach (var owp in result.Elements("VALUE.OBJECTWITHPATH").Where(x => x.Element("INSTANCE") != null))
             {
-                var path = new CimInstancePath();
-                CimXml.ReadPath(owp.Element("INSTANCEPATH"), path);
+                var path = new CimInstancePath { InstanceName = CimXml.ReadInstanceName(owp.Element("INSTANCEPATH")) };
                 path.Instance = CimXml.ReadInstance(owp.Element("INSTANCE"), path.InstanceName);
                 list.Add(path);
             }
@@ -137,9 +136,7 @@ namespace Wbem
             var list = new CimInstanceNamePathList();
             foreach (var instancePath in result.Elements("OBJECTPATH").Select(o => o.Element("INSTANCEPATH")).Where(x => x != null))
             {
-                var path = new CimInstanceNamePath();
-                CimXml.ReadPath(instancePath, path);
-                list.Add(path);
+                list.Add(new CimInstanceNamePath { InstanceName = CimXml.ReadInstanceName(instancePath) });
             }
             return list;
         }
