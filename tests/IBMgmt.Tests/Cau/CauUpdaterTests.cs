@@ -150,6 +150,8 @@ namespace IBMgmt.Tests.Cau
                 zip.CreateEntry("OneCli.exe");
             }
             string repository = Path.Combine(_node.AppData, "repository");
+            // UEFI 1.40 is installed already: its update is skipped
+            File.WriteAllText(Path.Combine(_root, "installed.json"), "{\"installed\": {\"XCC\": \"2.00\", \"UEFI\": \"1.40\"}}");
 
             var (updater, options) = _wac();
             using (updater)
@@ -167,8 +169,8 @@ namespace IBMgmt.Tests.Cau
                 await updater.InstallAsync(_reports);
             }
 
-            Assert.Equal(new[] { (Xcc, ResultCode.Succeeded, false), (Uefi, ResultCode.Succeeded, false) },
-                _reports.Installed.Select(x => (x.Update.UpdateId, x.ResultCode, x.RebootRequired)));
+            Assert.Equal(new[] { (Xcc, "XCC update", ResultCode.Succeeded, false), (Uefi, "UEFI update (Skipped)", ResultCode.Succeeded, false) },
+                _reports.Installed.Select(x => (x.Update.UpdateId, x.Update.UpdateTitle, x.ResultCode, x.RebootRequired)));
             Assert.Equal("{\"XCC\":\"2.10\",\"UEFI\":\"1.40\"}", JObject.Parse(File.ReadAllText(Path.Combine(_root, "installed.json")))["installed"].ToString(Newtonsoft.Json.Formatting.None));
             // the job is recorded on the node: the plug-in skips it from then on
             Assert.Equal("job1", File.ReadAllText(Path.Combine(_node.AppData, "evritraCau.id")).Trim());
