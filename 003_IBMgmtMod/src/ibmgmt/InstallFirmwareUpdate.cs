@@ -193,7 +193,6 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
             task.RebootRequired = state == UpdateInstallationState.Complete && package != null && package.REBOOT != 0;
             task.UpdateProgress(state, 0, string.IsNullOrEmpty(message) ? null : message,
                 string.IsNullOrEmpty(package?.MACROPACKAGEID) ? null : new JArray(new JObject { { MACRO_PACKAGE_ID, package.MACROPACKAGEID } }).ToString(Formatting.None));
-            _save();
         }
 
         /// <summary>
