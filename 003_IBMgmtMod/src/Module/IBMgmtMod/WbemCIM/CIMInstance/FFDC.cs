@@ -132,7 +132,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
                 LoggerWacPlugin.GetSingleton().Logger.Info($"Exception at Collect FFDC Data File To Server: {e.Message}{e.StackTrace}");
             }
 
-            return DownloadedFile;
+            return null;
         }
     }
 }
