@@ -230,7 +230,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
                                         newIP["IPAddress"] = new string[] { ipAddress };
                                         newIP["SubnetMask"] = new string[] { subnetMask };
                                         setIP = mo.InvokeMethod("EnableStatic", newIP, null);
-                                        if (setIP != null && (int)setIP.Properties["ReturnValue"].Value == 0)
+                                        if (setIP != null && (uint)setIP.Properties["ReturnValue"].Value == 0)
                                         {
                                             Thread.Sleep(200);
                                             if (this.Ping(bmcIp, 20))
@@ -377,6 +377,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
                                 LoggerWacPlugin.GetSingleton().Logger.Info("Try to enable the PnpEntity Device.");
                                 mo.InvokeMethod("Enable", parameters);
                                 Thread.Sleep(2000);
+                                mo.Get();
 
                                 if (mo["configManagerErrorCode"].ToString() == "22")
                                 {
