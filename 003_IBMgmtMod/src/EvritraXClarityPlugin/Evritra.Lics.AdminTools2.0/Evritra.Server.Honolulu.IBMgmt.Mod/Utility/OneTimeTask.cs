@@ -113,7 +113,17 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
                             int processId = GetProcessIdByTaskName(taskName);
                             if (processId > 0)
                             {
-                                Process process = Process.GetProcessById(processId);
+                                Process process = null;
+                                try
+                                {
+                                    process = Process.GetProcessById(processId);
+                                }
+                                catch (ArgumentException)
+                                {
+                                    // it ran and has ended already: not started again
+                                    LoggerWacPlugin.GetSingleton().Logger.Warn("Process {0} has exited already.", processId);
+                                    return null;
+                                }
                                 if (process != null)
                                 {
                                     LoggerWacPlugin.GetSingleton().Logger.Info("Get process ({0}).", process.Id);
