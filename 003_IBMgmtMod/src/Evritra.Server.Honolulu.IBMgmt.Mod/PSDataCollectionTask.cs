@@ -102,6 +102,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
                     String msg = string.Format("Failed to collect data: {0}, {1}",
                         EnumHelper.GetName(_dcType), e.Message);
                     _taskResult.Message = msg;
+                    _taskResult.Result = EnumHelper.GetName(TaskResult.Error);
                     LoggerWacPlugin.GetSingleton().Logger.Error("{0} \n{1}", msg, e.Message);
                 }
                 finally
@@ -329,9 +330,10 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
                     break;
                 }
 
-                if (process.HasExited)
+                if (process.HasExited && !File.Exists(outputFilePath))
                 {
-                    LoggerWacPlugin.GetSingleton().Logger.Warn("IBMgmtTool exits, but there is no output message.");
+                    error = "IBMgmtTool exits, but there is no output message.";
+                    LoggerWacPlugin.GetSingleton().Logger.Warn(error);
                     break;
                 }
 
