@@ -54,6 +54,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
                                 TimeSpan ts = end.Subtract(current);
                                 if (ts.TotalSeconds > maxSeconds)
                                 {
+                                    changes.Add(BmcAccess.LanUsb);
                                     errMsg = "Failed to enable LanOverUsb - timeout.";
                                     LoggerWacPlugin.GetSingleton().Logger.Error(errMsg);
                                     throw new Exception(errMsg);
