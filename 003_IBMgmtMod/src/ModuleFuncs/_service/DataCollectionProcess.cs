@@ -294,7 +294,11 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
 			{
 				if (dcp.ProcessID != 0)
 				{
-					proc = Process.GetProcessById(dcp.ProcessID);
+					try
+					{
+						proc = Process.GetProcessById(dcp.ProcessID);
+					}
+					catch (Exception) { continue; }
 					if (proc != null
 						&& !proc.HasExited
 						&& proc.ProcessName.Equals(Path.GetFileNameWithoutExtension(Common.InBandModules.IBMgmtExe), StringComparison.OrdinalIgnoreCase))
