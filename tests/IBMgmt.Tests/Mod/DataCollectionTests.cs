@@ -47,9 +47,16 @@ namespace IBMgmt.Tests.Mod
             Assert.Equal(new[] { "J30012AB", "7X06", "4C0A6F3E8D2B11EC9A7D3868DD123456" }, new[] { "serialNumber", "machineType", "uuid" }.Select(x => (string)basic[x]));
             Assert.Equal(new[] { "TGBT54F", "TGBT50Q", "TGE128M", "PDL116B" }, _values(client.Atom_GetFirmware(null), "build"));
             Assert.Equal(new[] { "20", "20" }, _values(client.Atom_GetProcessor(null), "cores"));
-            Assert.Equal(new[] { "1A2B3C01", "1A2B3C02" }, _values(client.Atom_GetMemory(null), "serialNumber"));
+            var memory = client.Atom_GetMemory(null);
+            Assert.Equal(new[] { "1A2B3C01", "1A2B3C02" }, _values(memory, "serialNumber"));
+            // a DIMM's CIM description is its display name (Redfish has none); the NIC's CIM ports have no vNIC entry
+            Assert.Equal(cim ? new[] { "32GB DDR4 RDIMM, 23466 MB/s", "32GB DDR4 RDIMM, 23466 MB/s" } : new string[2], _values(memory, "displayName"));
             Assert.Contains("Evritra RAID 930-8i 2GB Flash Adapter", _values(client.Atom_GetPciDevice(null), "name"));
-            Assert.Equal(new[] { "WFJ0AB01", "WFJ0AB02" }, _values(client.Atom_GetRaid(null).Single()["diskDrives"], "serialNumber"));
+            // the RAID adapter's drives (over CIM-XML the last has no physical media, so no serial number) and the M.2 drive,
+            // whose CIM block size is its capacity times 1024^3 / 1000^2
+            var raid = client.Atom_GetRaid(null);
+            Assert.Equal(new[] { "WFJ0AB01,WFJ0AB02,WFJ0AB03," + (cim ? "" : "WFJ0AB04"), "21052E3A1B01" }, raid.Select(x => string.Join(",", _values(x["diskDrives"], "serialNumber"))));
+            Assert.Equal(cim ? 128000UL * 1024 * 1024 * 1024 : 512UL, (ulong)raid[1]["diskDrives"][0]["blockSize"]);
             Assert.Equal(new[] { "A1DB9C0001", "A1DB9C0002" }, _values(client.Atom_GetPsu(null), "serialNumber"));
             Assert.Equal(new[] { "6000", "6100", "0" }, _values(client.Atom_GetFan(null), "speed"));
             Assert.Equal(new[] { "32796", "32792" }, _values(client.Atom_GetActivationKey(null), "keyFeatureType"));

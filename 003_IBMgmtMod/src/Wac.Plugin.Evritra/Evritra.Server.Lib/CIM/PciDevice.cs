@@ -405,7 +405,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
 
                             // callout-4115: Enable vNIC flag on all fExpress enabled network device
                             Dictionary<string, string> _propertyMap = CimUtil.getStringArrayPairProperty(netPort, "IdentifyingDescriptions", "OtherIdentifyingInfo");
-                            if (!string.IsNullOrEmpty(_propertyMap["vNIC"])
+                            if (_propertyMap.ContainsKey("vNIC") && !string.IsNullOrEmpty(_propertyMap["vNIC"])
                                 && _propertyMap["vNIC"].Equals("1"))
                             {
                                 logicalPort.vNIC = true;
@@ -762,7 +762,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
                     pci.slotNumber = null;
                     foreach (CimInstance device in arPciDevInsList)
                     {
-                        if (pci.uuid == CimUtil.getProperty(arObj, "UUID"))
+                        if (pci.uuid == CimUtil.getProperty(device, "UUID"))
                         {
                             List<FirmwareModel> firmwareModelList = Firmware.GetSoftwareIndentities(client, device);
                             pci.firmware = firmwareModelList;

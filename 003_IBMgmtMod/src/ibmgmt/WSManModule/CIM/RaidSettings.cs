@@ -116,7 +116,6 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
                 enumInstOpSettings.LocalOnly = false;
                 enumInstOpSettings.DeepInheritance = true; //  it is localonly / non deepninheritance by default
                 diskExtends = client.EnumerateInstances(enumInstOpSettings);
-                CimInstance diskMedia = null;
                 if (attach == null)
                 {
                     diskDrives = diskExtends;
@@ -170,6 +169,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
                 foreach (CimInstance disk in diskDrives)
                 {
                     RaidDrivesModel diskDev;
+                    CimInstance diskMedia = null;
                     bool isExtendDrive = CimUtil.getProperty(disk, "CreationClassName", "").StartsWith("IBM_");
 
                     if (isExtendDrive == false)
@@ -617,7 +617,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
                     {
                         var capa = Convert.ToUInt64(CimUtil.getProperty(m2, "MaxMediaSize")) * (ulong)1000;
                         diskDev.capacity = capa;
-                        diskDev.blockSize = (capa * (ulong)(1024 * 1024 * 1024) / (ulong)(1000 * 1000));
+                        diskDev.blockSize = (capa / (ulong)(1000 * 1000) * (ulong)(1024 * 1024 * 1024));
                         diskDev.numberOfBlocks = 1;
                     }
                     catch

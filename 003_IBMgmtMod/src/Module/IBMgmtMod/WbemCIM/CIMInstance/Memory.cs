@@ -68,6 +68,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
                         }
                         else
                         {
+                            model.displayName = description;
                             var idx1 = description.IndexOf(",");
                             var idx2 = description.IndexOf("MB");
 
