@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using Evritra.Server.Honolulu.Common.Logging;
 using Evritra.Server.Honolulu.IBMgmt.Mod.Models;
 using System.Collections.Generic;
+using Newtonsoft.Json.Linq;
 
 namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
 {
@@ -539,7 +540,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
         {
             try
             {
-                inventory = GetBaseServerInfo(client) as ServerInventoryModel;
+                inventory = JToken.FromObject(GetBaseServerInfo(client)).ToObject<ServerInventoryModel>();
                 inventory.processors = Processor.GetProcessor(client);
                 inventory.firmware = Firmware.GetFirmware(client);
                 inventory.memoryModules = Memory.GetMemory(client);
