@@ -841,7 +841,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
                                 if (raidSettings.uuid != "" && raidSettings.uuid != null)
                                 {
                                     if (PciDevices == null) PciDevices = Atom_GetPciDevice();
-                                    PciDeviceModel pciDevice = PciDevices.ToObject<List<PciDeviceModel>>()
+                                    PciDeviceModel pciDevice = PciDevices?.ToObject<List<PciDeviceModel>>()
                                                                     .Find(device => device.uuid == raidSettings.uuid);
                                     if (pciDevice != null)
                                     {
@@ -956,41 +956,41 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
                                     }
                                 }
                             }
-                            raidModel.serialNumber = strSerialNumber;
-                            JArray idArray = JsonUtil.getJArrayValue(jDiskBody, "Identifiers");
-                            if (idArray != null)
-                            {
-                                JObject idObject = (JObject)idArray[0];
-                                raidModel.uuid = JsonUtil.getStringValue(idObject, "DurableName");
-                            }
-                            string strDiskName = JsonUtil.getStringValue(jDiskBody, "PhysicalLocation", "PartLocation", "ServiceLabel");
-                            raidModel.name = strDiskName.StartsWith("M.2") ? JsonUtil.getStringValue(jDiskBody, "PhysicalLocation", "Info") : strDiskName;
-                            raidModel.description = JsonUtil.getStringValue(jDiskBody, "Model");
-
-                            raidModel.bay = Convert.ToUInt16(JsonUtil.getIntValue(jDiskBody, new string[] { "PhysicalLocation", "PartLocation", "LocationOrdinalValue" }, 0));
-
-                            raidModel.interfaceType = JsonUtil.getStringValue(jDiskBody, "Protocol");
-                            raidModel.blockSize = Convert.ToUInt64(JsonUtil.getIntValue(jDiskBody, new string[] { "BlockSizeBytes" }, 0));
-                            raidModel.capacity = JsonUtil.getLongValue(jDiskBody, new string[] { "CapacityBytes" }, 0);
-                            if (raidModel.blockSize != 0)
-                                raidModel.numberOfBlocks = raidModel.capacity / raidModel.blockSize;
-
-                            int remainingLife = JsonUtil.getIntValue(jDiskBody, new string[] { "PredictedMediaLifeLeftPercent" }, 0);
-                            if (remainingLife != 0)
-                            {
-                                raidModel.remainingLife = remainingLife;
-                            }
-
-                            raidModel.diskState = JsonUtil.getStringValue(jDiskBody, "Oem", "Evritra", "DriveStatus");
-                            raidModel.partNumber = JsonUtil.getStringValue(jDiskBody, "PartNumber");
-                            raidModel.mediaType = JsonUtil.getStringValue(jDiskBody, "MediaType");
-                            raidModel.manufacturer = JsonUtil.getStringValue(jDiskBody, "Manufacturer");
-
-                            raidModel.healthState = JsonUtil.getStringValue(jDiskBody, "Status", "Health");
-                            raidModel.FRU = JsonUtil.getStringValue(jDiskBody, "SKU");
-
-                            list.Add(raidModel);
                         }
+                        raidModel.serialNumber = strSerialNumber;
+                        JArray idArray = JsonUtil.getJArrayValue(jDiskBody, "Identifiers");
+                        if (idArray != null)
+                        {
+                            JObject idObject = (JObject)idArray[0];
+                            raidModel.uuid = JsonUtil.getStringValue(idObject, "DurableName");
+                        }
+                        string strDiskName = JsonUtil.getStringValue(jDiskBody, "PhysicalLocation", "PartLocation", "ServiceLabel");
+                        raidModel.name = strDiskName.StartsWith("M.2") ? JsonUtil.getStringValue(jDiskBody, "PhysicalLocation", "Info") : strDiskName;
+                        raidModel.description = JsonUtil.getStringValue(jDiskBody, "Model");
+
+                        raidModel.bay = Convert.ToUInt16(JsonUtil.getIntValue(jDiskBody, new string[] { "PhysicalLocation", "PartLocation", "LocationOrdinalValue" }, 0));
+
+                        raidModel.interfaceType = JsonUtil.getStringValue(jDiskBody, "Protocol");
+                        raidModel.blockSize = Convert.ToUInt64(JsonUtil.getIntValue(jDiskBody, new string[] { "BlockSizeBytes" }, 0));
+                        raidModel.capacity = JsonUtil.getLongValue(jDiskBody, new string[] { "CapacityBytes" }, 0);
+                        if (raidModel.blockSize != 0)
+                            raidModel.numberOfBlocks = raidModel.capacity / raidModel.blockSize;
+
+                        int remainingLife = JsonUtil.getIntValue(jDiskBody, new string[] { "PredictedMediaLifeLeftPercent" }, 0);
+                        if (remainingLife != 0)
+                        {
+                            raidModel.remainingLife = remainingLife;
+                        }
+
+                        raidModel.diskState = JsonUtil.getStringValue(jDiskBody, "Oem", "Evritra", "DriveStatus");
+                        raidModel.partNumber = JsonUtil.getStringValue(jDiskBody, "PartNumber");
+                        raidModel.mediaType = JsonUtil.getStringValue(jDiskBody, "MediaType");
+                        raidModel.manufacturer = JsonUtil.getStringValue(jDiskBody, "Manufacturer");
+
+                        raidModel.healthState = JsonUtil.getStringValue(jDiskBody, "Status", "Health");
+                        raidModel.FRU = JsonUtil.getStringValue(jDiskBody, "SKU");
+
+                        list.Add(raidModel);
                     }
                 }
             }
@@ -1246,7 +1246,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
                         if (serialNumber == null || serialNumber == "") continue;
                         PowerSuppliesModel powerSupplies = new PowerSuppliesModel();
                         string strPowerIndex = JsonUtil.getStringValue(psu, "Location", "PartLocation", "LocationOrdinalValue");
-                        powerSupplies.name = powerSupplies.name == "" ? "" : "Power Supply " + strPowerIndex;
+                        powerSupplies.name = strPowerIndex == "" ? "" : "Power Supply " + strPowerIndex;
                         TotalPowerModel totalPowerModel = new TotalPowerModel();
                         totalPowerModel.totalOutputPower = Convert.ToDouble(JsonUtil.getIntValue(psu, new string[] { "PowerCapacityWatts" }, 0));
                         powerSupplies.powerAllocation = totalPowerModel;
