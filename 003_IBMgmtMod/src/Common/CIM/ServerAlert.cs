@@ -112,6 +112,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
             catch (Exception ex)
             {
                 LoggerWacPlugin.GetSingleton().Logger.Info($"Exception at GetAlerts: {ex.Message}, {ex.StackTrace}");
+                return null;
             }
             LoggerWacPlugin.GetSingleton().Logger.Info($"GetAlerts finished.");
             return alerts;

@@ -163,6 +163,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
             catch (Exception ex)
             {
                 LoggerWacPlugin.GetSingleton().Logger.Info($"Exception at GetEvents: {ex.Message}, {ex.StackTrace}");
+                return null;
             }
             return Submission;
         }
@@ -178,7 +179,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
                     string componentID = commonEventID.Substring(5, 2);
                     if (ComponentIDs.Keys.Contains<string>(componentID, StringComparer.OrdinalIgnoreCase))
                     {
-                        return ComponentIDs[componentID];
+                        return ComponentIDs[componentID.ToUpper()];
                     }
                 }
             }
