@@ -137,7 +137,10 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
             if (metric != null && list != null)
             {
                 MetricModel item = MapCimMetricToModel(metric);
-                list.Add(item);
+                if (item != null)
+                {
+                    list.Add(item);
+                }
             }
         }
 
@@ -163,7 +166,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
             {
                 Comparison<MetricModel> comparer = (MetricModel a, MetricModel b) =>
                 {
-                    return ((DateTime)a.timeStamp).CompareTo(b.timeStamp);
+                    return Nullable.Compare(a.timeStamp, b.timeStamp);
                 };
 
                 result.overallPowerConsumption.Sort(comparer);
