@@ -826,6 +826,7 @@ namespace Evritra.Server.Honolulu.Common
                     if (results == null || results.Count == 0)
                     {
                         LoggerWacPlugin.GetSingleton().Logger.Debug(String.Format("Failed retrieving bitlocker volume object with mountpoint {0} on Host {1}", mountPoint, ps.Host));
+                        System.Threading.Thread.Sleep(loopIntervalInSeconds * 1000);
                         continue;
                     }
                     PSObject bitLockVolumeObj = results[0];
@@ -1042,13 +1043,13 @@ namespace Evritra.Server.Honolulu.Common
                             return true;
                         }
 
-                        if (state != null && state.Length > 0 && nodes.Any(x => State_Joining.Equals(x.State)))
+                        if (state != null && state.Length > 0 && nodes.Any(x => State_Joining.Equals(x.State)) && DateTime.Now.Subtract(tsBegin).TotalSeconds < toSeconds)
                         {
                             Thread.Sleep(3000);
                             continue;
                         }
                     }
-                    else
+                    else if (DateTime.Now.Subtract(tsBegin).TotalSeconds < toSeconds)
                     {
                         Thread.Sleep(3000);
                         continue;

@@ -76,6 +76,9 @@ function Resume-BitLocker { param([Parameter(ValueFromPipeline)] $Volume) $globa
             using var local = new PowerShellLocal();
             Assert.True(PowerShellHelper.ping(local, "127.0.0.1"));
             Assert.False(PowerShellHelper.isComputerPoweredOff("127.0.0.1", local));
+            // a server in no cluster: its nodes are not up, at once
+            var check = System.Threading.Tasks.Task.Run(() => PowerShellHelper.ClusterNode.IsClusterNodesSt(local, new[] { PowerShellHelper.ClusterNode.State_Up }));
+            Assert.True(check.Wait(TimeSpan.FromSeconds(30)) && !check.Result);
 
             using var ps = Node.Connect("node1", BitLocker);
             Assert.True(PowerShellHelper.IsInstallBitLocker(ps) && PowerShellHelper.IsSuspendBitLockerNeeded(ps));
