@@ -55,6 +55,16 @@ namespace IBMgmt.Tests.Common
             Assert.Throws<IOException>(() => FileUtility.CopyFileThreadSafe(a, b));
             FileUtility.CopyFileThreadSafe(a, b, true);
             Assert.Equal("<root><item>1</item></root>", FileUtility.ReadAllTextThreadSafe(b));
+
+            // two copies the other way round at the same time
+            var copies = new[] { (a, b), (b, a) }.Select(x => System.Threading.Tasks.Task.Run(() =>
+            {
+                for (int i = 0; i < 500; i++)
+                {
+                    FileUtility.CopyFileThreadSafe(x.Item1, x.Item2, true);
+                }
+            })).ToArray();
+            Assert.True(System.Threading.Tasks.Task.WaitAll(copies, TimeSpan.FromSeconds(60)), "the copies did not end");
         }
 
         [Fact]

@@ -48,9 +48,10 @@ namespace Evritra.Server.Honolulu.Common.Utility
 
         public static void CopyFileThreadSafe(string source, string dest, bool overwrite = false)
         {
-            using (LxciMutex mutex = LxciMutex.GetLxciMutex(false, MiscUtil.TransformMutexName(source)))
+            string sourceName = MiscUtil.TransformMutexName(source), destName = MiscUtil.TransformMutexName(dest);
+            using (LxciMutex mutex = LxciMutex.GetLxciMutex(false, string.CompareOrdinal(sourceName, destName) < 0 ? sourceName : destName))
             {
-                using (LxciMutex mutex2 = LxciMutex.GetLxciMutex(false, MiscUtil.TransformMutexName(dest)))
+                using (LxciMutex mutex2 = LxciMutex.GetLxciMutex(false, string.CompareOrdinal(sourceName, destName) < 0 ? destName : sourceName))
                 {
                     mutex.WaitOne();
                     mutex2.WaitOne();
