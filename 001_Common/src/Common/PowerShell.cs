@@ -79,7 +79,7 @@ namespace Evritra.Server.Honolulu.Common
             }
             catch (Exception)
             {
-                return Output;
+                return null;
             }
         }
         public virtual bool IsFile(string path)
@@ -173,9 +173,9 @@ namespace Evritra.Server.Honolulu.Common
             string[] nonExistedFiles = filesPath.Where(x => !TestPath(x)).ToArray();
             if (nonExistedFiles.Length > 0)
                 throw new System.IO.FileNotFoundException(string.Join(",", nonExistedFiles));
-            exec(string.Format("Compress-Archive -Path {0} -DestinationPath {1} -Force{2}",
+            exec(string.Format("Compress-Archive -Path {0} -DestinationPath {1}{2}",
                 string.Join(", ", filesPath.Select(QuoteLiteral)), QuoteLiteral(archiveFilePath),
-                (overwrite && TestPath(archiveFilePath) ? " -Update" : string.Empty)));
+                (!overwrite && TestPath(archiveFilePath) ? " -Update" : " -Force")));
         }
         public virtual void ExpandArchive(string archiveFilePath, string destinationDirPath)
         {
@@ -263,6 +263,7 @@ namespace Evritra.Server.Honolulu.Common
             else if (String.Compare(settingValue, "0", true) == 0)
                 exec(string.Format("Set-ItemProperty -Path \"{0}\" -Name \"AllowFreshCredentialsWhenNTLMOnly\" -Value 1", credSSPMechPath));
 
+            exec(string.Format("Get-ItemProperty -Path \"{0}\" | out-default", credSSPMechPath));
             settingValue = null;
             reSettingValue = new Regex(@"\s*ConcatenateDefaults_AllowFreshNTLMOnly\s*:\s*(\d)\s*$");
             foreach (string line in Output.Split(new char[] { '\n' }))
@@ -425,7 +426,7 @@ namespace Evritra.Server.Honolulu.Common
         public virtual Dictionary<string, long[]> TestFileLocked(string[] fileFullPaths)
         {
             _logger.Debug("Testing if the files are locked on {0}: \n\t{1}", Host, string.Join("\n\t", fileFullPaths));
-            var dict = fileFullPaths.ToDictionary(x => x, y => new List<long>());
+            var dict = fileFullPaths.ToDictionary(x => x, y => new List<long>(), StringComparer.OrdinalIgnoreCase);
             exec(string.Format("$filesToTest=@({0})", string.Join(", ", fileFullPaths.Select(QuoteLiteral))));
             var clicResult = exec("Get-Process | ? { ($_.Modules | ? { ([System.Diagnostics.ProcessModule]$_).FileName -iin $filesToTest }).Count -gt 0 } | select -Property Id, ProcessName -ExpandProperty Modules | ? { $_.FileName -iin $filesToTest } | select -Property Id, ProcessName, FileName");
             if (clicResult != null && clicResult.Count > 0)
@@ -499,16 +500,16 @@ namespace Evritra.Server.Honolulu.Common
                 exec(string.Format("${0}.StartInfo.FileName  = {1}", sProcVarName, QuoteLiteral(exeFilename)));
                 exec(string.Format("${0}.StartInfo.Arguments = {1}", sProcVarName, QuoteLiteral(arguments)));
                 exec(string.Format("${0}.Start()", sProcVarName));
+                exec(string.Format("${0}out = ${0}.StandardOutput.ReadToEndAsync()", sProcVarName));
+                exec(string.Format("${0}err = ${0}.StandardError.ReadToEndAsync()", sProcVarName));
                 exec(string.Format("${0}.WaitForExit()", sProcVarName));
                 exec(string.Format("${0}.ExitCode | Out-Default", sProcVarName));
                 rtnCode = Int32.Parse(Output.Split(new char[] { '\n' })[0]);
                 if (rtnCode != 0)
                 {
-                    exec(string.Format("${0}out = ${0}.StandardOutput.ReadToEnd()", sProcVarName));
-                    exec(string.Format("${0}out", sProcVarName));
+                    exec(string.Format("${0}out.Result | Out-Default", sProcVarName));
                     string sOutput = Output;
-                    exec(string.Format("${0}err = ${0}.StandardError.ReadToEnd()", sProcVarName));
-                    exec(string.Format("${0}err", sProcVarName));
+                    exec(string.Format("${0}err.Result | Out-Default", sProcVarName));
                     string sErrOutput = Output;
                     sError = string.Format("{0}\n{1}", sOutput, sErrOutput);
                 }

@@ -26,7 +26,9 @@ function global:Restart-Computer { [CmdletBinding(SupportsShouldProcess)] param(
 function global:Stop-Computer { [CmdletBinding(SupportsShouldProcess)] param([switch]$Force) $global:Restarts++ }
 function global:Expand-Archive { param([string]$Path, [string]$DestinationPath, [switch]$Force)
     [IO.Compression.ZipFile]::ExtractToDirectory($Path, $DestinationPath, [bool]$Force) }
-function global:Compress-Archive { param([string[]]$Path, [string]$DestinationPath, [switch]$Force, [switch]$Update)
+function global:Compress-Archive { [CmdletBinding(DefaultParameterSetName = 'Path')]
+    param([string[]]$Path, [string]$DestinationPath, [Parameter(ParameterSetName = 'Force')][switch]$Force, [Parameter(ParameterSetName = 'Update')][switch]$Update)
+    if ($Force) { Remove-Item -LiteralPath $DestinationPath -ErrorAction Ignore }
     $zip = [IO.Compression.ZipFile]::Open($DestinationPath, 'Update')
     try { foreach ($item in Get-Item -Path $Path) { $null = [IO.Compression.ZipFileExtensions]::CreateEntryFromFile($zip, $item.FullName, $item.Name) } }
     finally { $zip.Dispose() } }

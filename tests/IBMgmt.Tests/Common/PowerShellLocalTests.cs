@@ -31,7 +31,23 @@ namespace IBMgmt.Tests.Common
                 ps.MoveFile(file, Path.Combine(sub, "b.txt"));
                 ps.RemoveDirectory(sub);
                 Assert.False(ps.TestPath(sub));
+
+                // the processes that hold a file, given in another letter case than the system reports it
+                string host = Environment.ProcessPath.ToUpperInvariant();
+                Assert.Contains((long)Environment.ProcessId, ps.TestFileLocked(new[] { host })[host]);
             }
+        }
+
+        [Fact]
+        public void L3_RunsAnExecutableThatWritesMoreThanAPipeHolds()
+        {
+            var ps = new PowerShellLocal();
+            var run = System.Threading.Tasks.Task.Run(() => ps.RunExe("sh", "-c \"seq 100000; exit 3\""));
+
+            Assert.True(run.Wait(TimeSpan.FromSeconds(60)), "RunExe did not return");
+            ps.Dispose();
+            Assert.Equal(3, run.Result.Item1);
+            Assert.Contains("99999" + Environment.NewLine + "100000", run.Result.Item2);
         }
 
         [Fact]

@@ -59,6 +59,15 @@ namespace IBMgmt.Tests.Common
             ps.CopyFileFromRemote(Path.Combine(_dir, "back", "c.exe"), Path.Combine(remote, "sub", "renamed.exe"));
             Assert.Equal(("text", "program"), (File.ReadAllText(Path.Combine(remote, "b.txt")), File.ReadAllText(Path.Combine(_dir, "back", "c.exe"))));
             Assert.Equal(new[] { "renamed.exe" }, Directory.GetFiles(Path.Combine(remote, "sub")).Select(Path.GetFileName));
+
+            // an archive asked to be overwritten is replaced
+            string zip = Path.Combine(_dir, "a.zip");
+            ps.PSFrom.CompressArchive(zip, true, exe);
+            ps.PSFrom.CompressArchive(zip, true, file);
+            using (var archive = ZipFile.OpenRead(zip))
+            {
+                Assert.Equal(new[] { "a.txt" }, archive.Entries.Select(x => x.Name));
+            }
         }
 
         // BitLocker on the node's system volume: protected, suspended by Suspend-BitLocker, resumed by Resume-BitLocker
