@@ -17,6 +17,7 @@ namespace IBMgmt.Tests.Common
             File.WriteAllText(Path.Combine(src, "a.txt"), "first");
             Directory.CreateDirectory(Path.Combine(src, "sub"));
             File.WriteAllText(Path.Combine(src, "sub", "b.txt"), "second");
+            Directory.CreateDirectory(Path.Combine(src, "empty"));
             string zip = Path.Combine(work, "folder.zip");
 
             ZipUtil.CompressArchive(src, zip);

@@ -79,7 +79,7 @@ namespace Evritra.Server.Honolulu.Common.Utility
             var ret = new List<string>();
             using (var archive = ZipFile.Open(zipFilePath, ZipArchiveMode.Read))
             {
-                foreach (var entry in archive.Entries)
+                foreach (var entry in archive.Entries.Where(x => x.Name.Length > 0))
                 {
                     entry.ExtractToFile(Path.Combine(destFolderPath, entry.Name), true);
                     ret.Add(entry.Name);
@@ -114,7 +114,7 @@ namespace Evritra.Server.Honolulu.Common.Utility
                     {
                         foreach (var entry in archive.Entries)
                         {
-                            if (entry.Name.EndsWith(fileName, StringComparison.OrdinalIgnoreCase))
+                            if (entry.Name.Equals(fileName, StringComparison.OrdinalIgnoreCase))
                             {
                                 entry.ExtractToFile(destFilePath, true);
                             }
@@ -155,6 +155,7 @@ namespace Evritra.Server.Honolulu.Common.Utility
 
                     return Tuple.Create(size, md5);
                 }
+                psRemote.RemoveDirectory(Path.GetDirectoryName(remoteFilePath));
             }
 
             return null;
