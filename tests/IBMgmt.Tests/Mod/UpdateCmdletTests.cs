@@ -147,6 +147,11 @@ namespace IBMgmt.Tests.Mod
             await Assert.ThrowsAsync<Exception>(() => client.Compare(Path.Combine(_root, "missing"), Path.Combine(_root, "compare2")));
 
             Assert.Equal(new[] { (Uefi, 1, 1), (Xcc, 1, 0) }, comparison.CONTENT.PACKAGES.OrderBy(x => x.UPDATEID).Select(x => (x.UPDATEID, x.SELECTED, x.REBOOT)));
+
+            // OneCLI in a folder whose name holds a space, as the default program folders do
+            string spaced = Directory.CreateSymbolicLink(Path.Combine(_root, "One CLI"), AppContext.BaseDirectory).FullName;
+            comparison = await new OneCLIPowerShellClient(_logger, ps, Path.Combine(spaced, "OneCli")).Compare(RepoPath, Path.Combine(_root, "compare3"));
+            Assert.Equal(2, comparison.CONTENT.PACKAGES.Length);
         }
 
         // Install-SystemUpdate -AsJob as 001 ServerUpdateState.RunIbInstallSystemUpdate runs it

@@ -35,7 +35,7 @@ namespace Evritra.Server.Honolulu.Common.OneCLI
 
         public async Task<UpdateCompareModel.Comparison> Compare(string repoPath, string outputFolder)
         {
-            string cmd = _oneCliPath + " update compare";
+            string cmd = $"& \"{EscapeForPowerShell(_oneCliPath)}\" update compare";
 
             string param = $" --dir \"{EscapeForPowerShell(repoPath)}\" --log 5 --output \"{EscapeForPowerShell(outputFolder)}\"";
 
@@ -59,7 +59,7 @@ namespace Evritra.Server.Honolulu.Common.OneCLI
             }
 
             CommonResultModel commonResultModel = CommonResultModel.ParseFromString(_ps.Output);
-            var compareResult = commonResultModel.MODULES.FirstOrDefault(x => x.NAME.Equals(EnumHelper.GetName<OneCliCommonResultEnum>(OneCliCommonResultEnum.Compare), StringComparison.OrdinalIgnoreCase));
+            var compareResult = commonResultModel.MODULES?.FirstOrDefault(x => EnumHelper.GetName<OneCliCommonResultEnum>(OneCliCommonResultEnum.Compare).Equals(x.NAME, StringComparison.OrdinalIgnoreCase));
             if (compareResult == null)
             {
                 throw new Exception($"Parse xml {commonXmlPath} failed. Invalid format.");
