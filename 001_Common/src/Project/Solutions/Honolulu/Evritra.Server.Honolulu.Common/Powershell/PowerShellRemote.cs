@@ -644,6 +644,7 @@ namespace Evritra.Server.Honolulu.Common
                     {
                         _logger.Error("Copy file from to {0} failed. ", Host, ex.Message);
                         _logger.Error(ex.StackTrace);
+                        throw;
                     }
                     finally
                     {
