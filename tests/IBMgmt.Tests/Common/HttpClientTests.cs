@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -36,6 +37,12 @@ namespace IBMgmt.Tests.Common
                 string body = new StreamReader(ctx.Request.InputStream).ReadToEnd();
                 ctx.Response.StatusCode = ctx.Request.Url.AbsolutePath == "/missing" ? 404 : 201;
                 ctx.Response.AddHeader("X-Auth-Token", "token-1");
+                if (ctx.Request.Url.AbsolutePath == "/export")
+                {
+                    foreach (string cookie in new[] { "flag", "id=YWJjZA==; Path=/", "session=old", "session=new" })
+                        ctx.Response.Headers.Add("Set-Cookie", cookie);
+                    ctx.Response.AddHeader("Content-Disposition", "attachment; filename=\"ffdc.tgz\"; size=2");
+                }
                 byte[] answer = Encoding.UTF8.GetBytes(new JObject
                 {
                     { "method", ctx.Request.HttpMethod },
@@ -73,6 +80,16 @@ namespace IBMgmt.Tests.Common
             var missing = client.DoRequest(HttpClient.GET, "/missing");
             Assert.Equal(404, missing.StatusCode);
             Assert.Equal(HttpClient.GET, missing.Method);
+        }
+
+        [Fact]
+        public void L12_CookiesAndAttachmentNameOfAResponse()
+        {
+            var r = new HttpClient { Host = "127.0.0.1", Port = _port, Https = false }.DoRequest(HttpClient.GET, "/export");
+
+            Assert.Equal("YWJjZA==", r.GetCookieValue("id"));
+            Assert.Equal(new Dictionary<string, string> { { "id", "YWJjZA==" }, { "session", "new" } }, r.Cookies);
+            Assert.Equal("ffdc.tgz", r.FileName);
         }
     }
 }

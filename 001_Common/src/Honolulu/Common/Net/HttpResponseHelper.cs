@@ -144,7 +144,8 @@ namespace Evritra.Server.Honolulu.Common.Net
                 foreach (string item in values)
                 {
                     value = item;
-                    String[] parts = value.Split(';')[0].Split('=');
+                    String[] parts = value.Split(';')[0].Split('=', 2);
+                    if (parts.Length < 2) continue; // no name=value: ignored, as a client does
                     Cookie _cookie = new Cookie(parts[0], parts[1]);
                     if (String.Compare(_cookie.Name, cookieName, true) == 0)
                     {
@@ -189,8 +190,9 @@ namespace Evritra.Server.Honolulu.Common.Net
                 foreach (string item in values)
                 {
                     value = item;
-                    String[] parts = value.Split(';')[0].Split('=');
-                    cookies.Add(parts[0], parts[1]);
+                    String[] parts = value.Split(';')[0].Split('=', 2);
+                    if (parts.Length < 2) continue; // no name=value: ignored, as a client does
+                    cookies[parts[0]] = parts[1]; // a later cookie of the same name replaces the earlier one
                 }
                 return cookies;
 
@@ -370,7 +372,7 @@ namespace Evritra.Server.Honolulu.Common.Net
             String strHeader = GetHeader("Content-Disposition", "ContentDisposition", "contentDisposition");
             if (strHeader != null)
             {
-                string r = @"attachment;\s*filename=\s*(.+)";
+                string r = @"attachment;\s*filename=\s*""?([^"";]+)";
                 var regex = new Regex(r);
                 var matches = regex.Matches(strHeader);
                 return matches != null && matches.Count > 0 ? matches[0].Groups[1].Value : null;
