@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using Evritra.Server.Honolulu.Common;
+using Evritra.Server.Honolulu.Common.Net;
 using Evritra.Server.Honolulu.Common.Repository;
 using Evritra.Server.Honolulu.Common.Utility;
 using Xunit;
@@ -92,6 +93,11 @@ namespace IBMgmt.Tests.Common
             Assert.Equal(new[] { Nic, Uefi, Xcc }, imported.Select(x => x.FixId).OrderBy(x => x));
             Assert.Equal(new[] { Xcc, Uefi }, UpdatesRepository.GetUpdatePackagesByFixIDs(new[] { Xcc }, dst).Select(x => x.FixId));
             Assert.True(UpdatePackage.ParseFromFile(Path.Combine(dst, Nic + "_index.json")).MetadatataAndPayloadExist());
+
+            // an upload cut off inside the file is no upload
+            var cut = Packages.Multipart(UpdatesRepository.UploadPayloadName, "updates.zip", File.ReadAllBytes(zip));
+            cut.SetLength(cut.Length - 100);
+            Assert.Throws<InvalidFormDataException>(() => UpdatesRepository.ImportSystemUpdates(cut, Packages.NewDir()));
         }
 
         [Fact]

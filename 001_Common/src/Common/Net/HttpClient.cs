@@ -214,6 +214,11 @@ namespace Evritra.Server.Honolulu.Common.Net
                 }
                 if (found)
                 {
+                    if (!closed)
+                    {
+                        File.Delete(entry.data);
+                        throw new InvalidFormDataException(string.Format("The multipart/form-data body ends inside the file {0}.", formName));
+                    }
                     return Tuple.Create(entry.data, Path.GetFileName(entry.filename));
                 }
                 // after a delimiter comes "--" at the end of the body, else the line break before the next part's headers
