@@ -23,7 +23,7 @@ namespace Evritra.Server.Honolulu.Common
 
             if (segmentSize <= 0) segmentSize = 50;
 
-            ConcurrentBag<JObject> jObjects = new ConcurrentBag<JObject>();
+            JObject[] jObjects = new JObject[data.Count()];
             List<Task> tasks = new List<Task>();
 
             int nPosition = 0;
@@ -38,8 +38,9 @@ namespace Evritra.Server.Honolulu.Common
                 (
                     () =>
                     {
+                        int nIndex = nStart;
                         foreach (JObject jObj in data.SkipWhile((x, i) => i < nStart).Take(nLength).Select(x => x.ToJSON(args)))
-                            jObjects.Add(jObj);
+                            jObjects[nIndex++] = jObj;
                     }
                 );
 
@@ -48,7 +49,7 @@ namespace Evritra.Server.Honolulu.Common
                 if (tasks.Count >= nrThreads)
                 {
                     Task.WaitAny(tasks.ToArray());
-                    tasks.RemoveAll(x => x.IsCompleted);
+                    tasks.RemoveAll(x => x.IsCompleted && x.Wait(0)); // Wait throws the exception of a faulted segment
                 }
 
                 nPosition += nLength;

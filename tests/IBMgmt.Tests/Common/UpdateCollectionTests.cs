@@ -78,5 +78,20 @@ namespace IBMgmt.Tests.Common
             Assert.Equal("SR650", (string)Assert.Single((JArray)recipes["collections"])["name"]);
             Assert.Equal(Xcc, (string)Assert.Single((JArray)recipes["updates"])["fixId"]);
         }
+
+        private class Unrenderable : IJsonifiable
+        {
+            public JObject ToJSON(params object[] args) => throw new InvalidOperationException("cannot be rendered");
+        }
+
+        [Fact]
+        public void L9_RendersALongListInOrderOnSeveralThreads()
+        {
+            var updates = Enumerable.Range(0, 40).Select(i => new UpdateCollection.Calibration { fixId = "fix" + i, driverFiles = new SystemUpdate.DriverFile[0] }).ToArray();
+            Assert.Equal(updates.Select(x => x.fixId), JsonHelper.ToJArray(updates, 4, 1).Select(x => (string)x["fixId"]));
+
+            var failing = new IJsonifiable[] { new Unrenderable() }.Concat(updates).ToArray();
+            Assert.Throws<AggregateException>(() => JsonHelper.ToJArray(failing, 4, 1));
+        }
     }
 }
