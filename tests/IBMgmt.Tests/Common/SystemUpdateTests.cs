@@ -74,6 +74,11 @@ namespace IBMgmt.Tests.Common
             }, result.Select(x => (x.Item1.Component, ids(x.Item2), ids(x.Item3))));
             Assert.Equal("7X06", InstalledSystemUpdate.GetMT(uuid));
             Assert.Equal(UpdatePackage.OperatingSystemOptions.WS2022, InstalledSystemUpdate.GetOS(uuid));
+
+            // a device (slot and FRU serial number) listed again under another name counts once
+            var renamed = Inventory(uuid);
+            renamed["firmwareInventory"]["pciDevices"][1]["name"] = "Broadcom 5720 Port 2";
+            Assert.Equal(2, IbSystemUpdate.RefreshInstalledFirmwareDriverCache(new JArray(renamed))[uuid].Count(x => x.Component.StartsWith("Broadcom 5720")));
         }
 
         [Fact]

@@ -27,18 +27,18 @@ namespace Evritra.Server.Honolulu.Common.ServerUpdate
         }
 
         /// <summary>
-        /// fecthing the name property
+        /// fecthing the slotnumber property, which equal Jtokens share
         /// </summary>
         public int GetHashCode(JToken jt)
         {
             JObject jtObject = jt as JObject;
-            if (jtObject.Property("name") == null)
+            if (jtObject.Property("slotNumber") == null)
             {
-                return 0;
+                return String.Empty.GetHashCode(); // as Equals reads a missing slot number
             }
             else
             {
-                return jtObject["name"].ToString().GetHashCode();
+                return jtObject["slotNumber"].ToString().GetHashCode();
             }
         }
     }
