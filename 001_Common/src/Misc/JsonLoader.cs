@@ -1,5 +1,8 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 using System.Reflection;
 using System.Text.Json;
 
@@ -57,6 +60,16 @@ namespace Evritra.Server.Honolulu.Common
                 else
                 {
                     Type currentType = current.GetType();
+                    if (currentType.IsEnum) // written as its number
+                    {
+                        current = Convert.ChangeType(current, Enum.GetUnderlyingType(currentType));
+                        currentType = current.GetType();
+                    }
+                    else if (current is DateTime || current is DateTimeOffset) // written as an ISO 8601 string (their Date is one again)
+                    {
+                        current = ((IFormattable)current).ToString("o", CultureInfo.InvariantCulture);
+                        currentType = current.GetType();
+                    }
 
                     if (string.Compare(currentType.FullName, "System.String", true) == 0 || string.Compare(currentType.FullName, "System.Char", true) == 0)
                     {
@@ -102,7 +115,7 @@ namespace Evritra.Server.Honolulu.Common
                             bFirst ? "," : string.Empty,
                             bLfLeading ? Environment.NewLine : string.Empty,
                             bLeading ? new string(cLeading, nLeading * stack.Count) : string.Empty,
-                            current
+                            Convert.ToString(current, CultureInfo.InvariantCulture)
                         );
 
                         bLfLeading = true;
@@ -120,12 +133,18 @@ namespace Evritra.Server.Honolulu.Common
 
                         bLfLeading = true;
                     }
-                    else if (current is IEnumerable<object>)
+                    else if (current is IEnumerable)
                     {
-                        szJson += "[";
+                        szJson += String.Format
+                        (
+                            "{0}{1}{2}[",
+                            bFirst ? "," : string.Empty,
+                            bLfLeading ? Environment.NewLine : string.Empty,
+                            bLeading ? new string(cLeading, nLeading * stack.Count) : string.Empty
+                        );
                         bLfLeading = true;
 
-                        stack.Push(new JsonNode { nodeType = JsonNode.nodeTypeEnumerable, value = current, items = new List<object>(((IEnumerable<object>)current)), index = 0 });
+                        stack.Push(new JsonNode { nodeType = JsonNode.nodeTypeEnumerable, value = current, items = new List<object>(((IEnumerable)current).Cast<object>()), index = 0 });
                     }
                     else
                     {
@@ -141,7 +160,7 @@ namespace Evritra.Server.Honolulu.Common
                             { pilist.Remove(item); }
                         }
 
-                        if (pilist != null && pilist.Count > 0)
+                        if (pilist != null) // none: {}
                         {
                             szJson += String.Format
                             (
