@@ -18,7 +18,7 @@ namespace Evritra.Server.Honolulu.Common.Utility
             DateTime Jan1st1970 = new DateTime
                (1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
-            return ((long)(time.Subtract(Jan1st1970).TotalMilliseconds)).ToString();
+            return ((long)(time.ToUniversalTime().Subtract(Jan1st1970).TotalMilliseconds)).ToString();
         }
 
         /// <summary>
@@ -31,7 +31,7 @@ namespace Evritra.Server.Honolulu.Common.Utility
             DateTime Jan1st1970 = new DateTime
                (1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
-            return ((long)(time.Subtract(Jan1st1970).TotalSeconds)).ToString();
+            return ((long)(time.ToUniversalTime().Subtract(Jan1st1970).TotalSeconds)).ToString();
         }
 
         /// <summary>
