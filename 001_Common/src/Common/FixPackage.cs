@@ -22,7 +22,7 @@ namespace Evritra.Server.Honolulu.Common {
         public UpdatePackageFlavor Flavor {
             get {
                 if (_flavor == UpdatePackageFlavor.Unknown) {
-                    PackageFile indexFile = Files.FirstOrDefault(f => f.IsIndexFile() && FixID.Equals(f.FixId));
+                    PackageFile indexFile = Files?.FirstOrDefault(f => f.IsIndexFile() && FixID.Equals(f.FixId));
                     if (indexFile != null) {
                         _flavor = UpdatePackage.DetermineUpdatePackageFlavorByMetaile(Path.GetFileName(indexFile.URL));
                     }

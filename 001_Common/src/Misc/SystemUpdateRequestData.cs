@@ -22,7 +22,7 @@ namespace Evritra.Server.Honolulu.Common
         }
 
         public TaskData taskData { get; set; }
-        public bool isContainUefi => taskData.components.Any(x => x.component.ToLower().Contains("uefi"));
+        public bool isContainUefi => taskData.components != null && taskData.components.Any(x => x.component != null && x.component.ToLower().Contains("uefi"));
 
         [Serializable]
         public class TaskData
