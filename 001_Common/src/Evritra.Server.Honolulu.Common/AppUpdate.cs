@@ -172,7 +172,10 @@ namespace Evritra.Server.Honolulu.Common
 			}
 			finally
 			{
-				AppRuntime.GetSingleton().deleteTMP(Path.GetFileName(filePath), filePath);
+				if (toClean)
+				{
+					AppRuntime.GetSingleton().deleteTMP(Path.GetFileName(filePath), filePath);
+				}
 			}
 
 			return results.ToArray();
@@ -320,6 +323,7 @@ namespace Evritra.Server.Honolulu.Common
 
 		public void load()
 		{
+			var loading = false;
 			try
 			{
 				lock (_loadingLocker)
@@ -328,7 +332,7 @@ namespace Evritra.Server.Honolulu.Common
 					{
 						return;
 					}
-					_isLoading = true;
+					_isLoading = loading = true;
 				}
 
 				lock (_cfLocker)
@@ -364,7 +368,10 @@ namespace Evritra.Server.Honolulu.Common
 			{
 				lock (_loadingLocker)
 				{
-					_isLoading = false;
+					if (loading)
+					{
+						_isLoading = false;
+					}
 				}
 			}
 		}

@@ -58,6 +58,7 @@ namespace IBMgmt.Tests.Common
             Assert.Equal(new[] { "3.1", "13.0.4.30916" }, checks.Select(x => x.availableUpdate.version));
             Assert.All(checks, x => Assert.Equal(AppUpdate.UpdateCheckResult.Success, x.availableUpdate.result));
             Assert.All(results, x => Assert.Equal(AppUpdate.UpdateResult.Success, x.result));
+            Assert.True(File.Exists(update), "the caller's payload file is kept");
             Assert.Equal("3.1", ServerTypes.GetSingleton().Version);
 
             var info = InBandModules.GetSingleton().getInfo();
