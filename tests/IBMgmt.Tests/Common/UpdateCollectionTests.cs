@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Evritra.Server.Honolulu.Common;
+using Evritra.Server.Honolulu.Common.Repository;
 using Evritra.Server.Honolulu.Common.ServerUpdate;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -15,6 +16,7 @@ namespace IBMgmt.Tests.Common
         private const string NicFw = "lnvgy_fw_nic_bcm-1.5_anyos_noarch";
         private const string NicDd = "brcm-lnvgy_dd_nic_bcm-2.0_windows_x86-64";
         private const string Missing = "lnvgy_fw_bmc_none-1_anyos_noarch";
+        private const string Chipset = "intc-lnvgy_dd_chipset_c620-10.1_windows_x86-64";
 
         /// <summary>A best recipe as the gateway receives it, for the given machine types, on Windows 2022</summary>
         private static UpdateCollection _recipe(string name, string[] mts, params (string component, string[] fixes)[] components)
@@ -36,8 +38,10 @@ namespace IBMgmt.Tests.Common
             SystemUpdateTests.FillRepository();
             string uuid = Guid.NewGuid().ToString("N");
             IbSystemUpdate.RefreshInstalledFirmwareDriverCache(new JArray(SystemUpdateTests.Inventory(uuid)));
+            // a chipset driver none of whose files the server has: not offered
+            Packages.Json(UpdatesRepository.GetSingleton().LocalUpdateRepositoryDirectory, Chipset, "7X05", "10.1", new[] { "DRVWN_ialpss2_8086-A0E8-17AA-0000-12" });
             var recipe = _recipe("SR650 best recipe", new[] { "7X05", "7X06" },
-                ("XCC (Primary)", new[] { Xcc }), ("UEFI (Primary)", new[] { Uefi }), ("Broadcom 5720", new[] { NicFw, NicDd }));
+                ("XCC (Primary)", new[] { Xcc }), ("UEFI (Primary)", new[] { Uefi }), ("Broadcom 5720", new[] { NicFw, NicDd }), ("Intel Chipset", new[] { Chipset }));
 
             var result = UpdateCollection.GetApplicableUpdateCollections(new[] { recipe }, new[] { uuid }, "Windows");
 
@@ -54,7 +58,7 @@ namespace IBMgmt.Tests.Common
                 "Broadcom 5720 " + NicDd + " False 1.0 2.0/2.0",
             }, collection["components"].Select(c => string.Join(" ", c["componentName"], c["fixID"], c["complianceStatus"], c["installedVersion"], c["targetVersion"])));
             Assert.Equal(new[] { "lnvgy_fw_lxpm" }, collection["fixesIgnored"].ToObject<string[]>());
-            Assert.Equal(new[] { NicDd, NicFw, Uefi, Xcc }, result["updates"].Select(x => (string)x["fixId"]).OrderBy(x => x, StringComparer.Ordinal));
+            Assert.Equal(new[] { NicDd, Chipset, NicFw, Uefi, Xcc }, result["updates"].Select(x => (string)x["fixId"]).OrderBy(x => x, StringComparer.Ordinal));
             Assert.Equal("", (string)result["message"]);
         }
 

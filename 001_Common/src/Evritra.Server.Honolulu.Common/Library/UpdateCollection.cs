@@ -286,7 +286,7 @@ namespace Evritra.Server.Honolulu.Common
             hostOSes.Add(UpdatePackage.OperatingSystemOptions.OsLinux);
 
             var definitions = collectionCandidates.Aggregate(new Definition[0], (r, c) => r = r.Union(c.definitions).ToArray())
-                                 .Where(d => d.machineTypes.Intersect(MTs).Count() > 0).ToArray();
+                                 .Where(d => d.machineTypes.Intersect(MTs, StringComparer.OrdinalIgnoreCase).Count() > 0).ToArray();
             var filteredDefinitions = definitions.Where(d => d.OS.Intersect(hostOSes).Count() > 0).ToArray();
 
             // BR supports MT but NOT support host OS
@@ -512,7 +512,7 @@ namespace Evritra.Server.Honolulu.Common
                                         }
                                     }
                                 });
-                                if (installedChipset != null)
+                                if (installedChipset != null && SystemUpdate.IsValid(chipsetMR))
                                 {
                                     ddCandidates.Add(Tuple.Create(candidate, Tuple.Create(installedChipset, chipsetMR)));
                                 }
@@ -641,9 +641,9 @@ namespace Evritra.Server.Honolulu.Common
 
         public static JObject GetBestRecipes(UpdateCollection[] BRs, string[] serverMTs = null)
         {
-            var collections = BRs.Where(c => serverMTs == null || serverMTs.Length == 0 || c.definitions.Any(d => d.machineTypes.Intersect(serverMTs).Count() > 0)).ToArray();
+            var collections = BRs.Where(c => serverMTs == null || serverMTs.Length == 0 || c.definitions.Any(d => d.machineTypes.Intersect(serverMTs, StringComparer.OrdinalIgnoreCase).Count() > 0)).ToArray();
             var fixIDsFromCollections = BRs.Aggregate(new Definition[0], (r, c) => r = r.Union(c.definitions).ToArray())
-                                 .Where(d => serverMTs == null || serverMTs.Length == 0 || d.machineTypes.Intersect(serverMTs).Count() > 0).ToArray()
+                                 .Where(d => serverMTs == null || serverMTs.Length == 0 || d.machineTypes.Intersect(serverMTs, StringComparer.OrdinalIgnoreCase).Count() > 0).ToArray()
                                  .Aggregate(new UpdateCollection.Component[0], (r, d) => r = r.Union(d.components).ToArray())
                                  .Aggregate(new string[0], (r, c) => r = r.Union(c.fixes).ToArray())
                                  .Distinct()
