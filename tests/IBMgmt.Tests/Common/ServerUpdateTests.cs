@@ -59,11 +59,11 @@ namespace IBMgmt.Tests.Common
         {
             var tasks = new[] { _task("Overall", State.Running), _task("Flash", State.Running), _task("xcc", State.Complete, "bundle", reboot: true),
                 _task("uefi", State.Failed, "bundle", "flash failed"), _task("lxpm", State.Staged, "bundle2"), _task("fpga", State.Complete, "bundle2"),
-                _task("nic", State.Running) };
+                _task("nic", State.Running), _task("me", State.Installed, "bundle3"), _task("bmc", State.Installing, "bundle3") };
 
             var combined = PsmUpdateTask.ReorganizeUpdateTask(tasks).Select(x => PsmUpdateTask.CombineUpdateTask(x.Value.ToArray(), x.Key)).ToArray();
 
-            Assert.Equal(new[] { ("Overall", State.Running), ("Flash", State.Running), ("bundle", State.Failed), ("bundle2", State.Staged), ("nic", State.Running) },
+            Assert.Equal(new[] { ("Overall", State.Running), ("Flash", State.Running), ("bundle", State.Failed), ("bundle2", State.Staged), ("nic", State.Running), ("bundle3", State.Running) },
                 combined.Select(x => (x.Name, x.State)));
             Assert.Equal(("uefi-flash failed", true), (combined[2].Message, combined[2].RebootRequired));
             Assert.Equal(("Pending on restart", false), (combined[3].Message, combined[3].RebootRequired));

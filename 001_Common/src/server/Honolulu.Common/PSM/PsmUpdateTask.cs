@@ -265,7 +265,15 @@ namespace Evritra.Server.Honolulu.Common
             {UpdateInstallationState.Staged, 5},
             {UpdateInstallationState.PendingRestart, 6},
             {UpdateInstallationState.Complete, 7},
-            {UpdateInstallationState.Skipped, 8}
+            {UpdateInstallationState.Skipped, 8},
+            {UpdateInstallationState.NONE, 4},
+            {UpdateInstallationState.NotStaged, 4},
+            {UpdateInstallationState.Installing, 3},
+            {UpdateInstallationState.Downloaded, 3},
+            {UpdateInstallationState.Installed, 7},
+            {UpdateInstallationState.InstallNoneReq, 8},
+            {UpdateInstallationState.PreCheckFailed, 0},
+            {UpdateInstallationState.InstallationFailed, 0}
         };
 
         public static readonly string TASK_ID = "TaskId";
