@@ -42,7 +42,7 @@ namespace IBMgmt.Tests.Common
         public void L6_ParsesTheJsonMetadataAndARollupOfMicroPackages()
         {
             string dir = Packages.NewDir();
-            string meta = Packages.Json(dir, NicFix, "7X05", "1.5", new[] { "NIC-BCM5720-1" }, preReq: new[] { XccFix });
+            string meta = Packages.Json(dir, NicFix, "Evritra ThinkSystem SR650-[7x05]-", "1.5", new[] { "NIC-BCM5720-1" }, preReq: new[] { XccFix });
 
             var up = UpdatePackage.ParseFromFile(meta);
 
@@ -54,6 +54,7 @@ namespace IBMgmt.Tests.Common
             Assert.False(up.IsRebootRequired);
             Assert.Equal(new DateTime(2024, 5, 2, 0, 0, 0, DateTimeKind.Utc), up.DateTimeUtc);
             Assert.Equal(new[] { XccFix }, up.PreReq);
+            Assert.Equal(new[] { "7X05" }, up.ApplicableMTs);
             Assert.Equal(1UL, up.PayloadSize);
             Assert.Equal(("BCM5720", "1.5", "NONE"), (up.DriverFiles[0].name, up.DriverFiles[0].version, up.DriverFiles[0].os));
             Assert.Equal(new[] { UpdateFileType.IndexMetadata, UpdateFileType.Payload, UpdateFileType.InventoryMetadata, UpdateFileType.SignatureMetadata },

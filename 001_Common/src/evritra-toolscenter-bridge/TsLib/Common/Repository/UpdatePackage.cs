@@ -1719,7 +1719,7 @@ namespace Evritra.Server.Honolulu.Common.Repository
             //Example: [ "Evritra ThinkSystem ST250 V2-[7Y46]-","Evritra ThinkSystem ST250 V2-[7Y47]-"]
             if (jMachineTypes != null)
             {
-                return jMachineTypes.ToObject<List<string>>().ToArray();
+                return jMachineTypes.ToObject<List<string>>().Select(x => _ApplicableMtPattern.IsMatch(x) ? _ApplicableMtPattern.Match(x).Groups[1].Value : x).ToArray();
             }
 
             return new string[0];
@@ -1735,9 +1735,9 @@ namespace Evritra.Server.Honolulu.Common.Repository
             if (File.Exists(_metaFilePath))
             {
                 FileInfo info = new FileInfo(_metaFilePath);
-                if (!info.CreationTimeUtc.Equals(_metaFileSignature) | force)
+                if (!info.LastWriteTimeUtc.Equals(_metaFileSignature) | force)
                 {
-                    _metaFileSignature = info.CreationTimeUtc;
+                    _metaFileSignature = info.LastWriteTimeUtc;
                     _metaChecksum = MiscUtil.sha1file(_metaFilePath);
 
                     if(Flavor == UpdatePackageFlavor.Legacy)
@@ -2426,6 +2426,10 @@ namespace Evritra.Server.Honolulu.Common.Repository
 
             addMTs = addMTs.Select(x => transformMT(x)).ToArray();
 
+            if (targetDirPath == null)
+            {
+                targetDirPath = AppConfig.GetAppTempPath(null);
+            }
             string newMetaFilePath = Path.Combine(targetDirPath, this.MetaFileName);
             JObject jsonRoot = JsonUtil.loadJObject(FileUtility.ReadAllTextThreadSafe(_metaFilePath));
             var jsonApplicableMTs = JsonUtil.getJArrayValue(jsonRoot, "Oem", "ApplicableMachineTypes");
