@@ -342,7 +342,7 @@ namespace Evritra.Server.Honolulu.Common
 
                                 if (!metaOnly)
                                 {
-                                    if (microFixIDs == null || microFixIDs.Contains(fix.FixId))
+                                    if (microFixIDs == null || microFixIDs.Contains(fix.FixId, StringComparer.OrdinalIgnoreCase))
                                     {
                                         if (fx.Property("Payload") != null && fx["Payload"] != null)
                                         {
