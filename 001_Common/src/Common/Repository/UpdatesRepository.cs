@@ -78,7 +78,7 @@ namespace Evritra.Server.Honolulu.Common.Repository {
                 catch (Exception) {
                 }
 
-                long minJBODTotal = Math.Max((srcTotalUsed + DiskSpaceThreshold + 10 * GB - 1) / (10 * GB) * 10, 20);
+                long minJBODTotal = Math.Max((srcTotalUsed + DiskSpaceThreshold + 10 * GB - 1) / (10 * GB) * 10 + 10, 20);
                 if (srcTotalSpace < minJBODTotal * GB) {
                     throw new DirectoryNotFoundException(
                         string.Format("At least {0}GB free space is required.", minJBODTotal)
