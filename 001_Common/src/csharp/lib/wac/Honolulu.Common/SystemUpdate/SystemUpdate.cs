@@ -554,7 +554,7 @@ namespace Evritra.Server.Honolulu.Common {
                 List<UpdatePackage> olders = olderUpdates.Select(x => (x.Parent != null ? x.Parent : x)).Distinct().Where(x => !completes.Contains(x)).ToList();
                 var appliables = applicables.Select(x => (x.Parent != null ? x.Parent : x)).Distinct().Where(x => !olders.Contains(x) && !completes.Contains(x)).ToArray();
                 completes.AddRange(appliables);
-                matched.Add(Tuple.Create<InstalledSystemUpdate, UpdatePackage[], UpdatePackage[]>(newChipset, completes.OrderByDescending(x => x.Version).ToArray(), olders.OrderByDescending(x => x.Version).ToArray()));
+                matched.Add(Tuple.Create<InstalledSystemUpdate, UpdatePackage[], UpdatePackage[]>(newChipset, completes.OrderByDescending(x => x.Version, Comparer<string>.Create(MiscUtil.compareVersion)).ToArray(), olders.OrderByDescending(x => x.Version, Comparer<string>.Create(MiscUtil.compareVersion)).ToArray()));
                 matchedDriverFiles.Add(newChipset.softwareID);
             }
 
