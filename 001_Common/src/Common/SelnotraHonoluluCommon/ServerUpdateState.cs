@@ -197,10 +197,11 @@ namespace Evritra.Server.Honolulu.Common
         {
             _nrRestart++;
 
+            var order = serverSysUpdateSt.Children.ToArray();
             serverSysUpdateSt.Children.Sort(delegate (ServerTask x, ServerTask y) {
                 int xScore = (PreDefinedTask.IsPreDefinedTask(x.Title) || JobState.isFinished(x.State) || JobState.Staged.Equals(x.State) ? 0 : 1);
                 int yScore = (PreDefinedTask.IsPreDefinedTask(y.Title) || JobState.isFinished(y.State) || JobState.Staged.Equals(y.State) ? 0 : 1);
-                return xScore - yScore;
+                return xScore != yScore ? xScore - yScore : Array.IndexOf(order, x) - Array.IndexOf(order, y);
             });
             int pos = 0;
             foreach (var t in serverSysUpdateSt.Children)
