@@ -82,6 +82,14 @@ namespace IBMgmt.Tests.Common
         }
 
         [Fact]
+        public void L8_CachesServersRefreshedAtOnce()
+        {
+            var uuids = Enumerable.Range(0, 20000).Select(x => Guid.NewGuid().ToString("N")).ToArray();
+            System.Threading.Tasks.Parallel.ForEach(uuids, uuid => InstalledSystemUpdate.SetCache(uuid, null, "7X06"));
+            Assert.All(uuids, uuid => Assert.Equal("7X06", InstalledSystemUpdate.GetMT(uuid)));
+        }
+
+        [Fact]
         public void L8_MatchingRules()
         {
             var pci = new SystemUpdate.HardwareID(@"PCI\VEN_14E4&DEV_165F&SUBSYS_432117AA");

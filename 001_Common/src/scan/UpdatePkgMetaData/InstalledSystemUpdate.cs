@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using Evritra.Server.Honolulu.Common.Repository;
@@ -53,8 +54,8 @@ namespace Evritra.Server.Honolulu.Common
         }
 
         private static object _cacheLocker = new object();
-        private static Dictionary<string, object> _cacheUuidLocker = new Dictionary<string, object>();
-        private static Dictionary<string, ServerInstalledCache> _installedCache = new Dictionary<string, ServerInstalledCache>(StringComparer.OrdinalIgnoreCase);
+        private static ConcurrentDictionary<string, object> _cacheUuidLocker = new ConcurrentDictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        private static ConcurrentDictionary<string, ServerInstalledCache> _installedCache = new ConcurrentDictionary<string, ServerInstalledCache>(StringComparer.OrdinalIgnoreCase);
 
         public class ServerInstalledCache : IJsonifiable
         {
@@ -143,7 +144,7 @@ namespace Evritra.Server.Honolulu.Common
                 else
                 {
                     cache = new ServerInstalledCache();
-                    _installedCache.Add(serverUUID, cache);
+                    _installedCache.TryAdd(serverUUID, cache);
                 }
 
                 if (!string.IsNullOrEmpty(serverMT))
