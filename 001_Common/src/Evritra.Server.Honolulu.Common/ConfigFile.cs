@@ -20,7 +20,11 @@ namespace Evritra.Server.Honolulu.Common
         /// </summary>
         JObject settings = new JObject();
         /// <summary>
-        /// Set a value. The value is saved to configuration file immediately.
+        /// The configuration file exists but could not be read: it is not overwritten.
+        /// </summary>
+        bool loadFailed = false;
+        /// <summary>
+        /// Set a value. The value is saved to configuration file immediately, unless that file could not be loaded.
         /// </summary>
         /// <param name="key"></param>
         /// <param name="jToken"></param>
@@ -57,6 +61,10 @@ namespace Evritra.Server.Honolulu.Common
             }
             try
             {
+                if (loadFailed)
+                {
+                    throw new IOException("The configuration file could not be loaded.");
+                }
                 string path = Path.GetDirectoryName(configFilePath);
                 if (!Directory.Exists(path)) {
                     Directory.CreateDirectory(path);
@@ -101,6 +109,7 @@ namespace Evritra.Server.Honolulu.Common
             }
             catch (Exception ex)
             {
+                loadFailed = true;
                 LoggerWacPlugin.GetSingleton().Logger.Error("Failed to load configuration file: {0}\n{1}\n{2}\n", configFilePath, ex.Message, ex.StackTrace);
             }
         }

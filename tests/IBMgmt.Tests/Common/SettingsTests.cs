@@ -41,6 +41,20 @@ namespace IBMgmt.Tests.Common
             Assert.Null(registry[Path.GetFileName(folder)]);
         }
 
+        private class SettingsFile : ConfigFile
+        {
+            public SettingsFile(string path) { configFilePath = path; _load(); }
+        }
+
+        [Fact]
+        public void L2_KeepsASettingsFileItCouldNotRead()
+        {
+            string path = Path.Combine(Packages.NewDir(), "settings.txt"), cut = "{ \"Logger\": { \"level\": \"Warn\" }, \"proxy\": {";
+            File.WriteAllText(path, cut);
+            new SettingsFile(path).set("key", 1);
+            Assert.Equal(cut, File.ReadAllText(path));
+        }
+
         [Fact]
         public void L2_ReadsAndWritesFilesUnderTheirPathMutex()
         {
