@@ -69,12 +69,13 @@ namespace Evritra.Server.Honolulu.Common
 
         public void Load()
         {
+            bool loading = false;
             try
             {
                 lock (_loadingLocker)
                 {
                     if (_isLoading) return;
-                    _isLoading = true;
+                    _isLoading = loading = true;
                 }
                 lock (_cfLocker)
                 {
@@ -109,7 +110,7 @@ namespace Evritra.Server.Honolulu.Common
             {
                 lock (_loadingLocker)
                 {
-                    _isLoading = false;
+                    if (loading) _isLoading = false;
                 }
             }
         }
@@ -217,8 +218,8 @@ namespace Evritra.Server.Honolulu.Common
                             return new CompatibilityGroup
                             {
                                 name = JsonUtil.getStringValue(x, "name"),
-                                gpServer = JsonUtil.getJArrayValue(x, "gpServer").Select(y => y.ToString()).ToArray(),
-                                derivedServer = JsonUtil.getJArrayValue(x, "derivedServer").Select(y => y.ToString()).ToArray()
+                                gpServer = (JsonUtil.getJArrayValue(x, "gpServer") ?? new JArray()).Select(y => y.ToString()).ToArray(),
+                                derivedServer = (JsonUtil.getJArrayValue(x, "derivedServer") ?? new JArray()).Select(y => y.ToString()).ToArray()
                             };
 
                         return null;
@@ -280,12 +281,13 @@ namespace Evritra.Server.Honolulu.Common
         //
         public void RemoteLoad(string path)
         {
+            bool loading = false;
             try
             {
                 lock (_loadingLocker)
                 {
                     if (_isLoading) return;
-                    _isLoading = true;
+                    _isLoading = loading = true;
                 }
                 lock (_cfLocker)
                 {
@@ -306,7 +308,7 @@ namespace Evritra.Server.Honolulu.Common
             {
                 lock (_loadingLocker)
                 {
-                    _isLoading = false;
+                    if (loading) _isLoading = false;
                 }
             }
         }
