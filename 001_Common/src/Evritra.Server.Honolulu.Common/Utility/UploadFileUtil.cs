@@ -55,9 +55,10 @@ namespace Evritra.Server.Honolulu.Common.Utility
 
         public static UploadedFile GetUploadedFile(string guid)
         {
-            if (_tempUploadedFiles.ContainsKey(guid))
+            UploadedFile fileData = null;
+            if (_tempUploadedFiles.TryGetValue(guid, out fileData))
             {
-                return _tempUploadedFiles[guid];
+                return fileData;
             }
             return null;
         }
