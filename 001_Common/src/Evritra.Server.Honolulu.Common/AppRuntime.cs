@@ -141,6 +141,7 @@ namespace Evritra.Server.Honolulu.Common
 						}
 						catch (Exception ex)
 						{
+							tmps_new[fileName.Key] = attrs;
 							LoggerWacPlugin.GetSingleton().Logger.Error(string.Format("Failed to clean expired temp file {0}.", filePath), ex);
 						}
 					}
