@@ -623,6 +623,7 @@ namespace Evritra.Server.Honolulu.Common
             try
             {
                 lock (Job._saveLocker)
+                lock (Job._jobsLocker)
                 {
                     Job[] dirty = Job._gJobs.Where(x => x.Persistent && x.Dirty).ToArray();
 
@@ -731,7 +732,11 @@ namespace Evritra.Server.Honolulu.Common
 
         public static Job FindJob(String jobId)
         {
-            Job job = Job._gJobs.Find(x => x.JobId.Equals(jobId, StringComparison.OrdinalIgnoreCase));
+            Job job = null;
+            lock (Job._jobsLocker)
+            {
+                job = Job._gJobs.Find(x => x.JobId.Equals(jobId, StringComparison.OrdinalIgnoreCase));
+            }
             if (job == null && File.Exists(ColdJobsFilePath))
             {
                 lock (Job._lockCold)
