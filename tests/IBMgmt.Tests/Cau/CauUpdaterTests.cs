@@ -78,8 +78,8 @@ namespace IBMgmt.Tests.Cau
             public void WriteVerbose(string message) { }
         }
 
-        // index.json in the root folder as WAC writes it, the update files beside it
-        private void _index(string jobId, bool permitSuspendBitLocker)
+        // index.json in the root folder as WAC writes it, the update files beside it; the updates given are not selected
+        private void _index(string jobId, bool permitSuspendBitLocker, params string[] unselected)
         {
             JObject component(string fixId, string name, bool userSelect, params string[] files) => new JObject
             {
@@ -95,8 +95,8 @@ namespace IBMgmt.Tests.Cau
                     new JObject
                     {
                         ["osHostName"] = "NODE1.contoso.com", ["displayName"] = "Node 1", ["serverUuid"] = "uuid1",
-                        ["components"] = new JArray(component(Xcc, "XCC", true, Xcc + ".xml", Xcc + ".exe"),
-                            component(Uefi, "UEFI", true, Uefi + ".xml", Uefi + ".exe"),
+                        ["components"] = new JArray(component(Xcc, "XCC", !unselected.Contains(Xcc), Xcc + ".xml", Xcc + ".exe"),
+                            component(Uefi, "UEFI", !unselected.Contains(Uefi), Uefi + ".xml", Uefi + ".exe"),
                             component("lnvgy_fw_uefi_tee1a2b-1.40_anyos_noarch/Setting", "UEFI", false)),
                     },
                     new JObject
@@ -177,6 +177,7 @@ namespace IBMgmt.Tests.Cau
             using (var again = _wac().Item1)
             {
                 Assert.Empty(again.UpdatePackages);
+                await again.InstallAsync(_reports);
             }
         }
 
@@ -214,6 +215,41 @@ function Remove-Item { [CmdletBinding(SupportsShouldProcess)] param([Parameter(P
             state.PsSession = null;
 
             Assert.Equal(new[] { (Xcc, State.Complete), (Uefi, State.Complete) }, tasks.Where(x => !x.IsPredefinedTask()).Select(x => (x.Name, x.State)));
+        }
+
+        [Fact]
+        public async Task C3_WacInstallsOnlyTheUpdatesSelectedInIndexJson()
+        {
+            _index("job6", false, Uefi);
+
+            var (updater, options) = _wac();
+            using (updater)
+            {
+                await updater.ScanAsync(_reports);
+                await updater.StageAsync(_reports);
+            }
+            var job = Evritra.Server.Honolulu.Common.Job.newJob("job6");
+            var state = new CauServerUpdateState(updater.UpdatePackages, options, _ => { }) { PsSession = Node.Connect("node1") };
+            state.RunIbInstallSystemUpdate(job, 0, UpdateType.All);
+            var tasks = Node.FinishedTasks(state, job, state.OneCliJobID);
+            state.PsSession = null;
+
+            Assert.Equal(new[] { (Xcc, State.Complete) }, tasks.Where(x => !x.IsPredefinedTask()).Select(x => (x.Name, x.State)));
+        }
+
+        [Fact]
+        public async Task C4_WacInstallWithNoUpdateSelectedEndsWithNothingInstalled()
+        {
+            _index("job7", false, Xcc, Uefi);
+
+            using (var updater = _wac().Item1)
+            {
+                await updater.ScanAsync(_reports);
+                await updater.InstallAsync(_reports);
+            }
+            Assert.Empty(_reports.Installed);
+            Assert.Equal("{\"XCC\":\"2.00\"}", JObject.Parse(File.ReadAllText(Path.Combine(_root, "installed.json")))["installed"].ToString(Newtonsoft.Json.Formatting.None));
+            Assert.Equal("job7", File.ReadAllText(Path.Combine(_node.AppData, "evritraCau.id")).Trim());
         }
 
         // BitLocker protects the node's system volume

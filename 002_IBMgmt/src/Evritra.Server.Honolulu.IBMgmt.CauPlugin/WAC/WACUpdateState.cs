@@ -38,7 +38,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
 
         public override string[] GetFixIDsUserSelect(UpdateType updateType)
         {
-            return UpdatePackages.Values.Select(m => m.fixId).ToArray();
+            return UpdatePackages.Values.Where(m => m.userSelect).Select(m => m.fixId).ToArray();
         }
         public bool isContainUefi
         {

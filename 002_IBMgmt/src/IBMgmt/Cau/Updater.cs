@@ -63,7 +63,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
 
         public virtual Task InstallAsync(IInstallCallback installCallback)
         {
-            if (UpdatePackages != null && UpdatePackages.Count > 0)
+            if (UpdatePackages != null)
             {
                 if (!Remote.IsConnected)
                 {
@@ -72,7 +72,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
 
                 Logger.Info("DoInstall begin");
                 Logger.Info("Cau update count=" + UpdatePackages.Count);
-                if (UpdatePackages.Count > 0)
+                if (UpdatePackages.Values.Any(m => m.userSelect))
                 {
                     installCallback.WriteVerbose(string.Format(System.Globalization.CultureInfo.CurrentCulture, "Attempting to install updates on {0}", Options.MachineName));
                     try
