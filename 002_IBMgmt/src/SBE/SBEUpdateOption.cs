@@ -37,7 +37,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin.SBE
 		{
 			_logger = logger;
 
-			PowerShellRemote psr = adapter.GetPSSession(null);
+			using PowerShellRemote psr = adapter.GetPSSession(null);
 			JobId = runId.ToString("N");
 			Force = parameters.Force;
 			Simulate = parameters.Simulate;

@@ -65,7 +65,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
 
             string json2 = Path.Combine(RootFolderPath, "index.json");
             string json = null;
-            PowerShellRemote agentPowerShell = updateAdapter.GetPSSession();
+            using PowerShellRemote agentPowerShell = updateAdapter.GetPSSession();
             try
             {
                 if (!agentPowerShell.IsConnected)
@@ -178,7 +178,6 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
                 throw new Exception($"Test path {InBandModulePath} failed.");
             }
             InBandLogFolderPath = null;
-            agentPowerShell.Dispose();
         }
     }
 }
