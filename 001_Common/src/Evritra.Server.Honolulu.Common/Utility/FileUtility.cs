@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 namespace Evritra.Server.Honolulu.Common.Utility
@@ -48,10 +49,11 @@ namespace Evritra.Server.Honolulu.Common.Utility
 
         public static void CopyFileThreadSafe(string source, string dest, bool overwrite = false)
         {
-            string sourceName = MiscUtil.TransformMutexName(source), destName = MiscUtil.TransformMutexName(dest);
-            using (LxciMutex mutex = LxciMutex.GetLxciMutex(false, string.CompareOrdinal(sourceName, destName) < 0 ? sourceName : destName))
+            // both mutexes are taken in name order, whichever way the copy goes
+            string[] names = new[] { MiscUtil.TransformMutexName(source), MiscUtil.TransformMutexName(dest) }.OrderBy(x => x, StringComparer.Ordinal).ToArray();
+            using (LxciMutex mutex = LxciMutex.GetLxciMutex(false, names[0]))
             {
-                using (LxciMutex mutex2 = LxciMutex.GetLxciMutex(false, string.CompareOrdinal(sourceName, destName) < 0 ? destName : sourceName))
+                using (LxciMutex mutex2 = LxciMutex.GetLxciMutex(false, names[1]))
                 {
                     mutex.WaitOne();
                     mutex2.WaitOne();
