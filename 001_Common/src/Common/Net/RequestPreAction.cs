@@ -1,0 +1,6 @@
+using System.Net.Http;
+
+namespace Evritra.Server.Honolulu.Common.Net
+{
+    public delegate void RequestPreAction(ref HttpRequestMessage requestPreAction);
+}
