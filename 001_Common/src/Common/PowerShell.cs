@@ -25,7 +25,7 @@ namespace Evritra.Server.Honolulu.Common
         public enum AuthenticationMechanism
         {
             Default = 0,
-            CreadSSP
+            CredSSP
         }
 
         protected ILogger _logger;
@@ -228,9 +228,9 @@ namespace Evritra.Server.Honolulu.Common
         }
         public virtual void AddTrustedHost(string host)
         {
-            string[] cuurentTrustedHosts = ReadMemberValueString(exec("Get-Item WSMan:\\localhost\\Client\\TrustedHosts | select -Property Name, Value")[0], "Value", string.Empty)
+            string[] currentTrustedHosts = ReadMemberValueString(exec("Get-Item WSMan:\\localhost\\Client\\TrustedHosts | select -Property Name, Value")[0], "Value", string.Empty)
                 .Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-            if (!cuurentTrustedHosts.Contains("*") && !cuurentTrustedHosts.Contains(host))
+            if (!currentTrustedHosts.Contains("*") && !currentTrustedHosts.Contains(host))
                 exec(string.Format("Set-Item WSMan:\\localhost\\Client\\TrustedHosts -Concatenate -Force -Confirm:$false -Value {0}", QuoteLiteral(host)));
         }
         public virtual void EnableCredSSPServer()
@@ -305,8 +305,8 @@ namespace Evritra.Server.Honolulu.Common
         }
         public virtual void EnableRDP()
         {
-            SetRegValue(@"HKLM:\System\CurrentControlSet\Control\Terminal Server", "fDenyTSConnections", (int)0, "DWORD");
-            SetRegValue(@"HKLM:\System\CurrentControlSet\Control\Terminal Server\WinStations\RDP-Tcp", "UserAuthentication", (int)0, "DWORD");
+            SetRegValue(@"HKLM:\System\CurrentControlSet\Control\Terminal Server", "fDenyTSConnections", 0, "DWORD");
+            SetRegValue(@"HKLM:\System\CurrentControlSet\Control\Terminal Server\WinStations\RDP-Tcp", "UserAuthentication", 0, "DWORD");
             exec(string.Format("Enable-NetFirewallRule -DisplayGroup \"Remote Desktop\""));
         }
         public virtual void EnableSddcManagement()
@@ -639,8 +639,7 @@ namespace Evritra.Server.Honolulu.Common
                 exec(string.Format(@"Get-NetIPAddress | where -Property ""AddressState"" -EQ ""Duplicate"" "));
             foreach (PSObject psObject in clicResultDuplicateIps)
             {
-                var interfaceAlias = ReadMemberValueString(psObject, "InterfaceAlias");
-                retAdapters.Add(interfaceAlias);
+                retAdapters.Add(ReadMemberValueString(psObject, "InterfaceAlias"));
             }
 
             return retAdapters.ToArray();

@@ -156,16 +156,6 @@ namespace Evritra.Server.Honolulu.Common
         {
             if (!_credSSPAuthed)
             {
-                int dpos = Host.IndexOf('.');
-                if (dpos >= 0)
-                {
-                    _ = string.Format("*.{0}", Host.Substring(dpos + 1));
-                }
-                else
-                {
-                    _ = Host;
-                }
-
                 string credential = "-Credential $credential";
                 if (_psCredential != null)
                 {
@@ -205,7 +195,7 @@ namespace Evritra.Server.Honolulu.Common
                     this.onAccessDenied
                 );
 
-                _authentication = AuthenticationMechanism.CreadSSP;
+                _authentication = AuthenticationMechanism.CredSSP;
                 _credSSPAuthed = true;
             }
         }
@@ -257,7 +247,7 @@ namespace Evritra.Server.Honolulu.Common
 
                         _sessionState = PSSessionState.Opened;
 
-                        if (Authentication == AuthenticationMechanism.CreadSSP)
+                        if (Authentication == AuthenticationMechanism.CredSSP)
                         {
                             ReconnectCredSSP();
                         }
@@ -305,7 +295,7 @@ namespace Evritra.Server.Honolulu.Common
 
                         _sessionState = PSSessionState.Opened;
 
-                        if (Authentication == AuthenticationMechanism.CreadSSP)
+                        if (Authentication == AuthenticationMechanism.CredSSP)
                         {
                             ReconnectCredSSP();
                         }
@@ -350,7 +340,7 @@ namespace Evritra.Server.Honolulu.Common
 
                         _sessionState = PSSessionState.Opened;
 
-                        if (Authentication == AuthenticationMechanism.CreadSSP)
+                        if (Authentication == AuthenticationMechanism.CredSSP)
                         {
                             ReconnectCredSSP();
                         }
@@ -681,13 +671,13 @@ namespace Evritra.Server.Honolulu.Common
 
         public void CopyFileFromRemote(string localFileAbsolutePath, string remoteFileAbsolutePath)
         {
-            string locaDirAbsolutePath = (
+            string localDirAbsolutePath = (
                 localFileAbsolutePath.EndsWith("\\")
                     || localFileAbsolutePath.EndsWith("/"))
                 ? localFileAbsolutePath
                 : Path.GetDirectoryName(localFileAbsolutePath);
 
-            if (!_psFrom.TestPath(locaDirAbsolutePath)) _psFrom.CreateDirectory(locaDirAbsolutePath);
+            if (!_psFrom.TestPath(localDirAbsolutePath)) _psFrom.CreateDirectory(localDirAbsolutePath);
 
             _psFrom.exec(
                     string.Format("Copy-Item -Path '{0}' -Destination '{1}' -FromSession ${2} -Force -Confirm:$false",

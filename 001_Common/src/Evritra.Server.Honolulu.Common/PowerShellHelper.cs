@@ -972,14 +972,12 @@ namespace Evritra.Server.Honolulu.Common
                 if (psr != null && psr.Count > 0)
                 {
                     var psObj = psr[0];
-                    var item = new Cluster()
+                    return new Cluster()
                     {
                         Name = PowerShell.ReadMemberValueString(psObj, "Name"),
                         Domain = PowerShell.ReadMemberValueString(psObj, "Domain"),
                         Id = PowerShell.ReadMemberValueString(psObj, "Id"),
                     };
-
-                    return item;
                 }
 
                 return null;
@@ -1682,7 +1680,7 @@ namespace Evritra.Server.Honolulu.Common
             return r != null && r.Count > 0;
         }
 
-        public static bool IsDiskInMaintenceMode(PowerShell ps)
+        public static bool IsDiskInMaintenanceMode(PowerShell ps)
         {
             var r = ps.exec("Get-PhysicalDisk | ? OperationalStatus -eq 'In Maintenance Mode'", true);
             return r != null && r.Count > 0;
@@ -1825,7 +1823,7 @@ namespace Evritra.Server.Honolulu.Common
                 //workaround for blocking - start
                 if (isNotS2dCluster==false)
                 {
-                    if (!ClusterRole.IsRoleQueuedOnCluster(ps, false) && IsDiskInMaintenceMode(ps))
+                    if (!ClusterRole.IsRoleQueuedOnCluster(ps, false) && IsDiskInMaintenanceMode(ps))
                     {
                         LoggerWacPlugin.GetSingleton().Logger.Info("No role in Queued state but some disks still in maintence mode, try to repair s2d cluster");
                         LoggerWacPlugin.GetSingleton().Logger.Info("Disk information before repairing s2d cluster");
