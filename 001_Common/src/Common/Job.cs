@@ -45,7 +45,7 @@ namespace Evritra.Server.Honolulu.Common
 
         private static List<Job> _gJobs = new List<Job>();
         private static object _jobsLocker = new object();
-        private static bool _gDirtry = false;
+        private static bool _gDirty = false;
         private static readonly String HotJobsFilePath = Path.Combine(AppConfig.GetAppDataPath(), "evritra.xci.wac.hot-jobs.txt");
         private static object _saveLocker = new object();
 
@@ -435,7 +435,7 @@ namespace Evritra.Server.Honolulu.Common
 
         public JObject ToJSON(params Object[] args)
         {
-            bool bSensitiveData = false;
+            bool bNoSensitiveData = false;
             bool bHot = false;
             if (args != null)
             {
@@ -443,7 +443,7 @@ namespace Evritra.Server.Honolulu.Common
                 {
                     if (args[0] is bool)
                     {
-                        bSensitiveData = (bool)args[0];
+                        bNoSensitiveData = (bool)args[0];
                     }
                     else
                     {
@@ -479,7 +479,7 @@ namespace Evritra.Server.Honolulu.Common
                 {"progress",                 Progress},
                 {"message",                  Message},
                 {"descriptions",             descriptions == null ? null : new JArray{descriptions}},
-                {"returnValue",              (Result != null) ? (Result as JToken) : null},
+                {"returnValue",              Result as JToken},
                 {"parentJobId",              ParentJobId},
                 {"familyId",                 FamilyId}
             };
@@ -487,7 +487,7 @@ namespace Evritra.Server.Honolulu.Common
             {
                 j.Add("hot", Hot);
             }
-            if (!bSensitiveData)
+            if (!bNoSensitiveData)
             {
                 j.Add("sensitiveData",  serializeSensitiveData());
                 j.Add("hiddenData",     serializeHiddenData());
@@ -504,7 +504,7 @@ namespace Evritra.Server.Honolulu.Common
                 lock (Job._jobsLocker)
                 {
                     Job._gJobs.Add(job);
-                    Job._gDirtry = true;
+                    Job._gDirty = true;
                 }
             }
             return job;
@@ -517,7 +517,7 @@ namespace Evritra.Server.Honolulu.Common
                 if (Job._gJobs.Contains(job))
                 {
                     Job._gJobs.Remove(job);
-                    Job._gDirtry = true;
+                    Job._gDirty = true;
                 }
             }
         }
@@ -627,7 +627,7 @@ namespace Evritra.Server.Honolulu.Common
                 {
                     Job[] dirty = Job._gJobs.Where(x => x.Persistent && x.Dirty).ToArray();
 
-                    if (Job._gDirtry || Job._gJobs.Count(x => x.Dirty) > 0)
+                    if (Job._gDirty || Job._gJobs.Count(x => x.Dirty) > 0)
                     {
                         String dir = Path.GetDirectoryName(HotJobsFilePath);
                         if (!Directory.Exists(dir))
@@ -645,7 +645,7 @@ namespace Evritra.Server.Honolulu.Common
                         {
                             d._dirty = false;
                         }
-                        Job._gDirtry = false;
+                        Job._gDirty = false;
                     }
                 }
             }

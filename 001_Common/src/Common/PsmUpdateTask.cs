@@ -293,7 +293,7 @@ namespace Evritra.Server.Honolulu.Common
                 return tasks[0];
             }
 
-            var percentage = (int)tasks.Sum(x => x.Percentage) / tasks.Length;
+            var percentage = tasks.Sum(x => x.Percentage) / tasks.Length;
 
             var state = tasks[0].State;
             var minWeight = tasks.Min(x => State2WeightMaps[x.State]);

@@ -202,7 +202,7 @@ namespace Evritra.Server.Honolulu.Common
         {
             Title = title;
             Progress = 0;
-            CreatedUtc = new DateTime?(DateTime.UtcNow);
+            CreatedUtc = DateTime.UtcNow;
 
             _parent = parent;
             if (parent != null)
@@ -226,7 +226,7 @@ namespace Evritra.Server.Honolulu.Common
                 {"created" , !CreatedUtc.HasValue ? string.Empty : CreatedUtc.Value.ToString("u") },
                 {"started" , !StartedUtc.HasValue ? string.Empty : StartedUtc.Value.ToString("u") },
                 {"finished" , !FinishedUtc.HasValue ? string.Empty : FinishedUtc.Value.ToString("u") },
-                {"children" , new JArray(Children.Select(x=>x.ToJSON(new object[]{}))) }
+                {"children" , new JArray(Children.Select(x=>x.ToJSON())) }
             };
         }
     }
@@ -312,19 +312,19 @@ namespace Evritra.Server.Honolulu.Common
         }
         public bool SetState(string stat, string message, params string[] taskPath)
         {
-            bool validPath = false;
+            bool pathCreated = false;
             var serverTask = _find(false, taskPath);
             if (serverTask == null)
             {
                 serverTask = _find(true, taskPath);
-                validPath = true;
+                pathCreated = true;
             }
             if (serverTask != null)
             {
                 serverTask.State = stat;
                 if (!string.IsNullOrEmpty(message)) serverTask.Message = message;
 
-                if (serverTask.StateChanged || validPath)
+                if (serverTask.StateChanged || pathCreated)
                 {
                     _updateJob();
                     return true;
@@ -470,7 +470,7 @@ namespace Evritra.Server.Honolulu.Common
                             _osUserPrivileged = secObjs.Any(x => x.IsLocalAdministrators);
 
                         powershell.exec(string.Format("Import-Module '{0}'", System.IO.Path.Combine(InBandModules.GetIBMgmtAppPath(powershell), InBandModules.IBMgmtMod)), true);
-                        _isUefiPopSet = bool.Parse(((object)powershell.exec("Test-UefiPowerOnPassword", true)[0]).ToString());
+                        _isUefiPopSet = bool.Parse(powershell.exec("Test-UefiPowerOnPassword", true)[0].ToString());
                     }
                 }
                 catch (Exception)

@@ -34,7 +34,7 @@ namespace Evritra.Server.Honolulu.Common
 
         public static SystemUpdateRequestData[] loadFromJArray(JArray reqData, JArray jaSensitiveData = null)
         {
-            List<SystemUpdateRequestData> buffer = ((JToken)reqData).ToObject<List<SystemUpdateRequestData>>();
+            List<SystemUpdateRequestData> buffer = reqData.ToObject<List<SystemUpdateRequestData>>();
             if (jaSensitiveData != null)
             {
                 foreach (JObject joSensitiveData in jaSensitiveData)

@@ -67,44 +67,44 @@ namespace Evritra.Server.Honolulu.Common.ServerUpdate
                         string componentName = null;
                         string softwareID = null;
 
-                        var componentTyle = item["type"].ToString();
-                        if ("IMM2".Equals(componentTyle))
+                        var componentType = item["type"].ToString();
+                        if ("IMM2".Equals(componentType))
                         {
                             category = "IMM2";
                             componentName = "IMM2 (Primary)";
                             softwareID = "IMM2";
                         }
-                        else if ("IMM2-Backup".Equals(componentTyle))
+                        else if ("IMM2-Backup".Equals(componentType))
                         {
                             category = "IMM2";
                             componentName = "IMM2 (Backup)";
                             softwareID = "IMM2";
                         }
-                        else if ("XCC".Equals(componentTyle))
+                        else if ("XCC".Equals(componentType))
                         {
                             category = "XCC";
                             componentName = "XCC (Primary)";
                             softwareID = "XCC";
                         }
-                        else if ("XCC-Backup".Equals(componentTyle))
+                        else if ("XCC-Backup".Equals(componentType))
                         {
                             category = "XCC";
                             componentName = "XCC (Backup)";
                             softwareID = "XCC";
                         }
-                        else if ("UEFI".Equals(componentTyle))
+                        else if ("UEFI".Equals(componentType))
                         {
                             category = "UEFI";
                             componentName = "UEFI (Primary)";
                             softwareID = "UEFI";
                         }
-                        else if ("UEFI-Backup".Equals(componentTyle))
+                        else if ("UEFI-Backup".Equals(componentType))
                         {
                             category = "UEFI";
                             componentName = "UEFI (Backup)";
                             softwareID = "UEFI";
                         }
-                        else if ("PSoC".Equals(componentTyle, System.StringComparison.OrdinalIgnoreCase))
+                        else if ("PSoC".Equals(componentType, System.StringComparison.OrdinalIgnoreCase))
                         {
                             category = "PSoC";
                             componentName = item["name"].ToString();
@@ -112,9 +112,9 @@ namespace Evritra.Server.Honolulu.Common.ServerUpdate
                         }
                         else
                         {
-                            category = componentTyle;
-                            componentName = componentTyle;
-                            softwareID = componentTyle;
+                            category = componentType;
+                            componentName = componentType;
+                            softwareID = componentType;
                         }
 
                         var ibUpdate = new InstalledSystemUpdate()
@@ -451,8 +451,8 @@ namespace Evritra.Server.Honolulu.Common.ServerUpdate
                                             var flashTask = PsmUpdateTask.GetFlashTask(result);
                                             if (flashTask == null || flashTask.State != PsmUpdateTask.UpdateInstallationState.Staged)
                                             {
-                                                var errorMsg = string.Format("Invalid state of Flash task, it should be Staged");
-                                                _logger.Error(string.Format("{0}", errorMsg)); status.SetState(JobState.Failed, errorMsg, server.ServerUUID, serverTaskName, ServerUpdateState.PreDefinedTask.Flash);
+                                                var errorMsg = "Invalid state of Flash task, it should be Staged";
+                                                _logger.Error(errorMsg); status.SetState(JobState.Failed, errorMsg, server.ServerUUID, serverTaskName, ServerUpdateState.PreDefinedTask.Flash);
                                                 throw new Exception(errorMsg);
                                             }
 
@@ -473,7 +473,7 @@ namespace Evritra.Server.Honolulu.Common.ServerUpdate
                                             if (string.IsNullOrEmpty(taskID))
                                             {
                                                 var errorMsg = string.Format("Failed to get task id from Flash task, additionalData: {0}", flashTask.AdditionalData);
-                                                _logger.Error(string.Format("{0}", errorMsg)); status.SetState(JobState.Failed, errorMsg, server.ServerUUID, serverTaskName, ServerUpdateState.PreDefinedTask.Flash);
+                                                _logger.Error(errorMsg); status.SetState(JobState.Failed, errorMsg, server.ServerUUID, serverTaskName, ServerUpdateState.PreDefinedTask.Flash);
                                                 throw new Exception(errorMsg);
                                             }
                                             dicTaskIdPkgs[server.RequestData.osHost.hostname] = Tuple.Create(taskID, UpdatesRepository.GetUpdatePackagesByFixIDs(groupTask.Keys.ToArray()));
@@ -532,7 +532,7 @@ namespace Evritra.Server.Honolulu.Common.ServerUpdate
                                                         _logger.Info(String.Format("Upgrade UEFI from {0} to {1}.", preVer, newVer));
                                                         if (MiscUtil.compareVersion(preVer, "1.12") <= 0 && MiscUtil.compareVersion(newVer, "1.40") >= 0)
                                                         {
-                                                            _logger.Info(String.Format("UEFI workaround fix is required."));
+                                                            _logger.Info("UEFI workaround fix is required.");
                                                             status.SetState(JobState.Pending, null, server.ServerUUID, serverTaskName, "Config UEFI");
                                                             dicUefiFixTaskId[server.RequestData.osHost.hostname] = Guid.NewGuid().ToString("N");
                                                             try

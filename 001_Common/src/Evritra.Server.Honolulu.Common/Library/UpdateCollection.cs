@@ -180,11 +180,11 @@ namespace Evritra.Server.Honolulu.Common
             {
                 { "name", name }
             };
-            ((JObject)jResult).Add("releaseDateUTC", this.releaseDateUTC.ToString("u"));
-            ((JObject)jResult).Add("definitions", definitions == null ? null : new JArray(this.definitions.Where(x=> 
+            jResult.Add("releaseDateUTC", this.releaseDateUTC.ToString("u"));
+            jResult.Add("definitions", definitions == null ? null : new JArray(this.definitions.Where(x=> 
                     (machineTypes == null || machineTypes.Length == 0 || 
                     x.machineTypes.Intersect(machineTypes, StringComparer.OrdinalIgnoreCase).Count() > 0)).Select(x => x.ToJSON())));
-            ((JObject)jResult).Add("errors", this.errors != null ? new JArray(errors) : null);
+            jResult.Add("errors", this.errors != null ? new JArray(errors) : null);
 
             if (!String.IsNullOrEmpty(version))
             {
@@ -338,9 +338,7 @@ namespace Evritra.Server.Honolulu.Common
             foreach (var server in serversInfo)
             {
                 LoggerWacPlugin.GetSingleton().Logger.Debug($"Target server: {server.Key}");
-                string[] fwOsTypes = null;
-
-                fwOsTypes = UpdatePackage.OperatingSystemOptions.Windows;
+                string[] fwOsTypes = UpdatePackage.OperatingSystemOptions.Windows;
                 if (osType != null && osType.Equals(UpdatePackage.OperatingSystemOptions.OsLinux, StringComparison.OrdinalIgnoreCase))
                 {
                     fwOsTypes = UpdatePackage.OperatingSystemOptions.Linux;
@@ -466,7 +464,7 @@ namespace Evritra.Server.Honolulu.Common
                                         component.keywords.All(kw => x.Component.IndexOf(kw, StringComparison.OrdinalIgnoreCase) >= 0))
                                     {
                                         var mr = MatchResult.Invalid;
-                                        var cadidateMicro = candidate;
+                                        var candidateMicro = candidate;
                                         if (candidate.Flavor == UpdatePackageFlavor.FQRU || candidate.Flavor == UpdatePackageFlavor.Legacy
                                                 || (candidate.Flavor == UpdatePackageFlavor.Labrador && candidate.MicroUpdates.Count == 0))
                                         {
@@ -479,7 +477,7 @@ namespace Evritra.Server.Honolulu.Common
                                                 mr = SystemUpdate.MatchSystemUpdate(x, micro);
                                                 if (SystemUpdate.IsValid(mr))
                                                 {
-                                                    cadidateMicro = micro;
+                                                    candidateMicro = micro;
                                                     break;
                                                 }
                                             }
@@ -501,14 +499,14 @@ namespace Evritra.Server.Honolulu.Common
                                                 }
                                                 else
                                                 {
-                                                    ddCandidates.Add(Tuple.Create(cadidateMicro, Tuple.Create(x, mr)));
+                                                    ddCandidates.Add(Tuple.Create(candidateMicro, Tuple.Create(x, mr)));
                                                 }
                                             }
                                             else
                                             {
-                                                fwCandidates.Add(Tuple.Create(cadidateMicro, Tuple.Create(x, mr)));
+                                                fwCandidates.Add(Tuple.Create(candidateMicro, Tuple.Create(x, mr)));
                                             }
-                                            LoggerWacPlugin.GetSingleton().Logger.Debug($"Matched installed component: {x.Component} <--> {cadidateMicro.FixId}");
+                                            LoggerWacPlugin.GetSingleton().Logger.Debug($"Matched installed component: {x.Component} <--> {candidateMicro.FixId}");
                                         }
                                     }
                                 });
@@ -623,7 +621,7 @@ namespace Evritra.Server.Honolulu.Common
             var updatesInRepo = UpdatesRepository.GetUpdatePackagesByFixIDs(fixIDsFromCollections);
             var packages = updatesInRepo.Union(ddrsFromBR).ToArray();
 
-            var result = new JObject()
+            return new JObject()
             {
                 { "servers", new JArray((from x in servers
                                          select new JObject() {
@@ -634,8 +632,6 @@ namespace Evritra.Server.Honolulu.Common
                 { "updates", new JArray(from x in packages select x.ToJSON(MTs))},
                 { "message", message}
             };
-
-            return result;
         }
 
 
@@ -663,14 +659,12 @@ namespace Evritra.Server.Honolulu.Common
                 }
             }
 
-            var result = new JObject()
+            return new JObject()
             {
                 { "servers", null },
                 { "collections", JsonHelper.ToJArray(collections, args: serverMTs) },
                 { "updates", JsonHelper.ToJArray(updates, 10, 30, serverMTs) }
             };
-
-            return result;
         }
     }
 }
