@@ -20,13 +20,13 @@ namespace Evritra.Server.Honolulu.Common {
     }
 
     [Serializable]
-    public class SytemUpdateDownloadException : Exception {
+    public class SystemUpdateDownloadException : Exception {
         private string[] _fixIDs;
         public string[] FixIDs{
             get => _fixIDs;
         }
 
-        public SytemUpdateDownloadException(string message,string[] fixIDs = null) : base(message) {
+        public SystemUpdateDownloadException(string message,string[] fixIDs = null) : base(message) {
             _fixIDs = fixIDs;
         }
     }

@@ -24,8 +24,8 @@ namespace Evritra.Server.Honolulu.Common
         {
             if (encryptedByteArray == null || encryptedByteArray.Length == 0) return null;
 
-            var encryotedArray = encryptedByteArray.ToArray();
-            var outByteArray = removePadding(ProtectedData.Unprotect(encryotedArray, null, DataProtectionScope.CurrentUser));
+            var encryptedArray = encryptedByteArray.ToArray();
+            var outByteArray = removePadding(ProtectedData.Unprotect(encryptedArray, null, DataProtectionScope.CurrentUser));
             return Encoding.ASCII.GetString(outByteArray);
         }
 

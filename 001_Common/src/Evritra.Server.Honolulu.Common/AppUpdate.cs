@@ -19,7 +19,7 @@ namespace Evritra.Server.Honolulu.Common
 
 		public string Version => this._version;
 
-		public virtual string UpdateComponenetName => null;
+		public virtual string UpdateComponentName => null;
 
 		public virtual string UpdateTitle => null;
 
@@ -49,7 +49,7 @@ namespace Evritra.Server.Honolulu.Common
 
 		public virtual AppUpdate checkUpdate(string payloadZipFilePath)
 		{
-			var updateResult = new AppUpdate(this.UpdateComponenetName) { installedVersion = this.Version, title = this.UpdateTitle };
+			var updateResult = new AppUpdate(this.UpdateComponentName) { installedVersion = this.Version, title = this.UpdateTitle };
 			var fileTemp = AppConfig.GetTempFileName();
 			AppRuntime.GetSingleton().addTMP(Path.GetFileName(fileTemp), null, AppConfig.EXPIRED_SECONDS);
 
@@ -153,7 +153,7 @@ namespace Evritra.Server.Honolulu.Common
 			{
 				foreach (var updater in updaters)
 				{
-					var result = new AppUpdate.UpdateResult(updater.UpdateComponenetName);
+					var result = new AppUpdate.UpdateResult(updater.UpdateComponentName);
 
 					try
 					{
@@ -391,11 +391,11 @@ namespace Evritra.Server.Honolulu.Common
 			}
 		}
 
-		public override string UpdateComponenetName => "InBandModules";
+		public override string UpdateComponentName => "InBandModules";
 
 		public override string UpdateTitle => "Evritra In-band Management PowerShell Modules";
 
-		public override string LocalFilePath => Path.Combine(AppConfig.GetAppDataPath(), string.Format("{0}.zip", this.UpdateComponenetName));
+		public override string LocalFilePath => Path.Combine(AppConfig.GetAppDataPath(), string.Format("{0}.zip", this.UpdateComponentName));
 
 		public override Tuple<string, object> parse(string filePath)
 		{

@@ -81,7 +81,7 @@ namespace Evritra.Server.Honolulu.Common
                 {
                     if (!File.Exists(LocalFilePath))
                     {
-                        installUpdate(InitUpdatesPayload, "Auto", true);
+                        installUpdate(InitUpdatesPayload, AppRuntime.AppUpdateAuto, true);
                     }
                     // get initial local file data
                     var parsedData    = parse(LocalFilePath);
@@ -91,7 +91,7 @@ namespace Evritra.Server.Honolulu.Common
                     _valueEntries     = convertedData.Item2;
                     try
                     {
-                        installUpdate(InitUpdatesPayload, "Auto", true);  // initial try will not cause any error if failed
+                        installUpdate(InitUpdatesPayload, AppRuntime.AppUpdateAuto, true);  // initial try will not cause any error if failed
                         parsedData        = parse(LocalFilePath);   // if failed, must catch up
                         _version          = parsedData.Item1;
                         convertedData     = parsedData.Item2 as Tuple<CompatibilityGroup[], SystemTypeEntry[]>;
@@ -162,7 +162,7 @@ namespace Evritra.Server.Honolulu.Common
         //
         // Version
         //
-        public override string UpdateComponenetName { get { return Path.GetFileNameWithoutExtension(ConfigFileName); } }
+        public override string UpdateComponentName { get { return Path.GetFileNameWithoutExtension(ConfigFileName); } }
         public override string UpdateTitle { get { return "Evritra Server Types Mapping File"; } }
         public override string LocalFilePath { get { return Path.Combine(AppConfig.GetAppDataPath(), ConfigFileName); } }
         public override Tuple<String, Object> parse(string filePath)

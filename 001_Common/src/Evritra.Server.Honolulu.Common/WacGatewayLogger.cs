@@ -152,13 +152,13 @@ namespace Evritra.Server.Honolulu.Common
                 return;
             }
 
-            int retryCnt = 1;
+            int layer = 1;
             StringBuilder sb = new StringBuilder();
             sb.AppendLine($"Err_Layer_1, msg: {msg}, oriMsg: {ie.Message}, stackTrace: {Environment.NewLine + ie.StackTrace}.");
             ie = ie.InnerException;
             while(ie != null)
             {
-                sb.AppendLine($"Err_Layer_{++retryCnt}, msg: {ie.Message}, stackTrace: {Environment.NewLine + ie.StackTrace}.");
+                sb.AppendLine($"Err_Layer_{++layer}, msg: {ie.Message}, stackTrace: {Environment.NewLine + ie.StackTrace}.");
                 ie = ie.InnerException;
             }
 

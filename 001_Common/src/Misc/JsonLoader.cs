@@ -25,7 +25,7 @@ namespace Evritra.Server.Honolulu.Common
 
         public static T Deserialize<T>(string jsonString)
         {
-            return (T)JsonSerializer.Deserialize<T>(jsonString);
+            return JsonSerializer.Deserialize<T>(jsonString);
         }
 
         public static string Serialize<T>(T jsonObject)

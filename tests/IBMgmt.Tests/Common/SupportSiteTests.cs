@@ -180,7 +180,7 @@ namespace IBMgmt.Tests.Common
             string repo = _newDir();
 
             Assert.Empty(ESupport.DownloadSystemUpdate(new[] { unknown }, repo));
-            var e = Assert.Throws<SytemUpdateDownloadException>(() => ESupport.DownloadSystemUpdateAndPrerequisites(new[] { unknown }, repo));
+            var e = Assert.Throws<SystemUpdateDownloadException>(() => ESupport.DownloadSystemUpdateAndPrerequisites(new[] { unknown }, repo));
             Assert.Equal(new[] { unknown }, e.FixIDs);
         }
 
@@ -194,7 +194,7 @@ namespace IBMgmt.Tests.Common
             var download = System.Threading.Tasks.Task.Run(() => ESupport.DownloadSystemUpdateAndPrerequisites(new[] { corrupt }, repo));
 
             Assert.True(((IAsyncResult)download).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(60)), "the download does not end");
-            var e = Assert.IsType<SytemUpdateDownloadException>(download.Exception?.InnerException);
+            var e = Assert.IsType<SystemUpdateDownloadException>(download.Exception?.InnerException);
             Assert.Equal(new[] { corrupt }, e.FixIDs);
             Assert.False(File.Exists(Path.Combine(repo, corrupt + ".bin")));
             Assert.False(File.Exists(Path.Combine(repo, "interim", corrupt + ".bin")));

@@ -35,7 +35,7 @@ namespace Evritra.Server.Honolulu.Common
 
         public static Tuple<string, string, InternetAccess.TestInternetConnectionDelegate>[] InternetConnections { get { return _internetConnections; } }
 
-        private static Tuple<FixPackage[], string[]> _fetchSysemUpdateIndexingDataAtom(string[] fixIDs = null, string[] deviceMTs = null, string[] osTypes = null, bool isLatest = false, bool isUXSP = false)
+        private static Tuple<FixPackage[], string[]> _fetchSystemUpdateIndexingDataAtom(string[] fixIDs = null, string[] deviceMTs = null, string[] osTypes = null, bool isLatest = false, bool isUXSP = false)
         {
             if ((fixIDs == null || fixIDs.Length == 0) &&
                 (deviceMTs == null || deviceMTs.Length == 0))
@@ -126,7 +126,7 @@ namespace Evritra.Server.Honolulu.Common
                 response.JObjectBody["FixIdsNotFound"].ToObject<string[]>());
         }
 
-        private static Tuple<FixPackage[], string[]> _fetchSysemUpdateIndexingData(string[] fixIDs = null, string[] deviceMTs = null, string[] osTypes = null, bool isLatest = false, bool isUXSP = false)
+        private static Tuple<FixPackage[], string[]> _fetchSystemUpdateIndexingData(string[] fixIDs = null, string[] deviceMTs = null, string[] osTypes = null, bool isLatest = false, bool isUXSP = false)
         {
             if ((fixIDs == null || fixIDs.Length == 0) &&
                 (deviceMTs == null || deviceMTs.Length == 0))
@@ -139,7 +139,7 @@ namespace Evritra.Server.Honolulu.Common
                 List<string> fixIdsNotFoundAll = new List<string>();
                 foreach(string mt in deviceMTs)
                 {
-                    var tmpp = _fetchSysemUpdateIndexingDataAtom(fixIDs, new string[] { mt }, osTypes, isLatest, isUXSP);
+                    var tmpp = _fetchSystemUpdateIndexingDataAtom(fixIDs, new string[] { mt }, osTypes, isLatest, isUXSP);
                     foreach(FixPackage pkg in tmpp.Item1)
                     {
                         string universalFixID = UpdatePackage.transformFixID(pkg.FixID);
@@ -153,7 +153,7 @@ namespace Evritra.Server.Honolulu.Common
                 return Tuple.Create<FixPackage[], string[]>(pkgs.Values.ToArray(), 
                     fixIdsNotFoundAll.Distinct(StringComparer.OrdinalIgnoreCase).ToArray());
             }
-            return _fetchSysemUpdateIndexingDataAtom(fixIDs, deviceMTs, osTypes, isLatest, isUXSP);
+            return _fetchSystemUpdateIndexingDataAtom(fixIDs, deviceMTs, osTypes, isLatest, isUXSP);
         }
 
         private static string _downloadFile(string url, string localDirectoryPath, long size, string checksum)
@@ -272,8 +272,8 @@ namespace Evritra.Server.Honolulu.Common
             }
 
             // Download the index file of the macro update package.
-            PackageFile f0 = fixPackage.getMacroPackageIndexFile();
-            if (f0 == null)
+            PackageFile macroIndexFile = fixPackage.getMacroPackageIndexFile();
+            if (macroIndexFile == null)
             {
                 throw new System.EntryPointNotFoundException();
             }
@@ -284,12 +284,12 @@ namespace Evritra.Server.Honolulu.Common
             }
 
             List<string> filesDownloaded = new List<string>();
-            string localIndexFile = DownloadUpdateFile(f0.URL, localFilePath, f0.Size, null, fixPackage.FixID, filesDownloaded);
+            string localIndexFile = DownloadUpdateFile(macroIndexFile.URL, localFilePath, macroIndexFile.Size, null, fixPackage.FixID, filesDownloaded);
 
             // Micro package index files.
-            PackageFile[] f3 = fixPackage.getMicroPackageIndexFiles();
+            PackageFile[] microIndexFiles = fixPackage.getMicroPackageIndexFiles();
 
-           if (f3 == null || f3.Length == 0)
+           if (microIndexFiles == null || microIndexFiles.Length == 0)
             {
                 // Download the install files other than the index file.
                 foreach (PackageFile fx in fixPackage.Files.Where(x => x.IsInstallFile() && !x.IsIndexFile()))
@@ -325,7 +325,7 @@ namespace Evritra.Server.Honolulu.Common
                         Directory.CreateDirectory(localFilePathMicro);
                     }
 
-                    foreach (var fix in f3)
+                    foreach (var fix in microIndexFiles)
                     {
                         string microIndex = DownloadUpdateFile(fix.URL, localFilePathMicro, fix.Size, null, fixPackage.FixID, filesDownloaded);
 
@@ -423,7 +423,7 @@ namespace Evritra.Server.Honolulu.Common
 
             List<UpdatePackage> localPackages = new List<UpdatePackage>();
 
-            FixPackage[] fixes = _fetchSysemUpdateIndexingData(fixIdMap.Keys.ToArray(), null, null, false).Item1;
+            FixPackage[] fixes = _fetchSystemUpdateIndexingData(fixIdMap.Keys.ToArray(), null, null, false).Item1;
             if (fixes != null && fixes.Length > 0)
             {
                 if (fixesIgnored != null && fixesIgnored.Length > 0)
@@ -516,7 +516,7 @@ namespace Evritra.Server.Honolulu.Common
                 string[] fixIdsFailedToDownload = downloaded == null ? fixIdsToDownload : fixIdsToDownload.Where(x => !downloaded.Contains(x, StringComparer.OrdinalIgnoreCase)).ToArray();
                 if (fixIdsFailedToDownload.Length > 0)
                 {
-                    throw new SytemUpdateDownloadException(string.Format("Failed to download update packages: {0}", string.Join(", ", fixIdsFailedToDownload)), fixIdsFailedToDownload);
+                    throw new SystemUpdateDownloadException(string.Format("Failed to download update packages: {0}", string.Join(", ", fixIdsFailedToDownload)), fixIdsFailedToDownload);
                 }
             }
         }
@@ -541,7 +541,7 @@ namespace Evritra.Server.Honolulu.Common
             List<string> localPackages = new List<string>();
             List<string> badPackages = new List<string>();
 
-            FixPackage[] fixes = _fetchSysemUpdateIndexingData(null, deviceMTs, osTypes).Item1;
+            FixPackage[] fixes = _fetchSystemUpdateIndexingData(null, deviceMTs, osTypes).Item1;
             if (fixes != null && fixes.Length > 0)
             {
                 string[] fixIDsFiltered = null;

@@ -90,7 +90,7 @@ namespace Evritra.Server.Honolulu.Common.Logging
 
         public LoggerWacPlugin()
         {
-            WacGatewayLogger logger = new WacGatewayLogger(_logfile, LogLevel.Info, (long)1000000000);
+            WacGatewayLogger logger = new WacGatewayLogger(_logfile, LogLevel.Info, 1000000000);
             _logger = logger;
             _readConfig4Logger();
             logger.Open(false);

@@ -140,11 +140,9 @@ namespace Evritra.Server.Honolulu.Common.Net
 
                 if (values is null) return null;
 
-                String value;
                 foreach (string item in values)
                 {
-                    value = item;
-                    String[] parts = value.Split(';')[0].Split('=', 2);
+                    String[] parts = item.Split(';')[0].Split('=', 2);
                     if (parts.Length < 2) continue; // no name=value: ignored, as a client does
                     Cookie _cookie = new Cookie(parts[0], parts[1]);
                     if (String.Compare(_cookie.Name, cookieName, true) == 0)
@@ -186,11 +184,9 @@ namespace Evritra.Server.Honolulu.Common.Net
                 if (values is null) return null;
 
                 Dictionary<string, string> cookies = new Dictionary<string, string>();
-                String value;
                 foreach (string item in values)
                 {
-                    value = item;
-                    String[] parts = value.Split(';')[0].Split('=', 2);
+                    String[] parts = item.Split(';')[0].Split('=', 2);
                     if (parts.Length < 2) continue; // no name=value: ignored, as a client does
                     cookies[parts[0]] = parts[1]; // a later cookie of the same name replaces the earlier one
                 }

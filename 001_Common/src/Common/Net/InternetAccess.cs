@@ -29,12 +29,12 @@ namespace Evritra.Server.Honolulu.Common.Net
     public class InternetAccess
     {
         [Serializable]
-        public class InvalidClasssException : Exception
+        public class InvalidClassException : Exception
         {
             public Type type { get{ return _type; } }
             private Type _type;
 
-            public InvalidClasssException(Type t) : base(String.Format("Invalid class definition for the Internet connection test: {0}", t.Name))
+            public InvalidClassException(Type t) : base(String.Format("Invalid class definition for the Internet connection test: {0}", t.Name))
             {
                 _type = t;
             }
@@ -50,7 +50,7 @@ namespace Evritra.Server.Honolulu.Common.Net
                 var icProp = t.GetProperty("InternetConnections", BindingFlags.Public | BindingFlags.Static);
                 if ( mnProp == null || icProp == null)
                 {
-                    throw new InvalidClasssException(t);
+                    throw new InvalidClassException(t);
                 }
                 String mn = mnProp.GetValue(null, null) as String;
                 var ic = icProp.GetValue(null, null) as Tuple<String, String, TestInternetConnectionDelegate>[];
@@ -75,7 +75,7 @@ namespace Evritra.Server.Honolulu.Common.Net
                 var icProp = t.GetProperty("InternetConnections", BindingFlags.Public | BindingFlags.Static);
                 if (mnProp == null || icProp == null)
                 {
-                    throw new InvalidClasssException(t);
+                    throw new InvalidClassException(t);
                 }
 
                 String mn = mnProp.GetValue(null, null) as String;
@@ -102,7 +102,7 @@ namespace Evritra.Server.Honolulu.Common.Net
                     var icProp = t.GetProperty("InternetConnections", BindingFlags.Public | BindingFlags.Static);
                     if (mnProp == null || icProp == null)
                     {
-                        throw new InvalidClasssException(t);
+                        throw new InvalidClassException(t);
                     }
 
                     String mn = mnProp.GetValue(null, null) as String;

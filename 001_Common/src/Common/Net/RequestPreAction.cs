@@ -2,5 +2,5 @@ using System.Net.Http;
 
 namespace Evritra.Server.Honolulu.Common.Net
 {
-    public delegate void RequestPreAction(ref HttpRequestMessage requestPreAction);
+    public delegate void RequestPreAction(ref HttpRequestMessage request);
 }

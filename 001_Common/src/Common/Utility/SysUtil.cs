@@ -217,7 +217,7 @@ namespace Evritra.Server.Honolulu.Common.Utility
             return null;
         }
 
-        public static string CreatCauShare(string clusterName, string parentDirPath = null)
+        public static string CreateCauShare(string clusterName, string parentDirPath = null)
         {          
             // Check whether the folder is already shared.  
             string folderLocation = GetLocalPathOfSmbShare(clusterName);
@@ -235,7 +235,7 @@ namespace Evritra.Server.Honolulu.Common.Utility
                 Directory.CreateDirectory(folderLocation);
             }
 
-            AppRuntime.GetSingleton().addTMP(Path.GetFileName(folderLocation), null, 300);
+            AppRuntime.GetSingleton().addTMP(Path.GetFileName(folderLocation), null, AppConfig.EXPIRED_SECONDS);
 
             // Obtain in-parameters for the method
             ManagementClass shareMgmtClass = new ManagementClass("Win32_Share");

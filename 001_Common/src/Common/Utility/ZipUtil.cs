@@ -107,7 +107,7 @@ namespace Evritra.Server.Honolulu.Common.Utility
             if (psRemote == null)
             {
                 var destFilePath = AppConfig.GetTempFileName(null);
-                AppRuntime.GetSingleton().addTMP(Path.GetFileName(destFilePath), null, 300);
+                AppRuntime.GetSingleton().addTMP(Path.GetFileName(destFilePath), null, AppConfig.EXPIRED_SECONDS);
                 try
                 {
                     using (var archive = ZipFile.Open(zipFilePath, ZipArchiveMode.Read))

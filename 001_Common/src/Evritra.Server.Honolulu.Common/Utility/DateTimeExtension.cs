@@ -15,10 +15,7 @@ namespace Evritra.Server.Honolulu.Common.Utility
         /// <returns></returns>
         public static string ToJavaScriptTimeStamp(this DateTime time)
         {
-            DateTime Jan1st1970 = new DateTime
-               (1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-
-            return ((long)(time.ToUniversalTime().Subtract(Jan1st1970).TotalMilliseconds)).ToString();
+            return ((long)(time.ToUniversalTime().Subtract(MiscUtil.EpochUTC).TotalMilliseconds)).ToString();
         }
 
         /// <summary>
@@ -28,10 +25,7 @@ namespace Evritra.Server.Honolulu.Common.Utility
         /// <returns></returns>
         public static string ToUnixTimeStamp(this DateTime time)
         {
-            DateTime Jan1st1970 = new DateTime
-               (1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-
-            return ((long)(time.ToUniversalTime().Subtract(Jan1st1970).TotalSeconds)).ToString();
+            return ((long)(time.ToUniversalTime().Subtract(MiscUtil.EpochUTC).TotalSeconds)).ToString();
         }
 
         /// <summary>
@@ -54,9 +48,7 @@ namespace Evritra.Server.Honolulu.Common.Utility
             long timestampDigit = 0L;
             long.TryParse(timestamp, out timestampDigit);
 
-            var dt = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            var result = dt.AddMilliseconds(timestampDigit);
-            return result;
+            return MiscUtil.EpochUTC.AddMilliseconds(timestampDigit);
         }
 
         /// <summary>
@@ -79,9 +71,7 @@ namespace Evritra.Server.Honolulu.Common.Utility
             long timestampDigit = 0L;
             long.TryParse(timestamp, out timestampDigit);
 
-            var dt = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            var result = dt.AddSeconds(timestampDigit);
-            return result;
+            return MiscUtil.EpochUTC.AddSeconds(timestampDigit);
         }
     }
 }

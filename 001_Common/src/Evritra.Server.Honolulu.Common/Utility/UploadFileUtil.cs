@@ -30,7 +30,7 @@ namespace Evritra.Server.Honolulu.Common.Utility
             var tempFile = HttpClient.ParseFormDataFile(httpStream, form_name);
             if (string.IsNullOrEmpty(tempFile.Item1) || !File.Exists(tempFile.Item1)) { throw new Exception("Parse multi/form-data failed."); }
             string _md5 = MiscUtil.md5file(tempFile.Item1);
-            AppRuntime.GetSingleton().addTMP(Path.GetFileName(tempFile.Item1), null, 300);
+            AppRuntime.GetSingleton().addTMP(Path.GetFileName(tempFile.Item1), null, AppConfig.EXPIRED_SECONDS);
             if (!string.IsNullOrEmpty(md5) && !md5.Equals(_md5, StringComparison.OrdinalIgnoreCase))
             {
                 try { AppRuntime.GetSingleton().deleteTMP(Path.GetFileName(tempFile.Item1), tempFile.Item1); } catch (Exception) { }
