@@ -24,7 +24,7 @@ namespace Evritra.Server.Honolulu.Common {
                 if (_flavor == UpdatePackageFlavor.Unknown) {
                     PackageFile indexFile = Files?.FirstOrDefault(f => f.IsIndexFile() && FixID.Equals(f.FixId));
                     if (indexFile != null) {
-                        _flavor = UpdatePackage.DetermineUpdatePackageFlavorByMetaile(Path.GetFileName(indexFile.URL));
+                        _flavor = UpdatePackage.DetermineUpdatePackageFlavorByMetafile(Path.GetFileName(indexFile.URL));
                     }
                 }
                 return _flavor;

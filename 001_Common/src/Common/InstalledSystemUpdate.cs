@@ -173,8 +173,7 @@ namespace Evritra.Server.Honolulu.Common
                         query = query.Union(cache.Installed.Where(x => !x.Type.Equals(UpdatePackage.TypeOptions.Driver, StringComparison.OrdinalIgnoreCase)));
 
                     var sortable = query.Select(x => new ComponentSorter<InstalledSystemUpdate>(x.Component, x.Category, x.Type, x)).ToArray();
-                    InstalledSystemUpdate[] sorted = ComponentSorter<InstalledSystemUpdate>.Sort(sortable);
-                    cache.Installed = sorted.ToList();
+                    cache.Installed = ComponentSorter<InstalledSystemUpdate>.Sort(sortable).ToList();
                 }
             }
         }

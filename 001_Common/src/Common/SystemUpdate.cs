@@ -382,7 +382,7 @@ namespace Evritra.Server.Honolulu.Common {
                     bool updateGroupOnly = false;
                     DriverFile[] installedDriverFiles = null;
                     if (source is InstalledSystemUpdate) {
-                        installedDriverFiles = ((InstalledSystemUpdate)source).DriverFiles;
+                        installedDriverFiles = source.DriverFiles;
                     } else if (source is UpdatePackage) {
                         updateGroupOnly = true;
                         installedDriverFiles = ((UpdatePackage)source).MicroUpdates.SelectMany(m => m.DriverFiles).ToArray();
@@ -471,15 +471,15 @@ namespace Evritra.Server.Honolulu.Common {
                     }
                 }
 
-                List<UpdatePackage> subCompleteAppplicables = new List<UpdatePackage>();
+                List<UpdatePackage> subCompleteApplicables = new List<UpdatePackage>();
                 List<UpdatePackage> subApplicables = new List<UpdatePackage>();
-                foreach (var candiate in updateCandidates) {
+                foreach (var candidate in updateCandidates) {
                     var cmr = MatchResult.Invalid;
                     UpdatePackage cmatched = null;
-                    if (candiate.Flavor == UpdatePackageFlavor.Unknown || candiate.Flavor == UpdatePackageFlavor.Legacy || (candiate.Flavor == UpdatePackageFlavor.Labrador && candiate.MicroUpdates.Count == 0)) {
-                        cmr = SystemUpdate.MatchSystemUpdate(installed, candiate);
+                    if (candidate.Flavor == UpdatePackageFlavor.Unknown || candidate.Flavor == UpdatePackageFlavor.Legacy || (candidate.Flavor == UpdatePackageFlavor.Labrador && candidate.MicroUpdates.Count == 0)) {
+                        cmr = SystemUpdate.MatchSystemUpdate(installed, candidate);
                     } else {
-                        foreach (var micro in candiate.MicroUpdates) {
+                        foreach (var micro in candidate.MicroUpdates) {
                             cmr = SystemUpdate.MatchSystemUpdate(installed, micro);
                             if (SystemUpdate.IsValid(cmr)) {
                                 cmatched = micro;
@@ -488,34 +488,34 @@ namespace Evritra.Server.Honolulu.Common {
                         }
                     }
                     if (SystemUpdate.IsValid(cmr)) {
-                        var matchedUpacket = (cmatched == null) ? candiate : cmatched;
+                        var matchedPackage = (cmatched == null) ? candidate : cmatched;
                         if (SystemUpdate.IsApplicable(cmr)) {
-                            subCompleteAppplicables.Add(matchedUpacket);
+                            subCompleteApplicables.Add(matchedPackage);
                         } else {
-                            subApplicables.Add((cmatched == null) ? candiate : cmatched);
+                            subApplicables.Add(matchedPackage);
                         }
-                        if (matchedUpacket.FixId.IndexOf("_chipset", StringComparison.OrdinalIgnoreCase) > -1) {
+                        if (matchedPackage.FixId.IndexOf("_chipset", StringComparison.OrdinalIgnoreCase) > -1) {
                             if (cmr == MatchResult.CompleteApplicable) {
-                                completeApplicables.Add(matchedUpacket);
+                                completeApplicables.Add(matchedPackage);
                             } else if (cmr == MatchResult.Applicable) {
-                                applicables.Add(matchedUpacket);
+                                applicables.Add(matchedPackage);
                             } else {
-                                olderUpdates.Add(matchedUpacket);
+                                olderUpdates.Add(matchedPackage);
                             }
                         }
                     }
                 }
-                subCompleteAppplicables.Sort((u1, u2) => {
+                subCompleteApplicables.Sort((u1, u2) => {
                     return MiscUtil.compareVersion(u2.Version, u1.Version);
                 });
                 subApplicables.Sort((u1, u2) => {
                     return MiscUtil.compareVersion(u2.Version, u1.Version);
                 });
-                if (installed.IsDriver() && subCompleteAppplicables.Count <= 0 && subApplicables.Count <= 0) {
+                if (installed.IsDriver() && subCompleteApplicables.Count <= 0 && subApplicables.Count <= 0) {
                     // No updates matched, ignore this driver
                     continue;
                 }
-                var m = Tuple.Create<InstalledSystemUpdate, UpdatePackage[], UpdatePackage[]>(installed, subCompleteAppplicables.ToArray(), subApplicables.ToArray());
+                var m = Tuple.Create<InstalledSystemUpdate, UpdatePackage[], UpdatePackage[]>(installed, subCompleteApplicables.ToArray(), subApplicables.ToArray());
                 if (installed.IsDriver()) {
                     // track matched driver files
                     foreach (var df in installed.DriverFiles) {
@@ -525,7 +525,7 @@ namespace Evritra.Server.Honolulu.Common {
                     }
 
                     // combine chipset related drivers into a Chipset driver
-                    var matchedUp = ((subCompleteAppplicables.Count > 0) ? subCompleteAppplicables[0] : subApplicables[0]);
+                    var matchedUp = ((subCompleteApplicables.Count > 0) ? subCompleteApplicables[0] : subApplicables[0]);
                     if (matchedUp.FixId.IndexOf("_chipset", StringComparison.OrdinalIgnoreCase) > -1) {
                         if (newChipset == null) {
                             bool isIntel = !matchedUp.FixId.StartsWith("amd-", StringComparison.OrdinalIgnoreCase);

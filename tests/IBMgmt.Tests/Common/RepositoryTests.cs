@@ -92,7 +92,7 @@ namespace IBMgmt.Tests.Common
 
             Assert.Equal(new[] { Nic, Uefi, Xcc }, imported.Select(x => x.FixId).OrderBy(x => x));
             Assert.Equal(new[] { Xcc, Uefi }, UpdatesRepository.GetUpdatePackagesByFixIDs(new[] { Xcc }, dst).Select(x => x.FixId));
-            Assert.True(UpdatePackage.ParseFromFile(Path.Combine(dst, Nic + "_index.json")).MetadatataAndPayloadExist());
+            Assert.True(UpdatePackage.ParseFromFile(Path.Combine(dst, Nic + "_index.json")).MetadataAndPayloadExist());
 
             // an upload cut off inside the file is no upload
             var cut = Packages.Multipart(UpdatesRepository.UploadPayloadName, "updates.zip", File.ReadAllBytes(zip));

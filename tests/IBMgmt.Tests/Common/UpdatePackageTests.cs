@@ -35,7 +35,7 @@ namespace IBMgmt.Tests.Common
             Assert.Equal(new[] { "lnvgy_fw_uefi_ive1-3.0_anyos_noarch" }, up.PreReq);
             Assert.Equal(("xcc", "2.10"), (up.DriverFiles[0].name, up.DriverFiles[0].version));
             Assert.Equal(new[] { UpdateFileType.XmlMetadata, UpdateFileType.Payload }, up.UpdateFilesFound.Select(x => x.FileType));
-            Assert.True(up.MetadatataAndPayloadExist());
+            Assert.True(up.MetadataAndPayloadExist());
         }
 
         [Fact]
@@ -59,7 +59,7 @@ namespace IBMgmt.Tests.Common
             Assert.Equal(("BCM5720", "1.5", "NONE"), (up.DriverFiles[0].name, up.DriverFiles[0].version, up.DriverFiles[0].os));
             Assert.Equal(new[] { UpdateFileType.IndexMetadata, UpdateFileType.Payload, UpdateFileType.InventoryMetadata, UpdateFileType.SignatureMetadata },
                 up.UpdateFilesFound.Select(x => x.FileType));
-            Assert.True(up.MetadatataAndPayloadExist());
+            Assert.True(up.MetadataAndPayloadExist());
 
             string rollup = Packages.Rollup(dir, "lnvgy_fw_rollup_sr650-1.0_anyos_noarch", "7X05", "2.0", "lnvgy_fw_uefi_a-2.0_anyos_noarch", "lnvgy_fw_lxpm_b-2.0_anyos_noarch");
             var parent = UpdatePackage.ParseFromFile(rollup);
@@ -69,7 +69,7 @@ namespace IBMgmt.Tests.Common
             Assert.Equal(new[] { "UEFI", "LXPM" }, parent.MicroUpdates.Select(x => x.Component));
             Assert.Equal("UEFI", parent.Category);
             Assert.Equal(2UL, parent.PayloadSize);
-            Assert.True(parent.MetadatataAndPayloadExist());
+            Assert.True(parent.MetadataAndPayloadExist());
             Assert.Equal(new[] { UpdateFileType.IndexMetadata }, parent.UpdateFilesFound.Select(x => x.FileType));
         }
 
@@ -101,7 +101,7 @@ namespace IBMgmt.Tests.Common
 
             var badMd5 = UpdatePackage.ParseFromFile(Packages.Xml(dir, XccFix, "7X05", "2.10", crc: "0123456789abcdef0123456789abcdef"));
             Assert.False(badMd5.PayloadExist);
-            Assert.False(badMd5.MetadatataAndPayloadExist());
+            Assert.False(badMd5.MetadataAndPayloadExist());
             Assert.True(File.Exists(Path.Combine(quarantine, XccFix + ".exe")));
 
             // a CRC-32 in the metadata is written with its bytes reversed

@@ -35,7 +35,7 @@ namespace Evritra.Server.Honolulu.Common.Repository
         public static readonly string TargetOsSles12 = "sles12";
         public static readonly string TargetOsSles15 = "sles15";
 
-        public static readonly string[] TartgetOsWindowsCollection = new string[]
+        public static readonly string[] TargetOsWindowsCollection = new string[]
         {
             TargetOsAny,
             TargetOsWindows,
@@ -48,7 +48,7 @@ namespace Evritra.Server.Honolulu.Common.Repository
             TargetOsWin2k19
         };
 
-        public static readonly string[] TartgetOsLinuxCollection = new string[]
+        public static readonly string[] TargetOsLinuxCollection = new string[]
         {
             TargetOsAny,
             TargetOsLinux
@@ -112,8 +112,8 @@ namespace Evritra.Server.Honolulu.Common.Repository
 
         private static readonly Tuple<string[], string[]>[] _legalOsAndUpdateTypeMaps = new[]
         {
-            Tuple.Create(TartgetOsWindowsCollection, new string[] { TypeFirmware, TypeDriver }),
-            Tuple.Create(TartgetOsLinuxCollection, new string[] { TypeFirmware })
+            Tuple.Create(TargetOsWindowsCollection, new string[] { TypeFirmware, TypeDriver }),
+            Tuple.Create(TargetOsLinuxCollection, new string[] { TypeFirmware })
         };
         private string _fixID;
         private string[] _parts = null;
@@ -193,20 +193,20 @@ namespace Evritra.Server.Honolulu.Common.Repository
 
         public static string[] FilterWindowsUpdates(string[] fixIDs)
         {
-            return Filter(fixIDs, new[] { Tuple.Create(TartgetOsWindowsCollection, new[] { TypeFirmware, TypeDriver }) });
+            return Filter(fixIDs, new[] { Tuple.Create(TargetOsWindowsCollection, new[] { TypeFirmware, TypeDriver }) });
         }
 
         public static string[] FilterLinuxUpdates(string[] fixIDs)
         {
-            return Filter(fixIDs, new[] { Tuple.Create(TartgetOsLinuxCollection, new[] { TypeFirmware }) });
+            return Filter(fixIDs, new[] { Tuple.Create(TargetOsLinuxCollection, new[] { TypeFirmware }) });
         }
 
         public static string[] FilterWindowsAndLinuxUpdates(string[] fixIDs)
         {
             return Filter(fixIDs, new[]
             {
-                Tuple.Create(TartgetOsWindowsCollection, new[] { TypeFirmware, TypeDriver }),
-                Tuple.Create(TartgetOsLinuxCollection, new[] { TypeFirmware })
+                Tuple.Create(TargetOsWindowsCollection, new[] { TypeFirmware, TypeDriver }),
+                Tuple.Create(TargetOsLinuxCollection, new[] { TypeFirmware })
             });
         }
 

@@ -394,22 +394,22 @@ namespace Evritra.Server.Honolulu.Common.Repository
         public string[] AllPrerequisites {
             get
             {
-                var prequisites = new List<string>();
+                var prerequisites = new List<string>();
                 if (PreReq != null)
                 {
-                    prequisites.AddRange(PreReq);
+                    prerequisites.AddRange(PreReq);
                 }
 
                 if (PreReqAnyGreaterOrEqual != null)
                 {
-                    prequisites.AddRange(PreReqAnyGreaterOrEqual);
+                    prerequisites.AddRange(PreReqAnyGreaterOrEqual);
                 }
 
                 if (CoReq != null) {
-                    prequisites.AddRange(CoReq);
+                    prerequisites.AddRange(CoReq);
                 }
 
-                return prequisites.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+                return prerequisites.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
             }
         }
 
@@ -425,7 +425,7 @@ namespace Evritra.Server.Honolulu.Common.Repository
             }
         }
 
-        public bool MetadatataAndPayloadExist(bool isPayloadRequired = true)
+        public bool MetadataAndPayloadExist(bool isPayloadRequired = true)
         {
             UpdateFile[] files = UpdateFilesFound;
             if (Flavor == UpdatePackageFlavor.Legacy)
@@ -443,10 +443,10 @@ namespace Evritra.Server.Honolulu.Common.Repository
             }
 
             return files.Any(x => x.FileType == UpdateFileType.IndexMetadata) &&
-                _microUpdates.All(x => x.MetadatataAndPayloadExist(true));
+                _microUpdates.All(x => x.MetadataAndPayloadExist(true));
         }
 
-        public static UpdatePackageFlavor DetermineUpdatePackageFlavorByMetaile(string filePath)
+        public static UpdatePackageFlavor DetermineUpdatePackageFlavorByMetafile(string filePath)
         {
             if (filePath == null)
             {
@@ -1319,7 +1319,7 @@ namespace Evritra.Server.Honolulu.Common.Repository
             string metaFileName = Path.GetFileName(metaFilePath);
             //should not use Path.GetFileExtension(metaFileName); due to "_index.json" meta file
 
-            _flavor = DetermineUpdatePackageFlavorByMetaile(metaFilePath);
+            _flavor = DetermineUpdatePackageFlavorByMetafile(metaFilePath);
             if (_flavor == UpdatePackageFlavor.Unknown)
             {
                 throw new Exception(string.Format("Not recognized as an Evritra Update Package Metafile: {0}", metaFilePath));
@@ -1529,9 +1529,9 @@ namespace Evritra.Server.Honolulu.Common.Repository
                 };
 
             //dependencies
-            jUpdate.Add("preReq", PreReq == null ? null : new JArray(PreReq as object[]));
-            jUpdate.Add("preReqAnyGreaterOrEqual", PreReqAnyGreaterOrEqual == null ? null : new JArray(PreReqAnyGreaterOrEqual as object[]));
-            jUpdate.Add("coReq", CoReq == null ? null : new JArray(CoReq as object[]));
+            jUpdate.Add("preReq", PreReq == null ? null : new JArray(PreReq));
+            jUpdate.Add("preReqAnyGreaterOrEqual", PreReqAnyGreaterOrEqual == null ? null : new JArray(PreReqAnyGreaterOrEqual));
+            jUpdate.Add("coReq", CoReq == null ? null : new JArray(CoReq));
             jUpdate.Add("updateFilesFound", JsonHelper.ToJArray(UpdateFilesFound));
 
             return jUpdate;
@@ -2365,10 +2365,9 @@ namespace Evritra.Server.Honolulu.Common.Repository
                 }
             }
 
-            Tuple<string[], Tuple<string, string, string>[]> retVal = Tuple.Create(
+            return Tuple.Create(
                 differences.Length > 0 ? differences : null,
                 mappingMtOsArchs.Count > 0 ? mappingMtOsArchs.ToArray() : null);
-            return retVal;
         }
 
         public bool AddExtraMTs(string[] mts)

@@ -61,15 +61,15 @@ namespace Evritra.Server.Honolulu.Common.Repository {
                 //   [C]. 38GB current content, at least 50GB free space reserved for the target directory.
                 string srcPath = this.LocalUpdateRepositoryDirectory;
                 SysUtil.GetDirectorySize(value);
-                var disk1Volume2 = SysUtil.GetVolumeSizeFromPath(value);
-                if (disk1Volume2 == null) {
+                var dstVolume = SysUtil.GetVolumeSizeFromPath(value);
+                if (dstVolume == null) {
                     throw new DirectoryNotFoundException(
                         string.Format("The designated directory is not of a support volume: {0}",
                             value)
                     );
                 }
 
-                long srcTotalSpace = disk1Volume2.Item2;
+                long dstFreeSpace = dstVolume.Item2;
 
                 long srcTotalUsed = 0;
                 try {
@@ -79,7 +79,7 @@ namespace Evritra.Server.Honolulu.Common.Repository {
                 }
 
                 long minJBODTotal = Math.Max((srcTotalUsed + DiskSpaceThreshold + 10 * GB - 1) / (10 * GB) * 10 + 10, 20);
-                if (srcTotalSpace < minJBODTotal * GB) {
+                if (dstFreeSpace < minJBODTotal * GB) {
                     throw new DirectoryNotFoundException(
                         string.Format("At least {0}GB free space is required.", minJBODTotal)
                     );
@@ -93,7 +93,7 @@ namespace Evritra.Server.Honolulu.Common.Repository {
         }
 
         private long _diskCapacity = 0;
-        public long DiskSpaceOcupied {
+        public long DiskSpaceOccupied {
             get {
                 return Directory.Exists(LocalUpdateRepositoryDirectory) ? SysUtil.GetDirectorySize(LocalUpdateRepositoryDirectory) : 0;
             }
@@ -463,12 +463,10 @@ namespace Evritra.Server.Honolulu.Common.Repository {
                         metaFilePathSaved += @"_index.json";
                     }
                     if (upckg.Parent == null) {
-                        UpdatePackage updateCreated = UpdatePackage.ParseFromFile(metaFilePathSaved);
-                        migratedUpdates.Add(updateCreated);
+                        migratedUpdates.Add(UpdatePackage.ParseFromFile(metaFilePathSaved));
                     }
                     else {
-                        UpdatePackage updateCreated = UpdatePackage.ParseFromFile(metaFilePathSaved, false, true);
-                        migratedUpdates.Add(updateCreated);
+                        migratedUpdates.Add(UpdatePackage.ParseFromFile(metaFilePathSaved, false, true));
                     }
                 }
             }

@@ -17,13 +17,13 @@ namespace Evritra.Server.Honolulu.Common.ServerUpdate
         {
             JObject xObject = x as JObject;
             JObject yObject = y as JObject;
-            string fru_serailx = (xObject.Property("fruSerialNumber") != null) ? xObject["fruSerialNumber"].ToString() : String.Empty;
+            string fru_serialx = (xObject.Property("fruSerialNumber") != null) ? xObject["fruSerialNumber"].ToString() : String.Empty;
             string fru_serialy = (yObject.Property("fruSerialNumber") != null) ? yObject["fruSerialNumber"].ToString() : String.Empty;
 
             string slotNumberx = (xObject.Property("slotNumber") != null) ? xObject["slotNumber"].ToString() : String.Empty;
             string slotNumbery = (yObject.Property("slotNumber") != null) ? yObject["slotNumber"].ToString() : String.Empty;
 
-            return (slotNumberx.Equals(slotNumbery) && fru_serailx.Equals(fru_serialy));
+            return (slotNumberx.Equals(slotNumbery) && fru_serialx.Equals(fru_serialy));
         }
 
         /// <summary>
