@@ -19,21 +19,21 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
         //
         public static CAUParameters LoadFromHashtable(Hashtable hashtable)
         {
-            CAUParameters paramters = new CAUParameters();
+            CAUParameters parameters = new CAUParameters();
             if (hashtable["RootFolderPath"] != null)
             {
-                paramters.RootFolderPath = hashtable["RootFolderPath"].ToString();
+                parameters.RootFolderPath = hashtable["RootFolderPath"].ToString();
             }
 
             // update type parameter
             UpdateTypeEnum parsedUpdateType;
             Enum.TryParse<UpdateTypeEnum>(hashtable["UpdateType"] as string, out parsedUpdateType);
-            paramters.UpdateType = parsedUpdateType;
+            parameters.UpdateType = parsedUpdateType;
 
             // LogLevel parameter
             LogLevel parsedLogLevel;
             Enum.TryParse<LogLevel>(hashtable["LogLevel"] as string, out parsedLogLevel);
-            paramters.LogLevel = parsedLogLevel;
+            parameters.LogLevel = parsedLogLevel;
 
             // simulate parameter
             int parsedSimulate = 0;
@@ -45,15 +45,15 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
                     parsedSimulate = 60; //default
                 }
             }
-            paramters.Simulate = parsedSimulate;
+            parameters.Simulate = parsedSimulate;
 
             // Force parameter
             // default is false
             bool parsedForce = false;
             bool.TryParse(hashtable["Force"] as string, out parsedForce);
-            paramters.Force = parsedForce;
+            parameters.Force = parsedForce;
 
-            return paramters;
+            return parameters;
         }
     }
 }

@@ -29,7 +29,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
         private CancellationToken m_cancelToken;
         public CAUParameters Options { get; private set; }
 
-        private Guid caupPluginInstanceId = Guid.NewGuid();
+        private Guid cauPluginInstanceId = Guid.NewGuid();
         public CauPlugin(string clusterName, PSCredential credential, Hashtable arguments, CancellationToken cancelToken)
         {
             this.m_clusterName = clusterName;
@@ -53,16 +53,16 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
             string sbeStageRootPath = string.Empty;
             if (this.Options.UpdateType == UpdateTypeEnum.SBE)
             {
-                sbeStageRootPath = Environment.GetEnvironmentVariable("SBEStageRootPath", EnvironmentVariableTarget.Machine);
+                sbeStageRootPath = Environment.GetEnvironmentVariable(SBEUpdateOptions.SBESTAGEROOTPATH, EnvironmentVariableTarget.Machine);
                 if (string.IsNullOrEmpty(sbeStageRootPath))
                 {
-                    throw new ClusterUpdateException(string.Format("Could not get the enviroment variable $env:{0} on updater machine, please check the environment configuration", "SBEStageRootPath"),
+                    throw new ClusterUpdateException(string.Format("Could not get the enviroment variable $env:{0} on updater machine, please check the environment configuration", SBEUpdateOptions.SBESTAGEROOTPATH),
                         "MissingEnvironmentVariable", ErrorCategory.CloseError);
                 }
                 if (!Directory.Exists(sbeStageRootPath))
                 {
                     throw new ClusterUpdateException(string.Format("The path {0} from $env:{1} does not exist",
-                        sbeStageRootPath, "SBEStageRootPath"),
+                        sbeStageRootPath, SBEUpdateOptions.SBESTAGEROOTPATH),
                         "StageFolderNotExist", ErrorCategory.CloseError);
                 }
                 logger.LogFolder = Path.Combine(Path.GetDirectoryName(sbeStageRootPath), AppConfig.LogFolder);
@@ -71,7 +71,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
             //CAU plugin log start
             logger.Info("\n>>>>>>>>>>>>>>>>>>>> EvritraCauPlugin <<<<<<<<<<<<<<<<<<<<\n");
             logger.Info(string.Format("Assembly version {0} {1}", this.GetType().Assembly.GetName().Name, this.GetType().Assembly.GetName().Version));
-            logger.Info(string.Format("InstanceId: {0}", caupPluginInstanceId.ToString("N")));
+            logger.Info(string.Format("InstanceId: {0}", cauPluginInstanceId.ToString("N")));
             logger.Info(string.Format("RunId: {0}", runId.ToString()));
             logger.Info(string.Format("ClusterName: {0}", this.m_clusterName));
             logger.Info(string.Format("LogLevel: {0}", logger.LogLevel));

@@ -11,7 +11,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
 
         public bool isFinished()
         {
-            return (int)state > (int)PsmUpdateTask.UpdateInstallationState.Downloaded;
+            return state > PsmUpdateTask.UpdateInstallationState.Downloaded;
         }
 
         public string component = string.Empty;

@@ -118,20 +118,20 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
             Logger.Debug("_reportUpdateState");
             if (subTasks != null && subTasks.Length != 0)
             {
-                foreach (var property in subTasks)
+                foreach (var subTask in subTasks)
                 {
-                    Logger.Debug($"SubTask {property.Name}: state {property.State}, percentage {property.Percentage}");
-                    if (property.IsPredefinedTask() || !UpdatePackages.ContainsKey(property.Name.ToLower()))
+                    Logger.Debug($"SubTask {subTask.Name}: state {subTask.State}, percentage {subTask.Percentage}");
+                    if (subTask.IsPredefinedTask() || !UpdatePackages.ContainsKey(subTask.Name.ToLower()))
                     {
                         continue;
                     }
-                    var cauUpdatePackage = UpdatePackages[property.Name.ToLower()];
-                    if (cauUpdatePackage.isFinished() || cauUpdatePackage.state == property.State)
+                    var cauUpdatePackage = UpdatePackages[subTask.Name.ToLower()];
+                    if (cauUpdatePackage.isFinished() || cauUpdatePackage.state == subTask.State)
                     {
                         continue;
                     }
-                    cauUpdatePackage.state = property.State;
-                    Logger.Info($"Update {cauUpdatePackage.fixId} runs in state {cauUpdatePackage.state}, message {property.Message}");
+                    cauUpdatePackage.state = subTask.State;
+                    Logger.Info($"Update {cauUpdatePackage.fixId} runs in state {cauUpdatePackage.state}, message {subTask.Message}");
                     if (!cauUpdatePackage.isFinished())
                     {
                         continue;
@@ -150,14 +150,14 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
                             break;
                         case PsmUpdateTask.UpdateInstallationState.Stopped:
                         case PsmUpdateTask.UpdateInstallationState.Failed:
-                            if (property.RebootRequired)
+                            if (subTask.RebootRequired)
                             {
                                 continue;
                             }
-                            updateInstallResult = new UpdateInstallResult(cauUpdatePackage.cauUpdateInfo.NodeName, cauUpdatePackage.cauUpdateInfo.UpdateId, cauUpdatePackage.cauUpdateInfo.UpdateTitle, property.Message, ResultCode.SucceededWithErrors, 1, false, false, DateTime.UtcNow);
+                            updateInstallResult = new UpdateInstallResult(cauUpdatePackage.cauUpdateInfo.NodeName, cauUpdatePackage.cauUpdateInfo.UpdateId, cauUpdatePackage.cauUpdateInfo.UpdateTitle, subTask.Message, ResultCode.SucceededWithErrors, 1, false, false, DateTime.UtcNow);
                             break;
                         default:
-                            updateInstallResult = new UpdateInstallResult(cauUpdatePackage.cauUpdateInfo, ResultCode.Succeeded, 0, property.RebootRequired, property.RebootRequired, DateTime.UtcNow);
+                            updateInstallResult = new UpdateInstallResult(cauUpdatePackage.cauUpdateInfo, ResultCode.Succeeded, 0, subTask.RebootRequired, subTask.RebootRequired, DateTime.UtcNow);
                             break;
                     }
                     Logger.Info($"callback.ReportInstallResult: {updateInstallResult.ToString()}");
@@ -166,8 +166,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
                 var overallTask = PsmUpdateTask.GetOverallTask(subTasks);
                 if (overallTask.State == PsmUpdateTask.UpdateInstallationState.Failed)
                 {
-                    var enumerable = FailedAllTasks(overallTask.Message);
-                    foreach (var item in enumerable)
+                    foreach (var item in FailedAllTasks(overallTask.Message))
                     {
                         yield return item;
                     }

@@ -63,7 +63,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
                 localCauPath = RootFolderPath;
             }
 
-            string json2 = Path.Combine(RootFolderPath, "index.json");
+            string indexJsonPath = Path.Combine(RootFolderPath, CAU_UPDATE_JSON_NAME);
             string json = null;
             using PowerShellRemote agentPowerShell = updateAdapter.GetPSSession();
             try
@@ -77,29 +77,29 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
                 //we should not verify the package here.
                 if (bLocalUpdates)
                 {
-                    if (agentPowerShell.IsFile(json2))
+                    if (agentPowerShell.IsFile(indexJsonPath))
                     {
-                        agentPowerShell.exec($"Get-Content -Path '{json2.Replace("'", "''")}' | Out-Default");
+                        agentPowerShell.exec($"Get-Content -Path '{indexJsonPath.Replace("'", "''")}' | Out-Default");
                         json = MiscUtil.trimEOL(agentPowerShell.Output);
                     }
                     else
                     {
-                        logger.Warn($"index.json {json2} does not exist on {agentPowerShell.Host}, it may be a problem, or there is no Evritra system update required on the server");
+                        logger.Warn($"index.json {indexJsonPath} does not exist on {agentPowerShell.Host}, it may be a problem, or there is no Evritra system update required on the server");
                         return;
                     }
                 }
                 else
                 {
-                    if (File.Exists(json2))
+                    if (File.Exists(indexJsonPath))
                     {
-                        using (StreamReader streamReader = new StreamReader(new FileStream(json2, FileMode.Open, FileAccess.Read, FileShare.Read)))
+                        using (StreamReader streamReader = new StreamReader(new FileStream(indexJsonPath, FileMode.Open, FileAccess.Read, FileShare.Read)))
                         {
                             json = streamReader.ReadToEnd();
                         }
                     }
                     else
                     {
-                        throw new Exception($"For an CAU update on remote repository, the index.json {json2} must exist.");
+                        throw new Exception($"For an CAU update on remote repository, the index.json {indexJsonPath} must exist.");
                     }
                 }
             }
@@ -114,36 +114,36 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
             try
             {
                 JObject jobject = JsonUtil.loadJObject(json);
-                JobId = ((object)jobject["jobId"]).ToString();
+                JobId = jobject["jobId"].ToString();
                 bool Force = false;
-                bool.TryParse(((object)jobject["forceUpdate"]).ToString(), out Force);
+                bool.TryParse(jobject["forceUpdate"].ToString(), out Force);
                 bool IsPermitSuspendBitLocker = false;
-                bool.TryParse(((object)jobject["isPermitSuspendBitLocker"]).ToString(), out IsPermitSuspendBitLocker);
+                bool.TryParse(jobject["isPermitSuspendBitLocker"].ToString(), out IsPermitSuspendBitLocker);
                 this.Force = Force;
                 this.IsPermitSuspendBitLocker = IsPermitSuspendBitLocker;
-                foreach (var s2 in jobject["servers"] as JArray)
+                foreach (var serverToken in jobject["servers"] as JArray)
                 {
-                    var o2 = (JObject)s2;
-                    string machine = ((object)o2["osHostName"]).ToString();
+                    var server = (JObject)serverToken;
+                    string machine = server["osHostName"].ToString();
                     machine = machine.Trim().Split('.')[0];
                     if (MachineName.Equals(machine, StringComparison.OrdinalIgnoreCase))
                     {
                         OSHostName = machine;
-                        DisplayName = ((object)o2["displayName"]).ToString();
-                        ServerUuid = ((object)o2["serverUuid"]).ToString();
-                        foreach (var s3 in (o2["components"] as JArray))
+                        DisplayName = server["displayName"].ToString();
+                        ServerUuid = server["serverUuid"].ToString();
+                        foreach (var componentToken in (server["components"] as JArray))
                         {
-                            JObject o3 = (JObject)s3;
-                            string fixId = ((object)o3["fixId"]).ToString();
+                            JObject component = (JObject)componentToken;
+                            string fixId = component["fixId"].ToString();
                             if (!updatePackages.ContainsKey(fixId.ToLower()))
                             {
                                 var cup = new CauUpdatePackage();
                                 cup.fixId = fixId;
-                                cup.component = ((object)o3["component"]).ToString();
-                                cup.updateTitle = ((object)o3["updateTitle"]).ToString();
-                                cup.userSelect = (bool)o3["userSelect"];
-                                cup.updateDescription = ((object)o3["updateDescription"]).ToString();
-                                cup.updateFiles = ((o3["updateFiles"] as JArray).Select((x) => (string)x)).ToArray();
+                                cup.component = component["component"].ToString();
+                                cup.updateTitle = component["updateTitle"].ToString();
+                                cup.userSelect = (bool)component["userSelect"];
+                                cup.updateDescription = component["updateDescription"].ToString();
+                                cup.updateFiles = ((component["updateFiles"] as JArray).Select((x) => (string)x)).ToArray();
                                 //skip uefi package without update files
                                 if (fixId.Contains('/') && cup.updateFiles.Length == 0)
                                 {

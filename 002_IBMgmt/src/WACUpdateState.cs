@@ -29,7 +29,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
         public ICauUpdateOptions Options { get; private set; }
 
         public CauServerUpdateState(Dictionary<string, CauUpdatePackage> updatePackages, ICauUpdateOptions options, Action<PsmUpdateTask[]> statusReporter)
-            : base((SystemUpdateRequestData)CauUpdateRequestData.Create(options))
+            : base(CauUpdateRequestData.Create(options))
         {
             Options = options;
             UpdatePackages = updatePackages;

@@ -28,7 +28,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin.SBE
         /// </summary>
         PowerShellRemote _psr;
         SBEUpdateOptions options;
-        private string[] stimulateUpdate = new string[] { "update1", "update2" };
+        private string[] simulatedUpdates = new string[] { "update1", "update2" };
 
         ISystemUpdateAdapter systemUpdateAdapter;
         #endregion
@@ -58,7 +58,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin.SBE
             if (Options.Simulate > 0)
             {               
                 
-                UpdatePackages = stimulateUpdate.ToDictionary((m) => { return m; },
+                UpdatePackages = simulatedUpdates.ToDictionary((m) => { return m; },
                                   new Func<string, CauUpdatePackage>((m) => 
                                   {
 
@@ -74,7 +74,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin.SBE
                                   })
                     );
                 //Simulate update one by one
-                stimulateUpdate = stimulateUpdate.Skip(1).ToArray();
+                simulatedUpdates = simulatedUpdates.Skip(1).ToArray();
             }
             else {
                 try
@@ -186,7 +186,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin.SBE
         private IEnumerable<PACKAGE> CompareUpdate()
         {
             string repositoryDirPath = Options.InBandRepositoryPath;
-            string oneCliExeDirPath = Options.InBandOneCLIExePath;
+            string oneCliExePath = Options.InBandOneCLIExePath;
             string cauLogPath = Options.InBandLogFolderPath;
             string modulePath = Options.InBandModulePath;
 
@@ -194,7 +194,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin.SBE
             _psr.exec($"Import-Module {QuoteArgument(modulePath)}", false, throwerrors: PowerShellRemote.ThrowErrors.FIRST_THROW);
 
             //Compare-SystemUpdate RepoPath <"Dir to evritra bundles"> -OneCliPath  <"Dir to onecli.exe"> -LogDirectory  <"CAU log path">
-            var cmd = $"Compare-SystemUpdate -RepoPath {QuoteArgument(repositoryDirPath)} -OneCliPath {QuoteArgument(oneCliExeDirPath)} -LogDirectory {QuoteArgument(cauLogPath)} -LogLevel {Logger.LogLevel}";
+            var cmd = $"Compare-SystemUpdate -RepoPath {QuoteArgument(repositoryDirPath)} -OneCliPath {QuoteArgument(oneCliExePath)} -LogDirectory {QuoteArgument(cauLogPath)} -LogLevel {Logger.LogLevel}";
             
             try
             {

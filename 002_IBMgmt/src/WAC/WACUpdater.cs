@@ -8,7 +8,6 @@ using System.Management.Automation;
 using Evritra.Server.Honolulu.Common;
 using Evritra.Server.Honolulu.Common.Utility;
 using Evritra.Server.Honolulu.Common.Repository;
-using Evritra.Server.Honolulu.IBMgmt.CauPlugin.WAC;
 using Microsoft.ClusterAwareUpdating;
 
 
@@ -146,30 +145,30 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
 						_logger.Info($"Copy update files from share folder {options.RootFolderPath} to target cluster node.");
 						string srcZipFilePath = Path.Combine(options.RootFolderPath, OneCliUtil.OneCliZipFileName);
 						string srcRoot = options.RootFolderPath;
-						string repositoryPath2008 = Path.Combine(options.m_appDataPath, AppConfig.RepositoryFolder);
+						string defaultRepositoryPath = Path.Combine(options.m_appDataPath, AppConfig.RepositoryFolder);
 						string suffix = DateTime.UtcNow.ToString("yyyyMMddHHmmssZ");
-						string repositoryPath2016 = repositoryPath2008 + suffix;
+						string timestampedRepositoryPath = defaultRepositoryPath + suffix;
 						try
 						{
-							_logger.Debug($"Try to remove folder {repositoryPath2008}");
-							m_psRemote.RemoveDirectory(repositoryPath2008);
+							_logger.Debug($"Try to remove folder {defaultRepositoryPath}");
+							m_psRemote.RemoveDirectory(defaultRepositoryPath);
 						}
 						catch (Exception e)
 						{
-							_logger.Warn($"Failed to remove folder {repositoryPath2008}, {e.Message}");
+							_logger.Warn($"Failed to remove folder {defaultRepositoryPath}, {e.Message}");
 						}
-						if (m_psRemote.TestPath(repositoryPath2008))
+						if (m_psRemote.TestPath(defaultRepositoryPath))
 						{
-							_logger.Info($"Folder {repositoryPath2008} cannot be reused, use {repositoryPath2016} instead");
-							m_psRemote.CreateDirectory(repositoryPath2016);
-							options.localCauPath = repositoryPath2016;
-							options.InBandRepositoryPath = repositoryPath2016;
+							_logger.Info($"Folder {defaultRepositoryPath} cannot be reused, use {timestampedRepositoryPath} instead");
+							m_psRemote.CreateDirectory(timestampedRepositoryPath);
+							options.localCauPath = timestampedRepositoryPath;
+							options.InBandRepositoryPath = timestampedRepositoryPath;
 						}
 						else
 						{
-							_logger.Debug($"Reuse folder {repositoryPath2008}");
-							m_psRemote.CreateDirectory(repositoryPath2008);
-							options.localCauPath = repositoryPath2008;
+							_logger.Debug($"Reuse folder {defaultRepositoryPath}");
+							m_psRemote.CreateDirectory(defaultRepositoryPath);
+							options.localCauPath = defaultRepositoryPath;
 						}
 						string repositoryPath = options.localCauPath;
 
@@ -222,7 +221,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
 						try
 						{
 							_logger.Info($"Cau job {options.JobId} is completed successfully, record it in evritraCau.id.");
-							m_psRemote.exec($"'{_EscapePs(options.JobId)}' | Out-File '{_EscapePs(Path.Combine(options.m_appDataPath, "evritraCau.id"))}'", false, 1, null, null);
+							m_psRemote.exec($"'{_EscapePs(options.JobId)}' | Out-File '{_EscapePs(Path.Combine(options.m_appDataPath, CauPlugin.CAU_ID_FILE))}'", false, 1, null, null);
 						}
 						catch (Exception e)
 						{
@@ -256,7 +255,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
 				}
 			}
 
-			private new void _CheckIfCauAlreadyExecuted()
+			private void _CheckIfCauAlreadyExecuted()
 			{
 				_logger.Debug("_CheckIfCauAlreadyExecuted");
 
@@ -265,12 +264,12 @@ namespace Evritra.Server.Honolulu.IBMgmt.CauPlugin
 					if (!m_psRemote.IsConnected)
 						m_psRemote.connect();
 
-					string lastJobId = Path.Combine(options.m_appDataPath, "evritraCau.id");
-					string script = $"if((Test-Path '{_EscapePs(lastJobId)}' -PathType Leaf)) {{ Get-Content -Path '{_EscapePs(lastJobId)}' | Out-Default }}";
+					string lastJobIdFilePath = Path.Combine(options.m_appDataPath, CauPlugin.CAU_ID_FILE);
+					string script = $"if((Test-Path '{_EscapePs(lastJobIdFilePath)}' -PathType Leaf)) {{ Get-Content -Path '{_EscapePs(lastJobIdFilePath)}' | Out-Default }}";
 					m_psRemote.exec(script, false, 1, null, null);
 
 					string id = MiscUtil.trimEOL(m_psRemote.Output);
-					_logger.Info($"Get-Content -Path {lastJobId}, {id}");
+					_logger.Info($"Get-Content -Path {lastJobIdFilePath}, {id}");
 
 					if (options.JobId.Equals(id, StringComparison.OrdinalIgnoreCase))
 					{

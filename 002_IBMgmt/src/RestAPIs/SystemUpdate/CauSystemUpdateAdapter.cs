@@ -317,8 +317,7 @@ namespace Evritra.Server.Honolulu.RestAPIs.SystemUpdate
 
         public UpdatePackage[] GetUpdatePackagesByFixIDs(string[] ids)
         {
-            UpdatePackage[] packages = ids.Select(m => new CauUpdatePackage(m)).ToArray();
-            return packages;
+            return ids.Select(m => new CauUpdatePackage(m)).ToArray();
         }
     }
 
