@@ -198,12 +198,11 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
                 state = "Completed";
             }
 
-            var reuslt = new JObject()
+            return new JObject()
             {
                 { "state", state},
                 { "filePath", fileName}
             };
-            return reuslt;
         }
     }
 }

@@ -32,7 +32,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
 		}
 
 		public static readonly string ProcessFilePath = Path.Combine(
-			Evritra.Server.Honolulu.Common.AppConfig.GetAppDataPath((Evritra.Server.Honolulu.Common.PowerShell)null), "evritra.server.honolulu.ibmgmt.process.txt");
+			Evritra.Server.Honolulu.Common.AppConfig.GetAppDataPath(null), "evritra.server.honolulu.ibmgmt.process.txt");
 
 		public static readonly string ProcessMutexName = Evritra.Server.Honolulu.Common.Utility.MiscUtil.TransformMutexName(ProcessFilePath);
 
@@ -149,15 +149,15 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
 									var subTasks = new List<SubTask>();
 									foreach (var task in tasks)
 									{
-										var fs2 = task.Split('-');
-										string dcTypeString = fs2[0].Trim(discardable);
+										var taskParts = task.Split('-');
+										string dcTypeString = taskParts[0].Trim(discardable);
 
 										if (EnumHelper.IsValid<DataCollectionType>(dcTypeString))
 										{
 											var dcType = EnumHelper.ParseString<DataCollectionType>(dcTypeString);
 
 											int seconds = 0;
-											if (fs2.Length >= 2 && !Int32.TryParse(fs2[1], out seconds))
+											if (taskParts.Length >= 2 && !Int32.TryParse(taskParts[1], out seconds))
 											{
 												seconds = 60;
 											}
@@ -216,15 +216,15 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
 				{
 					foreach (var p in processes.Item1)
 					{
-						var sb = string.Empty;
+						var subTasksText = string.Empty;
 						if (p.SubTasks != null && p.SubTasks.Length > 0)
 						{
-							sb = string.Join(",", p.SubTasks.Select(x => string.Join("-", new string[2] { 
+							subTasksText = string.Join(",", p.SubTasks.Select(x => string.Join("-", new string[2] { 
 								EnumHelper.GetName<DataCollectionType>(x.TaskType), x.IntervalSeconds.ToString() 
 							})).ToArray());
 						}
 
-						sw.WriteLine(string.Format("{0, -10} : {1, -5} : {2}", p.UID, p.ProcessID, sb));
+						sw.WriteLine(string.Format("{0, -10} : {1, -5} : {2}", p.UID, p.ProcessID, subTasksText));
 					}
 				}
 			}

@@ -32,7 +32,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
     /// <summary>
     /// Server Firmware Update phase
     /// </summary>
-    public enum OverallFimwareUpdatePhase
+    public enum OverallFirmwareUpdatePhase
     {
         ComparePending,
         CompareRunning,

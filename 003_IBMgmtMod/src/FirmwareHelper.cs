@@ -23,7 +23,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
 			try
 			{
 				
-				var cmosAvailable = _prepareBMC();
+				var internalIP = _prepareBMC();
 
 				_logger.Info("Retrieving BMC temporary account.");
 
@@ -39,7 +39,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
 				_logger.Info("Testing Redfish connection.");
 
 				// Test BMC account
-				rc.Login(cmosAvailable, bmcTempAccount.Item1, bmcTempAccount.Item2);
+				rc.Login(internalIP, bmcTempAccount.Item1, bmcTempAccount.Item2);
 
 				_logger.Info("Establish Redfish connection to BMC successfully.");
 

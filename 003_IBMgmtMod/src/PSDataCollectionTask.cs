@@ -35,7 +35,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
 
             public JObject ToJSON(params object[] args)
             {
-                var jObject = new JObject
+                return new JObject
                 {
                     { "type", EnumHelper.GetName(DataType) },
                     { "data", ServerData },
@@ -44,7 +44,6 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
                     { "message", Message },
                     { "details", new JArray(new List<string>(Details)) }
                 };
-                return jObject;
             }
         }
 

@@ -22,20 +22,20 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
         #region Cmdlets
 
         [System.Management.Automation.CmdletAttribute("Get", "SystemUUID")]
-        public class GetServerStateCommand : System.Management.Automation.Cmdlet
+        public class GetSystemUUID : System.Management.Automation.Cmdlet
         {
             protected override void ProcessRecord()
             {
-                string serverHealthState = string.Empty;
+                string systemUuid = string.Empty;
                 try
                 {
-                    serverHealthState = IpmiKcs.GetSingleton().GetSystemUuid();
+                    systemUuid = IpmiKcs.GetSingleton().GetSystemUuid();
                 }
                 catch (Exception) { }
 
-                if (serverHealthState == null)
-                    serverHealthState = string.Empty;
-                this.WriteObject(serverHealthState);
+                if (systemUuid == null)
+                    systemUuid = string.Empty;
+                this.WriteObject(systemUuid);
             }
         }
 
@@ -238,8 +238,8 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
 
             protected override void ProcessRecord()
             {
-                var hpt = new CpuCoreTune();
-                var result = hpt.setCpuCore(_attributeName, _valueName);
+                var cpuCoreTune = new CpuCoreTune();
+                var result = cpuCoreTune.setCpuCore(_attributeName, _valueName);
                 this.WriteObject(result);
             }
         }

@@ -134,7 +134,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
                 int intSlot = JsonUtil.getIntValue(jBody, new string[] { "Location", "PartLocation", "LocationOrdinalValue" }, -1);
                 serverBasic.slots = (intSlot == -1) ? null : new uint[]{ (uint)intSlot };
                 serverBasic.location.location = JsonUtil.getStringValue(jBody, "Location", "PostalAddress", "Location");
-                serverBasic.location.lowestRackUnit = System.Convert.ToInt32(JsonUtil.getIntValue(jBody, new string[] { "Location", "Placement", "RackOffset" }, 0));
+                serverBasic.location.lowestRackUnit = JsonUtil.getIntValue(jBody, new string[] { "Location", "Placement", "RackOffset" }, 0);
                 serverBasic.location.rack = JsonUtil.getStringValue(jBody, new string[] { "Location", "Placement", "Rack" });
                 serverBasic.location.room = JsonUtil.getStringValue(jBody, "Location", "PostalAddress", "Room");
                 serverBasic.chassisType = JsonUtil.getStringValue(jBody, "ChassisType");
@@ -281,7 +281,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
                     if (sidArray.Length == 3)
                     {
                         fw.softwareID = sidArray[1];
-                        fw.classification = Convert.ToInt32(sidArray[2], ((String)sidArray[2]).Contains("0x") ? 16 : 10).ToString();
+                        fw.classification = Convert.ToInt32(sidArray[2], sidArray[2].Contains("0x") ? 16 : 10).ToString();
                         classification = sidArray[1];
                     }
                     else
@@ -512,7 +512,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
                             if (arrJAllowedSpeedsMHz != null && arrJAllowedSpeedsMHz.Count > 0)
                             {
                                 long iAllowedSpeedsMHz = arrJAllowedSpeedsMHz[0].ToObject<long>();
-                                memory.speed = iAllowedSpeedsMHz < 0 ? (uint)0 : Convert.ToUInt32(iAllowedSpeedsMHz);
+                                memory.speed = iAllowedSpeedsMHz < 0 ? 0 : Convert.ToUInt32(iAllowedSpeedsMHz);
                             }
                             memory.manufacturer = JsonUtil.getStringValue(jBody, "Manufacturer");
                             memory.capacity = (Int64)JsonUtil.getLongValue(jBody, new string[] { "CapacityMiB" }, 0) / 1024;
@@ -556,7 +556,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
                         if (sidArray.Length == 3)
                         {
                             firmware.softwareID = sidArray[1];
-                            firmware.classification = Convert.ToInt32(sidArray[2], ((String)sidArray[2]).Contains("0x") ? 16 : 10).ToString();
+                            firmware.classification = Convert.ToInt32(sidArray[2], sidArray[2].Contains("0x") ? 16 : 10).ToString();
                         }
                         else
                         {
@@ -652,8 +652,8 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
                                                                 {
                                                                     JObject jBottomBody = pcieResponse.JObjectBody;
                                                                     PciDeviceModel pciDevice = new PciDeviceModel();
-                                                                    string pciFunctionId = JsonUtil.getStringValue(JsonBodyDevices, "Id");
-                                                                    pciDevice.isAddOnCard = !pciFunctionId.ToLower().Contains("ob");
+                                                                    string pciDeviceId = JsonUtil.getStringValue(JsonBodyDevices, "Id");
+                                                                    pciDevice.isAddOnCard = !pciDeviceId.ToLower().Contains("ob");
                                                                     pciDevice.sku = JsonUtil.getStringValue(JsonBodyDevices, "SKU");
                                                                     pciDevice.FRU = pciDevice.sku;
                                                                     pciDevice.manufacturer = JsonUtil.getStringValue(JsonBodyDevices, "Manufacturer");
@@ -765,7 +765,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
                                                                     }
                                                                     pim.physicalPorts = phyPorts;
                                                                     pciDevice.portInfo = pim;
-                                                                    pciDevice.firmware = _getPcieFirmwares(fwMembers, pciFunctionId);
+                                                                    pciDevice.firmware = _getPcieFirmwares(fwMembers, pciDeviceId);
 
                                                                     pciDevices.Add(pciDevice);
                                                                 }
@@ -868,7 +868,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
             {
                 List<StorageVolumeModel> storageVolumesModels = new List<StorageVolumeModel>();
                 storagePoolsModel.name = JsonUtil.getStringValue(storageItemsResp.JsonBody, "Name");
-                storagePoolsModel.totalManagedSpace = (UInt64?)(JsonUtil.getLongValue(storageItemsResp.JsonBody, new string[] { "Capacity", "Data", "AllocatedBytes" }, 0));
+                storagePoolsModel.totalManagedSpace = JsonUtil.getLongValue(storageItemsResp.JsonBody, new string[] { "Capacity", "Data", "AllocatedBytes" }, 0);
 
                 //Save RaidDisk by Provide ResourceName 
                 JArray capacitySources = JsonUtil.getJArrayValue(storageItemsResp.JsonBody, "CapacitySources");
@@ -893,25 +893,25 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
                     var res = _connection.DoJsonRequest(HttpClient.GET, strAllocatedVolumes);
                     if (res.StatusCode == (int)HttpStatusCode.OK)
                     {
-                        JArray jStoragePools = JsonUtil.getJArrayValue(res.JsonBody, "Members");
-                        if (jStoragePools != null)
+                        JArray jVolumes = JsonUtil.getJArrayValue(res.JsonBody, "Members");
+                        if (jVolumes != null)
                         {
-                            foreach (JToken jStoragePool in jStoragePools)
+                            foreach (JToken jVolume in jVolumes)
                             {
-                                string strStoragePoolUrl = JsonUtil.getStringValue(jStoragePool, "@odata.id");
+                                string strVolumeUrl = JsonUtil.getStringValue(jVolume, "@odata.id");
 
-                                HttpResponseHelper pools = _connection.DoJsonRequest(HttpClient.GET, strStoragePoolUrl);
-                                if (pools.StatusCode == (int)HttpStatusCode.OK)
+                                HttpResponseHelper volumeResp = _connection.DoJsonRequest(HttpClient.GET, strVolumeUrl);
+                                if (volumeResp.StatusCode == (int)HttpStatusCode.OK)
                                 {
                                     StorageVolumeModel storageVolumesModel = new StorageVolumeModel();
-                                    storageVolumesModel.name = JsonUtil.getStringValue(pools.JsonBody, "Name");
-                                    string bootable = JsonUtil.getStringValue(pools.JsonBody, "Oem", "Evritra", "Bootable");
+                                    storageVolumesModel.name = JsonUtil.getStringValue(volumeResp.JsonBody, "Name");
+                                    string bootable = JsonUtil.getStringValue(volumeResp.JsonBody, "Oem", "Evritra", "Bootable");
                                     if (bootable != "")
                                     {
                                         storageVolumesModel.bootable = Convert.ToBoolean(bootable);
                                     }
                                     storageVolumesModels.Add(storageVolumesModel);
-                                    string strRaidLevel = JsonUtil.getStringValue(pools.JsonBody, "RAIDType");
+                                    string strRaidLevel = JsonUtil.getStringValue(volumeResp.JsonBody, "RAIDType");
                                     if (strRaidLevel.StartsWith("RAID"))
                                     {
                                         storagePoolsModel.raidLevel = Convert.ToUInt16(strRaidLevel.Substring(4));
@@ -932,9 +932,9 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
             List<FirmwareModel> diskFirmware = _getDiskFirmware();
             if (driveItems != null)
             {
-                foreach (JToken driveItme in driveItems)
+                foreach (JToken driveItem in driveItems)
                 {
-                    String drivesURL = JsonUtil.getStringValue(driveItme, "@odata.id");
+                    String drivesURL = JsonUtil.getStringValue(driveItem, "@odata.id");
                     //Get detail disk information
                     var respond = _connection.DoJsonRequest(HttpClient.GET, drivesURL);
                     if (respond.StatusCode == (int)HttpStatusCode.OK)
@@ -1054,18 +1054,18 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
                                 }
                                 firmwareModel.classification = "10";
 
-                                string disksta = JsonUtil.getStringValue(jFirmwareBody, "Status", "State");
-                                if ("Enabled".Equals(disksta))
+                                string diskState = JsonUtil.getStringValue(jFirmwareBody, "Status", "State");
+                                if ("Enabled".Equals(diskState))
                                 {
                                     firmwareModel.status = "Active";
                                 }
-                                else if ("StandbyOffline".Equals(disksta))
+                                else if ("StandbyOffline".Equals(diskState))
                                 {
                                     firmwareModel.status = "Pending";
                                 }
                                 else
                                 {
-                                    firmwareModel.status = disksta;
+                                    firmwareModel.status = diskState;
                                 }
                                 firmwareModels.Add(firmwareModel);
                             }
@@ -1572,7 +1572,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
         {
             List<ServerEventLogObjectModel> list = new List<ServerEventLogObjectModel>();
             string target = "redfish/v1/Systems/1/LogServices/PlatformLog/Actions/Oem/EvritraLogService.GetLogEntriesBySequenceNumber";
-            string firstseqenumber = "FirstSeqNum";
+            string firstSeqNumKey = "FirstSeqNum";
             if (type == "Audit")
             {
                 url = "/redfish/v1/Systems/1/LogServices/AuditLog";
@@ -1582,7 +1582,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
             if (resp.StatusCode == (int)HttpStatusCode.OK)
             {
                 UInt64 firstNumber = 0;
-                var oFirstEventSequenceNumber = JsonUtil.getJValue(resp.JsonBody, new string[] { "Oem", "Evritra", firstseqenumber });
+                var oFirstEventSequenceNumber = JsonUtil.getJValue(resp.JsonBody, new string[] { "Oem", "Evritra", firstSeqNumKey });
                 if (oFirstEventSequenceNumber != null)
                 {
                     firstNumber = oFirstEventSequenceNumber.ToObject<UInt64>();
@@ -1669,24 +1669,24 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
                     if (!hidden)
                     {
                         ServerEventLogObjectModel ssModel = new ServerEventLogObjectModel();
-                        var jAddtionalData = JsonUtil.getJTokenValue(member, new string[] { "Oem", "Evritra" });
-                        ssModel.commonEventID = JsonUtil.getStringValue(jAddtionalData, "CommonEventID");
-                        ssModel.componentIdentifierText = JsonUtil.getStringValue(jAddtionalData, "Source");
+                        var jAdditionalData = JsonUtil.getJTokenValue(member, new string[] { "Oem", "Evritra" });
+                        ssModel.commonEventID = JsonUtil.getStringValue(jAdditionalData, "CommonEventID");
+                        ssModel.componentIdentifierText = JsonUtil.getStringValue(jAdditionalData, "Source");
                         DateTime tempVar;
                         if (DateTime.TryParse(JsonUtil.getStringValue(member, "Created"), out tempVar))
                         {
                             ssModel.eventDate = DateTime.SpecifyKind(TimeZone.CurrentTimeZone.ToUniversalTime(tempVar), DateTimeKind.Utc);
                         }
                         ssModel.timeStamp = ssModel.eventDate;
-                        ssModel.eventFlag = JsonUtil.getIntValue(jAddtionalData, new string[] { "EventFlag" }, 0);
+                        ssModel.eventFlag = JsonUtil.getIntValue(jAdditionalData, new string[] { "EventFlag" }, 0);
                         ssModel.eventID = JsonUtil.getStringValue(member, "EventId");
                         ssModel.eventSourceText = "Hardware";
                         ssModel.fruSerialNumberText = "Not Available";
-                        ssModel.messageID = JsonUtil.getStringValue(jAddtionalData, "EvritraMessageID");
+                        ssModel.messageID = JsonUtil.getStringValue(jAdditionalData, "EvritraMessageID");
                         ssModel.msg = JsonUtil.getStringValue(member, "Message");
                         ssModel.recordID = "";
-                        ssModel.sequenceID = (UInt32)JsonUtil.getIntValue(jAddtionalData, new string[] { "EventSequenceNumber" }, 0);
-                        ssModel.serviceabilityText = JsonUtil.getStringValue(jAddtionalData, "Serviceable");
+                        ssModel.sequenceID = (UInt32)JsonUtil.getIntValue(jAdditionalData, new string[] { "EventSequenceNumber" }, 0);
+                        ssModel.serviceabilityText = JsonUtil.getStringValue(jAdditionalData, "Serviceable");
                         ssModel.severityText = JsonUtil.mapSeverityText(JsonUtil.getStringValue(member, "Severity"));
                         ssModel.severity = JsonUtil.getSeverityFromText(ssModel.severityText);
                         ssModel.service = JsonUtil.mapService(ssModel.serviceabilityText);
@@ -1697,7 +1697,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
                         ssModel.systemText = ssModel.systemName;
                         ssModel.systemTypeModelText = basicSysInfo.machineType + "-" + basicSysInfo.model;
                         ssModel.systemTypeText = basicSysInfo.chassisType;
-                        ssModel.typeText = JsonUtil.getStringValue(jAddtionalData, "Source");
+                        ssModel.typeText = JsonUtil.getStringValue(jAdditionalData, "Source");
                         list.Add(ssModel);
                     }
                 }

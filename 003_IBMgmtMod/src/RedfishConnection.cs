@@ -15,7 +15,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
     public class RedfishConnection : HttpClient, IDisposable
     {
         private const int RetryCount = 1;
-        private const int RetryInverval = 5000; // retry interval 5s
+        private const int RetryInterval = 5000; // retry interval 5s
         private string _sessionId;
 
         public bool IsLogined { get; set; }
@@ -73,7 +73,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
             throw new Exception(message);
         }
 
-        public HttpResponseHelper DoJsonRequest(string method, string url, JContainer jbody = null, int retryTimes = RetryCount, int retryInterval = RetryInverval,
+        public HttpResponseHelper DoJsonRequest(string method, string url, JContainer jbody = null, int retryTimes = RetryCount, int retryInterval = RetryInterval,
             int timeout = 60000, RequestPreAction requestPreAction=null, bool bInternetAccess = false)
         {
             try

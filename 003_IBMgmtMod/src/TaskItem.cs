@@ -52,7 +52,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod
                 {
                     return 0;
                 }
-                return (int)((DateTime)DateTime.UtcNow).Subtract((DateTime)_startTime).TotalSeconds;
+                return (int)DateTime.UtcNow.Subtract((DateTime)_startTime).TotalSeconds;
             }
         }
         public TaskItem(String task, UpdateInstallationState state, int secondsPredicted = 0, int percentage = 0,

@@ -102,7 +102,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
                     model.date = null;
                 }
 
-                var valueType = ((CimObject)f).Properties["TargetTypes"] as CimPropertyArray;
+                var valueType = f.Properties["TargetTypes"] as CimPropertyArray;
                 model.type = valueType.ArraySize.ToInt() > 0  ? valueType.ValueArray[0].ToString() : null;
 
                 var identityTypeResults = CimUtil.getValueArray(f, "IdentityInfoType");
@@ -142,11 +142,11 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
 
                 try
                 {
-                    var instances = CimUtil.getValueArray(f, "Classifications");
+                    var classifications = CimUtil.getValueArray(f, "Classifications");
                     var l = new List<string>();
-                    foreach(var i in instances)
+                    foreach(var classification in classifications)
                     {
-                        l.Add(i);
+                        l.Add(classification);
                     }
 
                     model.classification = String.Join(",", l.ToArray());
@@ -179,7 +179,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
             return v;
         }
 
-        public static List<FirmwareModel> GetSoftwareIndentities(WbemClient client, CimInstance inst)
+        public static List<FirmwareModel> GetSoftwareIdentities(WbemClient client, CimInstance inst)
         {
             var items = new List<FirmwareModel>();
 

@@ -141,7 +141,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
                     }
 
                     // firmware
-                    List<FirmwareModel> firmwareInfos = Firmware.GetSoftwareIndentities(client, device);
+                    List<FirmwareModel> firmwareInfos = Firmware.GetSoftwareIdentities(client, device);
 
                     CimInstance portCtrl = null;
                     CimInstanceList netPorts = null;
@@ -216,16 +216,16 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
                     pci.pciSubID = Convert.ToInt32(CimUtil.getProperty(device, PROP_PCIDEV_SUBSYS, "0")).ToString("X");
                     pci.pciRevision = Convert.ToInt16(CimUtil.getProperty(device, PROP_PCIDEV_REV, "0")).ToString("X");
 
-                    string[] deviceVenderInfo = CimUtil.parseDeviceID(CimUtil.getProperty(device, "DeviceID"));
-                    if(deviceVenderInfo != null && deviceVenderInfo.Length == 2)
+                    string[] deviceVendorInfo = CimUtil.parseDeviceID(CimUtil.getProperty(device, "DeviceID"));
+                    if(deviceVendorInfo != null && deviceVendorInfo.Length == 2)
                     {
                         foreach (CimInstance controller in portControllers)
                         {
-                            string[] controllerVenderInfo = CimUtil.parseDeviceID(CimUtil.getProperty(controller, "DeviceID"));
-                            if(controllerVenderInfo != null &&
-                                controllerVenderInfo.Length == 2 &&
-                                controllerVenderInfo[0] == deviceVenderInfo[0] &&
-                                controllerVenderInfo[1] == deviceVenderInfo[1])
+                            string[] controllerVendorInfo = CimUtil.parseDeviceID(CimUtil.getProperty(controller, "DeviceID"));
+                            if(controllerVendorInfo != null &&
+                                controllerVendorInfo.Length == 2 &&
+                                controllerVendorInfo[0] == deviceVendorInfo[0] &&
+                                controllerVendorInfo[1] == deviceVendorInfo[1])
                             {
                                 string otherControllerType = CimUtil.getProperty(controller, "OtherControllerType");
                                 if (!string.IsNullOrEmpty(otherControllerType))
@@ -764,8 +764,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
                     {
                         if (pci.uuid == CimUtil.getProperty(device, "UUID"))
                         {
-                            List<FirmwareModel> firmwareModelList = Firmware.GetSoftwareIndentities(client, device);
-                            pci.firmware = firmwareModelList;
+                            pci.firmware = Firmware.GetSoftwareIdentities(client, device);
                             break;
                         }
                     }

@@ -101,14 +101,14 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
                 CimInstancePathList associatedInstances = client.Associators(associatorOps);
                 if (associatedInstances != null && associatedInstances.Count > 0)
                 {
-                    CimInstance instancePCisPD = associatedInstances[0].Instance; //CIM_PhysicalPackage
-                    p.manufacturer = CimUtil.getProperty(instancePCisPD, "Manufacturer"); 
-                    p.manufactureDate = CimUtil.ParseDmtfTime(CimUtil.getProperty(instancePCisPD, "ManufactureDate"));
-                    p.serialNumber = CimUtil.getProperty(instancePCisPD, "SerialNumber"); 
+                    CimInstance physicalPackage = associatedInstances[0].Instance; //CIM_PhysicalPackage
+                    p.manufacturer = CimUtil.getProperty(physicalPackage, "Manufacturer"); 
+                    p.manufactureDate = CimUtil.ParseDmtfTime(CimUtil.getProperty(physicalPackage, "ManufactureDate"));
+                    p.serialNumber = CimUtil.getProperty(physicalPackage, "SerialNumber"); 
 
-                    p.partNumber = CimUtil.getProperty(instancePCisPD, "PartNumber"); 
-                    p.model = CimUtil.getProperty(instancePCisPD, "Model"); 
-                    p.description = CimUtil.getProperty(instancePCisPD, "Description");
+                    p.partNumber = CimUtil.getProperty(physicalPackage, "PartNumber"); 
+                    p.model = CimUtil.getProperty(physicalPackage, "Model"); 
+                    p.description = CimUtil.getProperty(physicalPackage, "Description");
 
                 }
                 else

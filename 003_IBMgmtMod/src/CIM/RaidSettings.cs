@@ -88,7 +88,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
 
                     string mediaType = null;  //null for all media type of disks
                     raidModel.diskDrives = GetDiskDrives(client, RAIDcontrollerconfig, mediaType);
-                    raidModel.firmware = GetSoftwareIndentities(client, RAIDcontrollerconfig);
+                    raidModel.firmware = GetSoftwareIdentities(client, RAIDcontrollerconfig);
                     raidModel.storagePools = GetStoragePools(client, RAIDcontrollerconfig, raidModel.diskDrives);
 
                     raidobjList.Add(raidModel);
@@ -286,7 +286,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
                             diskExtend = diskExtends.FirstOrDefault(diskInt => CimUtil.getProperty(diskInt, "DeviceID") == diskDev.name);
                             if (diskExtend != null)
                             {
-                                List<FirmwareModel> firmwares = GetSoftwareIndentities(client, diskExtend);
+                                List<FirmwareModel> firmwares = GetSoftwareIdentities(client, diskExtend);
                                 diskDev.firmware = (firmwares.Count > 0 ? firmwares[0] : null);
                             }
                         }
@@ -304,7 +304,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
             return drivesList;
         }
 
-        private static List<FirmwareModel> GetSoftwareIndentities(WbemClient client, CimInstance inst)
+        private static List<FirmwareModel> GetSoftwareIdentities(WbemClient client, CimInstance inst)
         {
             List<FirmwareModel> firList = new List<FirmwareModel>();
             FirmwareModel firObj;
@@ -344,7 +344,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
                 GetClassOpSettings settings_v = new GetClassOpSettings("");
                 settings_v.ClassName = "IBM_StorageVolume";
                 settings_v.LocalOnly = false;
-                CimClass volumnClass = client.GetClass(settings_v);
+                CimClass volumeClass = client.GetClass(settings_v);
 
                 if (!sdCreationClass)
                 {

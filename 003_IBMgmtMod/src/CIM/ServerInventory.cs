@@ -443,11 +443,11 @@ namespace Evritra.Server.Honolulu.IBMgmt.Mod.CIM
                     LoggerWacPlugin.GetSingleton().Logger.Info(string.Format("Get power state function gets no instance from class: {0}", className));
                 }
 
-                Wbem.CimClass classDefination = client.GetClass(className);
+                Wbem.CimClass classDefinition = client.GetClass(className);
                 foreach (Wbem.CimInstance instance in instanceList)
                 {
                     var value = CimUtil.getProperty(instance, "PowerState", "0");
-                    server.powerState = CimUtil.getValueFromMapValue("PowerState", value, classDefination);
+                    server.powerState = CimUtil.getValueFromMapValue("PowerState", value, classDefinition);
                     break;
                 }
             }
