@@ -53,7 +53,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Tool
                     LoggerWacPlugin.GetSingleton().GetLoggerAsWacPluginLogger().setLogLevel(logLevel);
                 }
 
-                _InitilizeTool(uid);
+                _InitializeTool(uid);
 
                 LoggerWacPlugin.GetSingleton().Logger.Info("Prepare BMC environment.");
                 BMCIP = _prepareBMC();
@@ -122,7 +122,7 @@ namespace Evritra.Server.Honolulu.IBMgmt.Tool
             }
         }
 
-        private static void _InitilizeTool(string uid)
+        private static void _InitializeTool(string uid)
         {
             LoggerWacPlugin.GetSingleton().Logger.Info("Initilizing IBMgmtTool...");
             using (var wait = ShareMutex.Lock(false, DataCollectionProcess.ProcessMutexName))
@@ -363,10 +363,10 @@ namespace Evritra.Server.Honolulu.IBMgmt.Tool
                         if (process != null && process.Item2 != null)
                         {
                             var oldAccesses = process.Item2.Distinct().Where(x => !string.IsNullOrEmpty(x) && EnumHelper.IsValid<BmcAccess>(x)).Select(y => EnumHelper.ParseString<BmcAccess>(y));
-                            var faildAccesses = BmcEnv.RollbackBMC(oldAccesses.ToArray());
-                            DataCollectionProcess.Save(Tuple.Create(process.Item1, oldAccesses.Where(x => !faildAccesses.Contains(x)).Select(y => EnumHelper.GetName<BmcAccess>(y)).ToArray()));
+                            var failedAccesses = BmcEnv.RollbackBMC(oldAccesses.ToArray());
+                            DataCollectionProcess.Save(Tuple.Create(process.Item1, oldAccesses.Where(x => !failedAccesses.Contains(x)).Select(y => EnumHelper.GetName<BmcAccess>(y)).ToArray()));
 
-                            if (faildAccesses != null && faildAccesses.Length > 0)
+                            if (failedAccesses != null && failedAccesses.Length > 0)
                             {
                                 Thread.Sleep(10 * 1000);
                             }
@@ -390,16 +390,16 @@ namespace Evritra.Server.Honolulu.IBMgmt.Tool
         {
             string ip = string.Empty;
             String errmsg = String.Empty;
-            var successBMCAcesses = BmcEnv.PrepareBMC(out ip, out errmsg);
+            var successBMCAccesses = BmcEnv.PrepareBMC(out ip, out errmsg);
 
-            if (successBMCAcesses != null && successBMCAcesses.Length > 0)
+            if (successBMCAccesses != null && successBMCAccesses.Length > 0)
             {
                 using (var wait = ShareMutex.Lock(false, DataCollectionProcess.ProcessMutexName))
                 {
                     wait.WaitOne();
                     try
                     {
-                        DataCollectionProcess.AddBmcAccessActions(successBMCAcesses.Select(x => EnumHelper.GetName<BmcAccess>(x)).ToArray());
+                        DataCollectionProcess.AddBmcAccessActions(successBMCAccesses.Select(x => EnumHelper.GetName<BmcAccess>(x)).ToArray());
                     }
                     finally
                     {
